@@ -1,0 +1,5 @@
+namespace GALREVAN.SLibrary.Business.InterLibraryTransfer;
+
+public partial class InterLibraryTransferService : IInterLibraryTransferService
+{
+}

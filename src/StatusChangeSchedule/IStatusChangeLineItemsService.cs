@@ -1,0 +1,13 @@
+using GALREVAN.OrderService.Entities.Interfaces;
+using GALREVAN.SLibrary.Business.StatusChangeSchedule.Models;
+
+namespace GALREVAN.SLibrary.Business.StatusChangeSchedule;
+
+public interface IStatusChangeLineItemsService
+{
+    /// <summary>
+    /// isExecuteByJob defaults to true, and dateTime is the reference time used for the status
+    /// change.
+    /// </summary>
+    Task<List<ILineItem?>> PatchUpdateStatusLineItemAsync(Guid applicationId, DateTime dateTime, Guid actorId, bool? isExecuteByJob = true);
+}
