@@ -1,0 +1,31 @@
+using GALREVAN.SLibrary.Host;
+using Hangfire;
+using Hangfire.InMemory;
+
+var builder = WebApplication.CreateBuilder(args);
+var services = builder.Services;
+var configuration = builder.Configuration;
+
+services.AddHttpContextAccessor();
+services.AddHangfire(x => x.UseInMemoryStorage());
+services.AddHangfireServer(o => o.Queues = HostQueues.All);
+
+// The SQLite stand-in goes last: it re-points every DbContext registered above.
+services.UseSqliteStandIn(configuration);
+services.AddSingleton(new ApiDispatcher(services));
+
+var app = builder.Build();
+SqliteStandIn.CreateSchema(app.Services, configuration.GetValue("SqliteStandIn:ResetOnStart", true));
+
+app.MapPost("/api/{service}/{method}", (HttpContext context, string service, string method) =>
+    context.RequestServices.GetRequiredService<ApiDispatcher>().InvokeAsync(context, service, method));
+
+app.Run();
+
+public partial class Program;
+
+/// <summary>Every Hangfire queue the code names; the server listens on all of them.</summary>
+public static class HostQueues
+{
+    public static readonly string[] All = { "default" };
+}

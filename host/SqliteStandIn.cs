@@ -1,0 +1,102 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+namespace GALREVAN.SLibrary.Host;
+
+/// <summary>
+/// Stand-in for SQL Server, which can't be had here: every DbContext registered in DI, the
+/// product's and the platform stand-ins', is pointed at one shared SQLite database in place of
+/// UseSqlServer, and each context's tables are created at start (those that already exist are
+/// passed over). The given T-SQL (Dapper, ExecuteSqlRaw) can't run on it.
+/// </summary>
+public static class SqliteStandIn
+{
+    public static string ConnectionString(IConfiguration configuration) =>
+        configuration["SqliteStandIn:ConnectionString"] ?? "Data Source=slibrary-standin.db";
+
+    /// <summary>Replaces the provider of every registered DbContext with SQLite on the shared database.</summary>
+    public static IServiceCollection UseSqliteStandIn(this IServiceCollection services, IConfiguration configuration)
+    {
+        var connectionString = ConnectionString(configuration);
+        var contextTypes = services.Select(d => d.ServiceType)
+            .Where(t => typeof(DbContext).IsAssignableFrom(t) && t != typeof(DbContext))
+            .Distinct().ToList();
+        foreach (var contextType in contextTypes)
+        {
+            var configurationType = typeof(IDbContextOptionsConfiguration<>).MakeGenericType(contextType);
+            foreach (var descriptor in services.Where(d => d.ServiceType == configurationType).ToList())
+                services.Remove(descriptor);
+            typeof(SqliteStandIn).GetMethod(nameof(Configure), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+                .MakeGenericMethod(contextType).Invoke(null, new object[] { services, connectionString });
+        }
+        services.AddSingleton(new StandInContexts(contextTypes));
+        return services;
+    }
+
+    private static void Configure<TContext>(IServiceCollection services, string connectionString) where TContext : DbContext =>
+        services.ConfigureDbContext<TContext>(o => o
+            .UseSqlite(connectionString, x => x.CommandTimeout(30))
+            .ReplaceService<IModelCustomizer, SqliteModelCustomizer>());
+
+    /// <summary>Creates the tables of every context; a table that already exists is passed over.</summary>
+    public static void CreateSchema(IServiceProvider provider, bool reset)
+    {
+        var connectionString = ConnectionString(provider.GetRequiredService<IConfiguration>());
+        if (reset)
+        {
+            var file = new SqliteConnectionStringBuilder(connectionString).DataSource;
+            SqliteConnection.ClearAllPools();
+            foreach (var path in new[] { file, file + "-wal", file + "-shm" })
+                if (File.Exists(path)) File.Delete(path);
+        }
+        using (var connection = new SqliteConnection(connectionString))
+        {
+            connection.Open();
+            using var wal = connection.CreateCommand();
+            wal.CommandText = "PRAGMA journal_mode=WAL;";
+            wal.ExecuteNonQuery();
+        }
+        using var scope = provider.CreateScope();
+        foreach (var contextType in provider.GetRequiredService<StandInContexts>().Types)
+        {
+            var context = (DbContext)scope.ServiceProvider.GetRequiredService(contextType);
+            var script = context.Database.GenerateCreateScript();
+            foreach (var statement in script.Split(";\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                if (statement.Length == 0) continue;
+                var sql = statement
+                    .Replace("CREATE TABLE ", "CREATE TABLE IF NOT EXISTS ")
+                    .Replace("CREATE UNIQUE INDEX ", "CREATE UNIQUE INDEX IF NOT EXISTS ")
+                    .Replace("CREATE INDEX ", "CREATE INDEX IF NOT EXISTS ");
+                try { context.Database.ExecuteSqlRaw(sql); }
+                catch (SqliteException) { /* an index on a table another context created with other columns */ }
+            }
+        }
+    }
+
+    public sealed record StandInContexts(IReadOnlyList<Type> Types);
+
+    /// <summary>
+    /// SQLite can't compare or add up decimal and DateTimeOffset columns in SQL: they are stored as
+    /// REAL and as UTC ticks, so the LINQ that SQL Server runs runs here too.
+    /// </summary>
+    private sealed class SqliteModelCustomizer : RelationalModelCustomizer
+    {
+        public SqliteModelCustomizer(ModelCustomizerDependencies dependencies) : base(dependencies) { }
+
+        public override void Customize(ModelBuilder modelBuilder, DbContext context)
+        {
+            base.Customize(modelBuilder, context);
+            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
+            {
+                if (property.GetValueConverter() != null) continue;
+                var type = Nullable.GetUnderlyingType(property.ClrType) ?? property.ClrType;
+                if (type == typeof(decimal)) property.SetValueConverter(new CastingConverter<decimal, double>());
+                else if (type == typeof(DateTimeOffset)) property.SetValueConverter(new DateTimeOffsetToBinaryConverter());
+            }
+        }
+    }
+}
