@@ -62,7 +62,7 @@ namespace GALREVAN.SLibrary.Business.CardTemplate
 
             var published = await _dbContext.CardTemplates
                 .AsNoTracking()
-                .Where(t => t.ApplicationId == applicationId && t.Status == 1)
+                .Where(t => t.ApplicationId == applicationId && t.Status == Models.CardTemplateStatus.Published)
                 .OrderByDescending(t => t.PublishedOnDate)
                 .FirstOrDefaultAsync();
             if (published != null) return published;

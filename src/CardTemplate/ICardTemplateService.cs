@@ -14,9 +14,12 @@ public interface ICardTemplateService
     Task<CardTemplateResponseModel> GetByIdAsync(Guid applicationId, Guid templateId);
     /// <summary>
     /// A null template id creates a new draft template; a value updates the existing one and leaves
-    /// its status and version alone.
+    /// its status and version alone. A nullable templateId lets one method serve both new and existing templates.
     /// </summary>
     Task<CardTemplateResponseModel> SaveAsync(Guid applicationId, Guid? templateId, CardTemplateRequestModel model, RequestUser actor);
+    /// <summary>
+    /// Publish, unpublish and archive move a template between CardTemplateStatus values.
+    /// </summary>
     Task<CardTemplateResponseModel> PublishAsync(Guid applicationId, Guid templateId);
     Task<CardTemplateResponseModel> UnpublishAsync(Guid applicationId, Guid templateId);
     Task<CardTemplateResponseModel> ArchiveAsync(Guid applicationId, Guid templateId);

@@ -10,7 +10,7 @@ namespace GALREVAN.SLibrary.Business.CirculationPolicy;
 /// </summary>
 public sealed class CirculationPolicyRepository(SLibraryDbContext dbContext) : ICirculationPolicyRepository
 {
-    public async Task<(IReadOnlyCollection<Entities.CirculationPolicy> Policies, int TotalRecords)> ListAsync(
+    public async Task<(IReadOnlyCollection<Entities.CirculationPolicy> Items, int TotalCount)> ListAsync(
         Guid applicationId,
         int page,
         int size,

@@ -25,7 +25,6 @@ using GALREVAN.BaseContact.Business.Interfaces;
 
 using GALREVAN.SLibrary.Business.BorrowRequirements;
 using GALREVAN.Identity.Models;
-using IapIdentityModel = GALREVAN.Identity.Models.IapUserIdentity;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 
@@ -40,7 +39,7 @@ public partial class InterLibraryTransferService : IInterLibraryTransferService
     /// then re-synced. It throws ArgumentException on a missing order id, an empty item list, an
     /// unknown order, a missing receiving location, or a location owned by another library.
     /// </summary>
-    public async Task<ReceiveTransferV2ResultModel> ReceiveTransferV2Async(Guid applicationId, ReceiveTransferV2Model request, IapIdentityModel actor)
+    public async Task<ReceiveTransferV2ResultModel> ReceiveTransferV2Async(Guid applicationId, ReceiveTransferV2RequestModel request, GALREVAN.Framework.Business.RequestUser actor)
     {
         if (request == null || request.OrderId == Guid.Empty) 
             throw new ArgumentException("Mã phiếu luân chuyển không hợp lệ");

@@ -202,7 +202,7 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                                 LotName = !string.IsNullOrEmpty(objCode) ? objCode : objId,
                                 ProductQty = totalQty,
                                 QtyDone = 0,
-                                StateObj = StockStateEnum.assigned,
+                                StateObj = StockStateEnum.Assigned,
                                 IsDone = false
                             });
                         }
@@ -379,7 +379,7 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                     LocationDestId = itemWhGuid == Guid.Empty ? (Guid?)null : itemWhGuid,
                     LocationDestName = itemWhName,
                     QtyDone = totalQty,
-                    StateObj = StockStateEnum.done,
+                    StateObj = StockStateEnum.Done,
                     IsDone = true
                 });
             }
@@ -449,13 +449,13 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                 await _stockMoveService.UpdateState(applicationId, new StockMoveUpdateStateRequestModel
                 {
                     PickingId = request.OrderId
-                }, isAllPickingDone ? StockStateEnum.done : StockStateEnum.assigned, false, actor.UserId);
+                }, isAllPickingDone ? StockStateEnum.Done : StockStateEnum.Assigned, false, actor.UserId);
             }
             catch { }
 
             // Gọi service update trạng thái tổng thể của Picking
             try {
-                await _stockPickingRepository.UpdateState(applicationId, new[] { request.OrderId }, isAllPickingDone ? StockStateEnum.done : StockStateEnum.assigned, actor.UserId);
+                await _stockPickingRepository.UpdateState(applicationId, new[] { request.OrderId }, isAllPickingDone ? StockStateEnum.Done : StockStateEnum.Assigned, actor.UserId);
             }
             catch { }
 

@@ -55,7 +55,7 @@ public sealed class ReaderAttendanceRepository : IReaderAttendanceRepository
     /// <summary>
     /// Danh sách lịch sử vào – ra có filter và phân trang.
     /// </summary>
-    public async Task<(IReadOnlyCollection<ReaderAttendanceLog> Items, int TotalCount)> ListAsync(
+    public async Task<(IReadOnlyCollection<ReaderAttendanceLog> Data, int Total)> ListAsync(
         Guid applicationId,
         ReaderAttendanceQueryModel query)
     {

@@ -4,15 +4,6 @@ using GALREVAN.SLibrary.Business.ReaderAttendance.Models;
 
 namespace GALREVAN.SLibrary.Business.ReaderAttendance;
 
-public interface IReaderAttendanceService
-{
-    Task<ReaderAttendanceResponseModel> GetCurrentActiveSessionAsync(Guid applicationId, string cardNumber);
-    Task<List<UnreturnedOnSiteBookModel>> GetUnreturnedOnSiteBooksAsync(Guid applicationId, string cardNumber, Guid? readerCardId = null);
-    Task<ReaderAttendanceResponseModel> CheckInAsync(Guid applicationId, Guid? userId, string userName, ReaderCheckInRequestModel model);
-    Task<ReaderAttendanceResponseModel> CheckOutAsync(Guid applicationId, Guid? userId, string userName, ReaderCheckOutRequestModel model);
-    Task<(IEnumerable<ReaderAttendanceResponseModel> Items, int Total)> ListAsync(Guid applicationId, ReaderAttendanceQueryModel query);
-}
-
 public sealed class ReaderAttendanceService : IReaderAttendanceService
 {
     private readonly IReaderAttendanceRepository _repo;
@@ -373,7 +364,7 @@ public sealed class ReaderAttendanceService : IReaderAttendanceService
         return resp;
     }
 
-    public async Task<(IEnumerable<ReaderAttendanceResponseModel> Items, int Total)> ListAsync(Guid applicationId, ReaderAttendanceQueryModel query)
+    public async Task<(IEnumerable<ReaderAttendanceResponseModel> Data, int Total)> ListAsync(Guid applicationId, ReaderAttendanceQueryModel query)
     {
         var (items, total) = await _repo.ListAsync(applicationId, query);
         return (items.Select(MapToResponse), total);

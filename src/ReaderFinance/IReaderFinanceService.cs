@@ -14,7 +14,7 @@ public interface IReaderFinanceService
     /// Null explicitFeeAmount and isPaid mean the caller gives no value, so the implementation
     /// decides what to use for them.
     /// </summary>
-    Task SyncAccountCreationFeeInvoiceAsync(Guid applicationId, Guid readerId, decimal? explicitFeeAmount, bool? isPaid, Guid actorId);
+    Task SyncAccountCreationFeeInvoiceAsync(Guid applicationId, Guid readerId, decimal? explicitFeeAmount = null, bool? isPaid = null, Guid actorId = default);
 
     /// <summary>
     /// Inactive payment types are left out unless includeInactive is true.

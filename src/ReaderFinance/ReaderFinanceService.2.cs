@@ -35,7 +35,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
 
             // Soft-deleted rows are excluded, so a code freed by a delete can be used again. The
             // comparison uses the normalized code, so " ab" and "AB" collide.
-            var exists = await ajf.ReaderPaymentTypes.AnyAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == normalizedCode);
+            var exists = await _db.ReaderPaymentTypes.AnyAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == normalizedCode);
             if (exists) throw new InvalidOperationException($"Mã loại thanh toán '{normalizedCode}' đã tồn tại.");
 
             var entity = new ReaderPaymentType
@@ -62,8 +62,8 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 IsDeleted = false
             };
 
-            await ajf.ReaderPaymentTypes.AddAsync(entity);
-            await ajf.SaveChangesAsync();
+            await _db.ReaderPaymentTypes.AddAsync(entity);
+            await _db.SaveChangesAsync();
 
             // The model is filled from the saved entity, so the caller sees the normalized code,
             // trimmed name and applied defaults.
@@ -97,7 +97,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
 
             // The lookup is scoped to the application and to rows not yet deleted, so another
             // application's type or an already deleted one reads as not found.
-            var entity = await ajf.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId && !x.IsDeleted);
+            var entity = await _db.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId && !x.IsDeleted);
             if (entity == null) throw new InvalidOperationException("Không tìm thấy loại thanh toán.");
 
             var normalizedCode = (request.Code ?? string.Empty).Trim().ToUpperInvariant();
@@ -108,7 +108,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
 
             // The row being edited is excluded, so saving a type with its own unchanged code
             // passes.
-            var dup = await ajf.ReaderPaymentTypes.AnyAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == normalizedCode && x.Id != id);
+            var dup = await _db.ReaderPaymentTypes.AnyAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == normalizedCode && x.Id != id);
             if (dup) throw new InvalidOperationException($"Mã loại thanh toán '{normalizedCode}' đã tồn tại.");
 
             entity.Code = normalizedCode;
@@ -133,7 +133,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             entity.LastModifiedOnDate = DateTime.UtcNow;
             entity.LastModifiedBy = actorId;
 
-            await ajf.SaveChangesAsync();
+            await _db.SaveChangesAsync();
 
             return new ReaderPaymentTypeModel
             {
@@ -161,11 +161,11 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             ValidateApplication(applicationId);
             await EnsureSchemaAsync();
 
-            var entity = await ajf.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId && !x.IsDeleted);
+            var entity = await _db.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId && !x.IsDeleted);
             if (entity == null) throw new InvalidOperationException("Không tìm thấy loại thanh toán.");
 
             // Kiểm tra ràng buộc (nếu loại thanh toán này đã được sử dụng ở trường khác - định hướng soft check)
-            var used = await ajf.ReaderPaymentInvoices.AnyAsync(x => x.ApplicationId == applicationId && x.PaymentTypeId == id && !x.IsDeleted);
+            var used = await _db.ReaderPaymentInvoices.AnyAsync(x => x.ApplicationId == applicationId && x.PaymentTypeId == id && !x.IsDeleted);
             if (used) throw new InvalidOperationException($"Loại thanh toán này đã phát sinh hóa đơn nên không thể xóa. Vui lòng chuyển sang trạng thái Ngừng sử dụng.");
 
             // Deletion only sets the flag, so the row and its code stay in the table but drop out
@@ -173,7 +173,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             entity.IsDeleted = true;
             entity.LastModifiedOnDate = DateTime.UtcNow;
             entity.LastModifiedBy = actorId;
-            await ajf.SaveChangesAsync();
+            await _db.SaveChangesAsync();
             return true;
         }
 
@@ -191,7 +191,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             if (string.IsNullOrWhiteSpace(copyCode))
                 throw new ArgumentException("Mã ĐKCB không được để trống.", nameof(copyCode));
 
-            var conn = ajf.Database.GetDbConnection();
+            var conn = _db.Database.GetDbConnection();
             // The connection is opened only when EF has not already opened it, so an open
             // connection inside a transaction is reused rather than reopened.
             if (conn.State != System.Data.ConnectionState.Open)
@@ -202,7 +202,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             // Dapper commands on a connection that EF has enlisted in a transaction must pass that
             // same transaction, or the provider rejects them. When no transaction is active this
             // is null and the queries run on their own.
-            var dbTx = ajf.Database.CurrentTransaction?.GetDbTransaction();
+            var dbTx = _db.Database.CurrentTransaction?.GetDbTransaction();
 
             // 1. Dò lookup thông tin Sách & Bản sao (VirtualFolders)
             Guid copyId = Guid.Empty;

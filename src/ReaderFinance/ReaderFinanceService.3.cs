@@ -33,7 +33,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             query.Page = Math.Clamp(query.Page, 1, 10000);
             // Every later query is also filtered by application, so data never mixes across
             // applications.
-            IQueryable<ReaderPaymentInvoice> invoice = ajf.ReaderPaymentInvoices.Where(x => x.ApplicationId == applicationId && !x.IsDeleted);
+            IQueryable<ReaderPaymentInvoice> invoice = _db.ReaderPaymentInvoices.Where(x => x.ApplicationId == applicationId && !x.IsDeleted);
             if (query.ReaderId.HasValue && query.ReaderId.Value != Guid.Empty)
             {
                 invoice = invoice.Where(x => x.ReaderId == query.ReaderId.Value);
@@ -66,20 +66,20 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             // Child rows are loaded in one query per kind for the whole page rather than per
             // invoice. An empty page gives an empty id list, so these queries return nothing.
             List<Guid> invoiceIds = invoices.Select(x => x.Id).ToList();
-            List<ReaderPaymentTransaction> transactions = await ajf.ReaderPaymentTransactions
+            List<ReaderPaymentTransaction> transactions = await _db.ReaderPaymentTransactions
                 .Where(x => x.ApplicationId == applicationId && x.InvoiceId.HasValue && invoiceIds.Contains(x.InvoiceId.Value))
                 .OrderBy(x => x.TransactionDate)
                 .ToListAsync();
-            List<ReaderPaymentAdjustment> adjustments = await ajf.ReaderPaymentAdjustments
+            List<ReaderPaymentAdjustment> adjustments = await _db.ReaderPaymentAdjustments
                 .Where(x => x.ApplicationId == applicationId && invoiceIds.Contains(x.InvoiceId))
                 .OrderByDescending(x => x.ProposedAt)
                 .ToListAsync();
-            List<ReaderPaymentLostBookDetail> lostBookDetails = await ajf.ReaderPaymentLostBookDetails
+            List<ReaderPaymentLostBookDetail> lostBookDetails = await _db.ReaderPaymentLostBookDetails
                 .Where(x => x.ApplicationId == applicationId && invoiceIds.Contains(x.InvoiceId))
                 .ToListAsync();
             // All payment types of the application are loaded, so any invoice on the page can be
             // resolved from memory.
-            Dictionary<Guid, ReaderPaymentType> paymentTypes = await ajf.ReaderPaymentTypes
+            Dictionary<Guid, ReaderPaymentType> paymentTypes = await _db.ReaderPaymentTypes
                 .Where(x => x.ApplicationId == applicationId)
                 .ToDictionaryAsync(x => x.Id, x => x);
             return invoices.Select(inv =>
@@ -186,7 +186,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             // happens here.
             await ListInvoicesAsync(applicationId, new ReaderPaymentInvoiceQuery { Size = 1 });
             // Deleted invoices and invoices of other applications are reported as not found.
-            ReaderPaymentInvoice invoice = await ajf.ReaderPaymentInvoices
+            ReaderPaymentInvoice invoice = await _db.ReaderPaymentInvoices
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == invoiceId && !x.IsDeleted)
                 ?? throw new KeyNotFoundException("Không tìm thấy hóa đơn.");
             // The invoice is returned through the listing so it carries the same shape and child

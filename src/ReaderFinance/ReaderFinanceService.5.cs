@@ -22,7 +22,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 throw new ArgumentException("Số tiền hoàn trả phải lớn hơn 0.");
             }
 
-            var invoice = await ajf.ReaderPaymentInvoices
+            var invoice = await _db.ReaderPaymentInvoices
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == invoiceId && !x.IsDeleted);
             if (invoice is null)
             {
@@ -54,7 +54,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 CreatedOnDate = DateTime.UtcNow,
                 CreatedBy = actorId
             };
-            await ajf.ReaderPaymentTransactions.AddAsync(transaction);
+            await _db.ReaderPaymentTransactions.AddAsync(transaction);
 
             // Cập nhật hóa đơn
             invoice.RefundedAmount += refundAmt;
@@ -69,7 +69,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             if (string.Equals(request.RefundMethod, "DEPOSIT", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(request.RefundMethod, "TO_DEPOSIT_ACCOUNT", StringComparison.OrdinalIgnoreCase))
             {
-                var depositAccount = await ajf.ReaderDepositAccounts
+                var depositAccount = await _db.ReaderDepositAccounts
                     .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.ReaderId == invoice.ReaderId);
                 if (depositAccount is null)
                 {
@@ -84,7 +84,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                         Status = "ACTIVE",
                         CreatedOnDate = DateTime.UtcNow
                     };
-                    await ajf.ReaderDepositAccounts.AddAsync(depositAccount);
+                    await _db.ReaderDepositAccounts.AddAsync(depositAccount);
                 }
 
                 var dBefore = depositAccount.Balance;
@@ -109,10 +109,10 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                     CreatedOnDate = DateTime.UtcNow,
                     CreatedBy = actorId
                 };
-                await ajf.ReaderDepositTransactions.AddAsync(depTran);
+                await _db.ReaderDepositTransactions.AddAsync(depTran);
             }
 
-            await ajf.SaveChangesAsync();
+            await _db.SaveChangesAsync();
 
             // Đồng bộ ngược số tiền thu thẻ mượn sau hoàn tiền
             await SyncCardFeeBackToResPartnerAsync(applicationId, invoice.ReaderId, actorId);
@@ -126,7 +126,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             await EnsureSchemaAsync();
             ArgumentNullException.ThrowIfNull(request);
 
-            var invoice = await ajf.ReaderPaymentInvoices
+            var invoice = await _db.ReaderPaymentInvoices
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == invoiceId && !x.IsDeleted);
             if (invoice is null)
             {
@@ -168,8 +168,8 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 ProposedAt = DateTime.UtcNow
             };
 
-            await ajf.ReaderPaymentAdjustments.AddAsync(adj);
-            await ajf.SaveChangesAsync();
+            await _db.ReaderPaymentAdjustments.AddAsync(adj);
+            await _db.SaveChangesAsync();
 
             // Tự động phê duyệt nếu cờ AutoApprove = true
             if (request.AutoApprove == true)
@@ -185,7 +185,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             ValidateApplication(applicationId);
             await EnsureSchemaAsync();
 
-            var adj = await ajf.ReaderPaymentAdjustments
+            var adj = await _db.ReaderPaymentAdjustments
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == adjustmentId);
             if (adj is null)
             {
@@ -202,7 +202,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             adj.ApprovedAt = DateTime.UtcNow;
 
             // Cập nhật số dư hóa đơn
-            var invoice = await ajf.ReaderPaymentInvoices
+            var invoice = await _db.ReaderPaymentInvoices
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == adj.InvoiceId);
             if (invoice != null)
             {
@@ -220,7 +220,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 invoice.LastModifiedBy = actorId;
             }
 
-            await ajf.SaveChangesAsync();
+            await _db.SaveChangesAsync();
 
             // Đồng bộ ngược số tiền thu thẻ mượn sau miễn giảm
             if (invoice != null)
@@ -241,7 +241,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 throw new ArgumentException("Số tiền nộp ký quỹ phải lớn hơn 0.");
             }
 
-            var account = await ajf.ReaderDepositAccounts
+            var account = await _db.ReaderDepositAccounts
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.ReaderId == readerId);
             if (account is null)
             {
@@ -257,7 +257,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                     Status = "ACTIVE",
                     CreatedOnDate = DateTime.UtcNow
                 };
-                await ajf.ReaderDepositAccounts.AddAsync(account);
+                await _db.ReaderDepositAccounts.AddAsync(account);
             }
 
             var before = account.Balance;
@@ -285,9 +285,9 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 CreatedOnDate = DateTime.UtcNow,
                 CreatedBy = actorId
             };
-            await ajf.ReaderDepositTransactions.AddAsync(transaction);
+            await _db.ReaderDepositTransactions.AddAsync(transaction);
 
-            await ajf.SaveChangesAsync();
+            await _db.SaveChangesAsync();
             return account;
         }
 
@@ -302,7 +302,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 throw new ArgumentException("Số tiền giữ cọc phải lớn hơn 0.");
             }
 
-            var account = await ajf.ReaderDepositAccounts
+            var account = await _db.ReaderDepositAccounts
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.ReaderId == readerId);
             if (account is null || account.AvailableAmount < request.Amount)
             {
@@ -333,9 +333,9 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 CreatedOnDate = DateTime.UtcNow,
                 CreatedBy = actorId
             };
-            await ajf.ReaderDepositTransactions.AddAsync(transaction);
+            await _db.ReaderDepositTransactions.AddAsync(transaction);
 
-            await ajf.SaveChangesAsync();
+            await _db.SaveChangesAsync();
             return account;
         }
 
@@ -350,7 +350,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 throw new ArgumentException("Số tiền giải phóng cọc phải lớn hơn 0.");
             }
 
-            var account = await ajf.ReaderDepositAccounts
+            var account = await _db.ReaderDepositAccounts
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.ReaderId == readerId);
             if (account is null || account.HeldAmount < request.Amount)
             {
@@ -381,9 +381,9 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 CreatedOnDate = DateTime.UtcNow,
                 CreatedBy = actorId
             };
-            await ajf.ReaderDepositTransactions.AddAsync(transaction);
+            await _db.ReaderDepositTransactions.AddAsync(transaction);
 
-            await ajf.SaveChangesAsync();
+            await _db.SaveChangesAsync();
             return account;
         }
 
@@ -397,7 +397,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 return Array.Empty<ReaderDepositTransaction>();
             }
 
-            return await ajf.ReaderDepositTransactions
+            return await _db.ReaderDepositTransactions
                 .Where(x => x.ApplicationId == applicationId && x.ReaderId == readerId)
                 .OrderByDescending(x => x.CreatedOnDate)
                 .ToListAsync();

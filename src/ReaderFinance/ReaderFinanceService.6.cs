@@ -24,12 +24,6 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
         #region Schema Auto-Initialization Guard & Financial Constraints
 
         /// <summary>
-        /// This lock allows only one holder at a time and is shared by every instance of the
-        /// service.
-        /// </summary>
-        private static readonly SemaphoreSlim _schemaLock = new SemaphoreSlim(1, 1);
-
-        /// <summary>
         /// Each call inserts a fresh set of six types with new ids and saves at once. It must only
         /// be called when the application has no types yet, or the codes will be duplicated.
         /// </summary>
@@ -75,8 +69,8 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 }
             };
 
-            await ajf.ReaderPaymentTypes.AddRangeAsync(defaults);
-            await ajf.SaveChangesAsync();
+            await _db.ReaderPaymentTypes.AddRangeAsync(defaults);
+            await _db.SaveChangesAsync();
             return defaults;
         }
 
@@ -85,7 +79,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
         /// <summary>
         /// Tự động đồng bộ khoản phí tạo tài khoản / tạo thẻ bạn đọc thành Hóa đơn / Khoản phải thu tài chính.
         /// </summary>
-        public async Task SyncAccountCreationFeeInvoiceAsync(Guid applicationId, Guid readerId, decimal? explicitFeeAmount, bool? isPaid, Guid actorId)
+        public async Task SyncAccountCreationFeeInvoiceAsync(Guid applicationId, Guid readerId, decimal? explicitFeeAmount = null, bool? isPaid = null, Guid actorId = default)
         {
             // An empty application or reader id is a silent no-op rather than an error.
             if (applicationId == Guid.Empty || readerId == Guid.Empty) return;
@@ -102,9 +96,9 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 string groupTypeCodeOrName = null;
 
                 // 1. Nếu không truyền số tiền tường minh, thử lấy từ thông tin MetadataContent của bạn đọc trong ResPartner
-                if (!explicitFeeAmount.HasValue && ajg != null)
+                if (!explicitFeeAmount.HasValue && _resPartnerService != null)
                 {
-                    var reader = await ajg.FindAsync(applicationId, readerId);
+                    var reader = await _resPartnerService.FindAsync(applicationId, readerId);
                     if (reader?.MetadataContentObjs != null)
                     {
                         var feeStr = reader.MetadataContentObjs.GetMetaFieldValue("AccountCreationFee");
@@ -122,14 +116,14 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 }
 
                 // 2. Đảm bảo các loại khoản thu (ReaderPaymentType) nền tảng đã được nạp vào hệ thống tài chính
-                var existingTypesCount = await ajf.ReaderPaymentTypes.AnyAsync(x => x.ApplicationId == applicationId && !x.IsDeleted);
+                var existingTypesCount = await _db.ReaderPaymentTypes.AnyAsync(x => x.ApplicationId == applicationId && !x.IsDeleted);
                 if (!existingTypesCount)
                 {
                     await SeedDefaultPaymentTypesAsync(applicationId);
                 }
 
                 // 3. Tìm khoản thu mẫu CARD_FEE (Phí làm thẻ bạn đọc)
-                var cardFeeType = await ajf.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == "CARD_FEE");
+                var cardFeeType = await _db.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == "CARD_FEE");
                 // This case covers an application whose types exist but lack CARD_FEE. Its
                 // defaults mirror the CARD_FEE entry in SeedDefaultPaymentTypesAsync, so the two
                 // should be kept in step.
@@ -154,12 +148,12 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                         CreatedOnDate = DateTime.UtcNow,
                         CreatedBy = actorId
                     };
-                    await ajf.ReaderPaymentTypes.AddAsync(cardFeeType);
-                    await ajf.SaveChangesAsync();
+                    await _db.ReaderPaymentTypes.AddAsync(cardFeeType);
+                    await _db.SaveChangesAsync();
                 }
 
                 // 4. Kiểm tra hóa đơn thanh toán của thẻ bạn đọc đã tồn tại chưa
-                var existingInvoice = await ajf.ReaderPaymentInvoices
+                var existingInvoice = await _db.ReaderPaymentInvoices
                     .Where(x => x.ApplicationId == applicationId && x.ReaderId == readerId && x.PaymentTypeId == cardFeeType.Id && !x.IsDeleted && x.Status != "Cancelled")
                     .OrderByDescending(x => x.CreatedOnDate)
                     .FirstOrDefaultAsync();
@@ -228,7 +222,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                                 existingInvoice.Status = "Pending";
                                 existingInvoice.LastModifiedOnDate = DateTime.UtcNow;
                                 existingInvoice.LastModifiedBy = actorId;
-                                await ajf.SaveChangesAsync();
+                                await _db.SaveChangesAsync();
                             }
                         }
                     }
@@ -247,14 +241,14 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
         {
             // This does nothing when the partner service is absent or an id is empty, and it also
             // returns early when there is no CARD_FEE type, no live invoice, or no reader record.
-            if (ajg == null || applicationId == Guid.Empty || readerId == Guid.Empty) return;
+            if (_resPartnerService == null || applicationId == Guid.Empty || readerId == Guid.Empty) return;
 
             try
             {
-                var cardFeeType = await ajf.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == "CARD_FEE");
+                var cardFeeType = await _db.ReaderPaymentTypes.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && !x.IsDeleted && x.Code == "CARD_FEE");
                 if (cardFeeType == null) return;
 
-                var invoices = await ajf.ReaderPaymentInvoices
+                var invoices = await _db.ReaderPaymentInvoices
                     .Where(x => x.ApplicationId == applicationId && x.ReaderId == readerId && x.PaymentTypeId == cardFeeType.Id && !x.IsDeleted && x.Status != "Cancelled")
                     .ToListAsync();
 
@@ -275,7 +269,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 // SyncAccountCreationFeeInvoiceAsync.
                 var feeStr = totalFeeAmount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
 
-                var readerRecord = await ajg.FindAsync(applicationId, readerId);
+                var readerRecord = await _resPartnerService.FindAsync(applicationId, readerId);
                 if (readerRecord == null) return;
 
                 var entityRecord = readerRecord;
@@ -313,7 +307,7 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
 
                 // Saving passes the actor as the request user, so the change is attributed to the
                 // same actor as the invoice operation.
-                await ajg.SaveAsync(applicationId, entityRecord, new RequestUser { UserId = actorId, ApplicationId = applicationId });
+                await _resPartnerService.SaveAsync(applicationId, entityRecord, new RequestUser { UserId = actorId, ApplicationId = applicationId });
             }
             catch
             {
@@ -341,61 +335,10 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
 
         /// <summary>
         /// Lấy ra toàn bộ hồ sơ tài chính tổng quát và chi tiết hóa đơn của một bạn đọc.
+        /// The same summary as GetFinancialSummaryAsync.
         /// </summary>
-        public async Task<ReaderFinancialSummaryResponse> GetReaderSummaryAsync(Guid applicationId, Guid readerId)
-        {
-            ValidateApplication(applicationId);
-            await EnsureSchemaAsync();
-
-            var invoices = await ajf.ReaderPaymentInvoices
-                .Where(x => x.ApplicationId == applicationId && x.ReaderId == readerId && !x.IsDeleted && x.Status != ReaderFinanceStatus.Cancelled)
-                .ToListAsync();
-
-            var summary = new ReaderFinancialSummaryResponse
-            {
-                TotalBilledAmount = invoices.Sum(x => x.TotalAmount),
-                TotalPaidAmount = invoices.Sum(x => x.PaidAmount),
-                TotalOutstandingAmount = invoices.Sum(x => x.OutstandingAmount),
-                TotalDiscountAmount = invoices.Sum(x => x.DiscountAmount),
-                OverdueInvoiceCount = invoices.Count(x => x.OutstandingAmount > 0 && x.DueDate.HasValue && x.DueDate.Value < DateTime.UtcNow),
-                AccountBalance = await ajf.ReaderDepositAccounts
-                    .Where(x => x.ApplicationId == applicationId && x.ReaderId == readerId && !x.IsDeleted)
-                    .Select(x => x.Balance)
-                    .FirstOrDefaultAsync()
-            };
-
-            // The totals above cover every live invoice, but the detail list holds only the newest
-            // 50. The two can therefore differ for readers with many invoices.
-            var invoiceModels = invoices
-                .OrderByDescending(x => x.CreatedOnDate)
-                .Take(50)
-                .Select(x => new ReaderPaymentInvoiceModel
-                {
-                    Id = x.Id,
-                    ReaderId = x.ReaderId,
-                    PaymentTypeId = x.PaymentTypeId,
-                    PaymentTypeCode = x.PaymentTypeCode,
-                    ReferenceCodeText = x.ReferenceCodeText,
-                    LoanTransactionId = x.LoanTransactionId,
-                    BookCopyId = x.BookCopyId,
-                    CalculationSummary = x.CalculationSummary,
-                    PaymentInfo = x.PaymentInfo,
-                    Status = x.Status,
-                    Note = x.Note,
-                    CreatedOnDate = x.CreatedOnDate,
-                    OriginalAmount = x.OriginalAmount,
-                    DiscountAmount = x.DiscountAmount,
-                    TotalAmount = x.TotalAmount,
-                    PaidAmount = x.PaidAmount,
-                    OutstandingAmount = x.OutstandingAmount,
-                    IssueDate = x.IssueDate,
-                    DueDate = x.DueDate,
-                });
-
-            summary.InvoiceDetails = invoiceModels;
-
-            return summary;
-        }
+        public Task<ReaderFinancialSummaryResponse> GetReaderSummaryAsync(Guid applicationId, Guid readerId) =>
+            GetFinancialSummaryAsync(applicationId, readerId);
 
         #endregion
     }

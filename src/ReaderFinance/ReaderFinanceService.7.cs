@@ -36,7 +36,7 @@ public sealed partial class ReaderFinanceService : IReaderFinanceService
         var readerName = string.Empty;
         try
         {
-            var connection = _DbContext.Database.GetDbConnection();
+            var connection = _db.Database.GetDbConnection();
             if (connection.State != ConnectionState.Open)
             {
                 await connection.OpenAsync();
@@ -44,7 +44,7 @@ public sealed partial class ReaderFinanceService : IReaderFinanceService
 
             // The lookup joins any open EF transaction, so it sees uncommitted rows from the sync
             // step.
-            var transaction = _DbContext.Database.CurrentTransaction?.GetDbTransaction();
+            var transaction = _db.Database.CurrentTransaction?.GetDbTransaction();
             var reader = await connection.QueryFirstOrDefaultAsync<dynamic>(
                 @"SELECT Id, Code, Name 
 FROM dbo.ResPartner 
@@ -60,7 +60,7 @@ WHERE Id = @readerId AND ApplicationId = @applicationId AND IsDeleted = 0",
             // Reader code and name stay empty if the ResPartner lookup fails.
         }
 
-        var invoices = await _DbContext.ReaderPaymentInvoices
+        var invoices = await _db.ReaderPaymentInvoices
             .Where(x => x.ApplicationId == applicationId && x.ReaderId == readerId && !x.IsDeleted && x.Status != "Cancelled")
             .ToListAsync();
 
@@ -72,7 +72,7 @@ WHERE Id = @readerId AND ApplicationId = @applicationId AND IsDeleted = 0",
         // with no due date are never overdue.
         var hasOverdueDebt = invoices.Any(x => x.OutstandingAmount > 0m && x.DueDate.HasValue && x.DueDate.Value < DateTime.UtcNow);
 
-        var account = await _DbContext.ReaderDepositAccounts
+        var account = await _db.ReaderDepositAccounts
             .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.ReaderId == readerId);
 
         var depositBalance = account?.Balance ?? 0m;
@@ -99,99 +99,9 @@ WHERE Id = @readerId AND ApplicationId = @applicationId AND IsDeleted = 0",
     }
 
     /// <summary>
-    /// Refunds part of a reader's deposit and records it as a REFUND ledger entry. The account must
-    /// exist, be ACTIVE, and have at least the refund amount available.
+    /// Refunds part of a reader's deposit and records it as a REFUND ledger entry, as
+    /// RefundDepositAsync does.
     /// </summary>
-    public async Task<ReaderDepositAccount> RefundReaderDepositAsync(Guid applicationId, Guid readerId, ReaderDepositRefundRequest request, Guid actorId)
-    {
-        ValidateApplication(applicationId);
-        if (request == null)
-        {
-            throw new ArgumentNullException(nameof(request));
-        }
-
-        // A missing amount becomes zero, so it is rejected by the same check as zero or negative
-        // amounts.
-        var amount = request.RefundAmount ?? 0m;
-        if (amount <= 0)
-        {
-            throw new ArgumentException("RefundAmount phải lớn hơn 0.");
-        }
-
-        var account = await _DbContext.ReaderDepositAccounts
-            .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.ReaderId == readerId);
-        if (account == null)
-        {
-            throw new InvalidOperationException("Không tìm thấy tài khoản cọc của bạn đọc.");
-        }
-
-        if (!string.Equals(account.Status, "ACTIVE", StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidOperationException("Tài khoản cọc không ở trạng thái hoạt động.");
-        }
-
-        if (amount > account.AvailableAmount)
-        {
-            throw new InvalidOperationException("Số tiền hoàn trả vượt quá số dư khả dụng.");
-        }
-
-        // The refund is refused while the transaction ledger disagrees with the account balance,
-        // so a new entry is never added on top of a mismatch.
-        if (await HasInvalidTransactionBalanceAnchorAsync(applicationId, account.Id))
-        {
-            throw new InvalidOperationException("Không thể hoàn cọc bạn đọc do sổ cái giao dịch lệch so với số dư tài khoản. Vui lòng quyết toán chênh lệch trước khi hoàn cọc.");
-        }
-
-        // The reference is trimmed and upper-cased before the duplicate check and before storage,
-        // so "ab1 " and "AB1" count as the same refund. An empty reference skips the duplicate
-        // check.
-        var referenceNo = (request.RefundReferenceNo?.Trim() ?? string.Empty).ToUpperInvariant();
-        if (!string.IsNullOrWhiteSpace(referenceNo))
-        {
-            var existedTransaction = await _DbContext.ReaderDepositTransactions
-                .AnyAsync(x => x.ApplicationId == applicationId
-                    && x.ReaderId == readerId
-                    && x.ReferenceNo == referenceNo
-                    && (x.TransactionType == "REFUND" || x.TransactionType == "REFUND_WRITEOFF"));
-            if (existedTransaction)
-            {
-                throw new InvalidOperationException("Tran has been processed.");
-            }
-        }
-
-        var now = DateTime.Now;
-        account.Balance -= amount;
-        // Available is recomputed as balance minus held. Example: balance 500, held 100, refund
-        // 300 gives balance 200 and available 100.
-        account.AvailableAmount = account.Balance - account.HeldAmount;
-        // The account closes only when both balance and held reach zero or below. Otherwise it
-        // stays ACTIVE.
-        account.Status = account.Balance <= 0 && account.HeldAmount <= 0 ? "CLOSED" : "ACTIVE";
-        account.LastTransactionDate = now;
-        account.UpdatedAt = now;
-        account.UpdatedBy = actorId;
-
-        await _DbContext.ReaderDepositTransactions.AddAsync(new ReaderDepositTransaction
-        {
-            Id = Guid.NewGuid(),
-            ApplicationId = applicationId,
-            ReaderId = readerId,
-            DepositAccountId = account.Id,
-            TransactionCode = now.ToString("yyyyMMddHHmmssfff"),
-            TransactionType = "REFUND",
-            Amount = amount,
-            TransactionDate = now,
-            ReferenceNo = referenceNo,
-            Description = request.Description?.Trim() ?? string.Empty,
-            BranchId = account.BranchId,
-            LibraryUnitId = account.LibraryUnitId,
-            CreatedAt = now,
-            CreatedBy = actorId
-        });
-
-        // The account change and the ledger row are saved in one call, so both are stored or
-        // neither is.
-        await _DbContext.SaveChangesAsync();
-        return account;
-    }
+    public Task<ReaderDepositAccount> RefundReaderDepositAsync(Guid applicationId, Guid readerId, ReaderDepositRefundRequest request, Guid actorId) =>
+        RefundDepositAsync(applicationId, readerId, request, actorId);
 }

@@ -91,7 +91,7 @@ public sealed class BookCollectionsMapNodesRepository : IBookCollectionsMapNodes
             .ToListAsync();
     }
 
-    public async Task<(IEnumerable<CollectionsMapNodesEntity> Items, int TotalRecords)> FilterAsync(Guid applicationId, Guid collectionId, int currentPage, int pageSize)
+    public async Task<(IEnumerable<CollectionsMapNodesEntity> Items, int TotalCount)> FilterAsync(Guid applicationId, Guid collectionId, int currentPage, int pageSize)
     {
         var query = _dbContext.CollectionsMapNodes.AsNoTracking()
             .Where(entity => entity.ApplicationId == applicationId && entity.CollectionId == collectionId);

@@ -9,6 +9,10 @@ namespace GALREVAN.SLibrary.Business.Interceptors.SerialOrderInterceptor;
 /// </summary>
 public interface ISerialSubscriptionAfterSavedInterceptor
 {
+    public int Order { get; }
+    /// <summary>
+    /// Hook run after a serial subscription order is saved, given the old and new order groups.
+    /// </summary>
     Task Intercept(Guid applicationId, IOrderGroup? originalSubscriptionOrder, IOrderGroup savedSubscriptionOrder,
         RequestUser actor);
 }

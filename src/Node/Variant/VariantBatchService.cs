@@ -271,7 +271,7 @@ END;
                         cancellationToken.ThrowIfCancellationRequested();
 
                         int chunkSize = Math.Min(remaining, 50);
-                        VariantRequestModel chunkReq = new()
+                        GALREVAN.SLibrary.Models.VariantRequestModel chunkReq = new()
                         {
                             ParentId = request.ParentId,
                             Prefix = row.Prefix,

@@ -29,6 +29,7 @@ using Hangfire;
 using Microsoft.Extensions.Logging;
 using VariantRequestModel = GALREVAN.SLibrary.Business.Node.Variant.Models.VariantRequestModel;
 using LegacyVariantRequestModel = GALREVAN.SLibrary.Models.VariantRequestModel;
+using CompareModel = GALREVAN.Metadata.Models.Query.CompareModel;
 
 namespace GALREVAN.SLibrary.Business.Node.Variant;
 

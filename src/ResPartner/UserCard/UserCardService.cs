@@ -286,9 +286,9 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard
                 await _readerFinanceService.SyncAccountCreationFeeInvoiceAsync(
                     appId,
                     saved.Id,
-                    amount: feeAmount,
+                    explicitFeeAmount: feeAmount,
                     isPaid: isPaid,
-                    actorUserId: actor.UserId);
+                    actorId: actor.UserId);
             }
 
             // Interceptors run one at a time in ascending Order, each awaited before the next.
@@ -503,9 +503,9 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard
                     await _readerFinanceService.SyncAccountCreationFeeInvoiceAsync(
                         appId,
                         saved.Id,
-                        amount: remaining,
+                        explicitFeeAmount: remaining,
                         isPaid: isPaid,
-                        actorUserId: actor.UserId);
+                        actorId: actor.UserId);
                 }
 
                 savedEntities.Add(saved);

@@ -120,7 +120,7 @@ public static class FilenetRecordSearchDocumentConverter
 
         var metadata = new Dictionary<string, object>
         {
-            ["CodeSuffix"] = parsed.Value.Sequence
+            ["CodeSuffix"] = parsed.Value.Number
         };
 
         if (!string.IsNullOrEmpty(parsed.Value.Prefix))

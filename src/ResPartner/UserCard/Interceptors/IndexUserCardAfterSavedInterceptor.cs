@@ -163,7 +163,7 @@ public sealed class UserCardSearchSnapshot
         {
             Add(metadata, "CodePrefix", parsedCode.Value.Prefix.ToUpper());
             // Set directly rather than through Add, so a blank suffix is still stored.
-            metadata["CodeSuffix"] = parsedCode.Value.Suffix;
+            metadata["CodeSuffix"] = parsedCode.Value.Number;
         }
         Add(metadata, "FullNameInitial", GetFirstLetter(Name));
 
