@@ -2,6 +2,7 @@
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Text.Json;
+using GALREVAN.FileManagementService.Models;
 using GALREVAN.Metadata.Models.Query;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
@@ -17,6 +18,9 @@ namespace GALREVAN.SearchService.Common
         /// <summary>All the terms of the model's FullTextSearch, over title, code, searchKeyword and description.</summary>
         QueryContainer BuildFullTextSearchQuery(SearchDocumentQueryModel model);
 
+        /// <summary>All the terms of a text, over title, code, searchKeyword and description; none for a blank text.</summary>
+        QueryContainer BuildFullTextSearchQuery(string? text);
+
         /// <summary>A document whose field (a keyword) holds any of the values.</summary>
         QueryContainer BuildListSearchQuery<TValue>(IEnumerable<TValue> values, Expression<Func<SearchDocumentResponseModel, object>> field);
 
@@ -28,6 +32,9 @@ namespace GALREVAN.SearchService.Common
 
         /// <summary>Metadata filter queries on the documents' metadata.{FieldName}.</summary>
         QueryContainer BuildMetadataSearch(IEnumerable<MetadataFilterQuery> queries);
+
+        /// <summary>The query's metadata filters; minimumShouldMatch, when given, is how many filters of an OR group must match.</summary>
+        QueryContainer BuildMetadataSearch(NodeBaseQueryModel query, string? minimumShouldMatch);
     }
 
     public class EsQueryHelper : IEsQueryHelper
@@ -57,10 +64,9 @@ namespace GALREVAN.SearchService.Common
             return sorts;
         }
 
-        public QueryContainer BuildFullTextSearchQuery(SearchDocumentQueryModel model) => FullText(model.FullTextSearch);
+        public QueryContainer BuildFullTextSearchQuery(SearchDocumentQueryModel model) => BuildFullTextSearchQuery(model.FullTextSearch);
 
-        /// <summary>The full-text query of a text (all its terms); none for a blank text.</summary>
-        public QueryContainer FullText(string? text) =>
+        public QueryContainer BuildFullTextSearchQuery(string? text) =>
             string.IsNullOrWhiteSpace(text) ? null! : new MultiMatchQuery
             {
                 Query = text.Trim(),
@@ -104,7 +110,12 @@ namespace GALREVAN.SearchService.Common
         /// Groups join their filters by CombineOperators and each group joins the ones before it by its
         /// LinkCombineOperators; a filter joins its comparisons by its LinkCombineOperators.
         /// </summary>
-        public QueryContainer BuildMetadataSearch(IEnumerable<MetadataFilterQuery> queries)
+        public QueryContainer BuildMetadataSearch(IEnumerable<MetadataFilterQuery> queries) => BuildMetadataSearch(queries, null);
+
+        public QueryContainer BuildMetadataSearch(NodeBaseQueryModel query, string? minimumShouldMatch) =>
+            BuildMetadataSearch(query.MetaDataQueries ?? [], minimumShouldMatch);
+
+        private QueryContainer BuildMetadataSearch(IEnumerable<MetadataFilterQuery> queries, string? minimumShouldMatch)
         {
             QueryContainer? result = null;
             foreach (var group in queries.Where(q => q.Filters is { Count: > 0 }))
@@ -112,7 +123,7 @@ namespace GALREVAN.SearchService.Common
                 var filters = group.Filters.Select(BuildFilter).Where(f => f != null).Select(f => f!).ToList();
                 if (filters.Count == 0) continue;
                 QueryContainer groupQuery = IsOr(group.CombineOperators)
-                    ? new BoolQuery { Should = filters, MinimumShouldMatch = 1 }
+                    ? new BoolQuery { Should = filters, MinimumShouldMatch = string.IsNullOrWhiteSpace(minimumShouldMatch) ? 1 : minimumShouldMatch }
                     : new BoolQuery { Must = filters };
                 result = result == null ? groupQuery
                     : IsOr(group.LinkCombineOperators) ? new BoolQuery { Should = [result, groupQuery], MinimumShouldMatch = 1 }

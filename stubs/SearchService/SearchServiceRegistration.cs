@@ -1,4 +1,6 @@
 // Stand-in for the GALREVAN SearchService platform module (not the real one): registers the search service, its Elasticsearch plumbing and the converters.
+using GALREVAN.FileManagementService.Business;
+using GALREVAN.FileManagementService.Entities;
 using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.ElasticSearch.Builders;
 using GALREVAN.Framework.ElasticSearch.Configs;
@@ -24,7 +26,9 @@ namespace GALREVAN.SearchService
             services.AddSingleton<IElasticSearchSettingResolver, ElasticSearchSettingResolver>();
             services.AddSingleton<IElasticClientBuilder, ElasticClientBuilder>();
             services.AddSingleton<IEsQueryHelper, EsQueryHelper>();
+            services.AddSingleton<INodeEsQueryHepper, NodeEsQueryHelper>();
             services.TryAddScoped<ISearchService, ESSearchService>();
+            services.AddSingleton<ISearchDocumentConverter<NodeEntity>, NodeSearchDocumentConverter>();
             services.AddScoped(typeof(ISearchObjectService<>), typeof(SearchObjectService<>));
             return services;
         }

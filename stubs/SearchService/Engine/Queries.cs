@@ -193,7 +193,7 @@ internal static class QueryParser
         return sb.ToString();
     }
 
-    /// <summary>minimum_should_match of n optional clauses: "2", "-1", "75%", "-25%".</summary>
+    /// <summary>minimum_should_match of n optional clauses: "2", "-1", "75%", "-25%" (at most n).</summary>
     internal static int MinimumShouldMatch(string spec, int n)
     {
         spec = spec.Trim();
@@ -208,7 +208,8 @@ internal static class QueryParser
             var calc = (int)double.Parse(spec, CultureInfo.InvariantCulture);
             result = calc < 0 ? n + calc : calc;
         }
-        return Math.Max(result, 0);
+        // Never more than the optional clauses there are, as Elasticsearch caps it.
+        return Math.Min(n, Math.Max(result, 0));
     }
 }
 
