@@ -66,7 +66,6 @@ namespace GALREVAN.BaseFeedback.Business.Models
     {
         public string? Type { get; set; }
         public Guid? CreatedByUserId { get; set; }
-        public int? Status { get; set; }
         public List<MetadataFilterQuery>? MetaDataQueries { get; set; }
     }
 }
@@ -94,7 +93,7 @@ namespace GALREVAN.BaseFeedback.Business
     {
         Task<FeedbackEntity?> FindAsync(Guid applicationId, Guid id);
 
-        /// <summary>The feedbacks that pass the query (Type, CreatedByUserId, Status, MetaDataQueries), sorted and paged.</summary>
+        /// <summary>The feedbacks that pass the query (Type, CreatedByUserId, FullTextSearch, MetaDataQueries), sorted and paged.</summary>
         Task<List<FeedbackEntity>> ListAllAsync(Guid applicationId, FeedbackQueryModel query);
 
         Task<Pagination<FeedbackEntity>> GetAllAsync(Guid applicationId, FeedbackQueryModel query);
@@ -121,7 +120,6 @@ namespace GALREVAN.BaseFeedback.Business
             var source = _db.Feedbacks.AsNoTracking().Where(x => x.ApplicationId == applicationId && !x.IsDeleted);
             if (!string.IsNullOrWhiteSpace(query.Type)) source = source.Where(x => x.Type == query.Type);
             if (query.CreatedByUserId.HasValue) source = source.Where(x => x.CreatedByUserId == query.CreatedByUserId);
-            if (query.Status.HasValue) source = source.Where(x => x.Status == query.Status);
             // Metadata filters and the text search are evaluated on the loaded feedbacks.
             var text = query.FullTextSearch?.Trim();
             var matches = (await source.ToListAsync())
