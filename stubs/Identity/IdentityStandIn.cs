@@ -32,12 +32,12 @@ namespace GALREVAN.Identity.Authentication.Extensions
         /// win whichever is registered first. The sign-in also needs the ApplicationMng stand-in
         /// (IApplicationService).
         /// </summary>
-        public static IServiceCollection AddIdentityStandIn(this IServiceCollection services, IConfiguration configuration)
+        public static IServiceCollection AddIdentityStandIn(this IServiceCollection services)
         {
             services.AddHttpContextAccessor();
             services.AddDbContext<IdentityStandInDbContext>();
-            services.TryAddSingleton(Settings(configuration));
-            services.TryAddSingleton(configuration.GetSection(AppSettings.SectionName).Get<AppSettings>() ?? new AppSettings());
+            services.TryAddSingleton(sp => Settings(sp.GetRequiredService<IConfiguration>()));
+            services.TryAddSingleton(sp => sp.GetRequiredService<IConfiguration>().GetSection(AppSettings.SectionName).Get<AppSettings>() ?? new AppSettings());
             services.TryAddScoped<IUserRepository, UserRepository>();
             services.TryAddScoped<IUserMapRoleService, UserMapRoleService>();
             services.TryAddScoped<IAspNetUserLoginRepository, AspNetUserLoginRepository>();

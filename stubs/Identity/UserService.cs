@@ -251,8 +251,6 @@ namespace GALREVAN.Identity._2FA
 
 namespace GALREVAN.Identity.Business.Helpers
 {
-    using GALREVAN.Identity.Business;
-
     public static class OtpHelper
     {
         /// <summary>

@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using GALREVAN.UsersMng.Entities;
 using GALREVAN.UsersMng.ImportExportBusiness;
 using GALREVAN.WidgetMng.DB;
+using GALREVAN.WidgetMng.ImportExportBusiness;
 using GALREVAN.WidgetMng.Entities;
 using GALREVAN.WidgetMng.ImportExportBusiness.ModuleDefinitions;
 using GALREVAN.WidgetMng.ImportExportBusiness.PageContentTemplates;
@@ -39,7 +40,10 @@ namespace GALREVAN.WidgetMng.DB
 
         public DbSet<WidgetImportItem> WidgetImportItems => Set<WidgetImportItem>();
     }
+}
 
+namespace GALREVAN.WidgetMng.ImportExportBusiness
+{
     /// <summary>Stores the items of one JSON file as widget items of one kind.</summary>
     public class WidgetJsonImporter
     {
@@ -61,10 +65,7 @@ namespace GALREVAN.WidgetMng.DB
             return count;
         }
     }
-}
 
-namespace GALREVAN.WidgetMng.ImportExportBusiness
-{
     public interface ILayoutImportExportService
     {
         /// <summary>Stores the layouts of the file for the application; returns how many.</summary>
