@@ -40,7 +40,7 @@ public sealed class ReaderAttendanceRepository : IReaderAttendanceRepository
         
         // Only the latest check-in of the day is checked, so an open visit followed by a later
         // closed one on the same day yields null.
-        return session is not null && session.Status == ReaderAttendanceStatus.CHUA_RA ? session : null;
+        return session is not null && session.Status == ReaderAttendanceStatus.CheckedIn ? session : null;
     }
 
     /// <summary>
