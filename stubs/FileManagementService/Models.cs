@@ -1,15 +1,13 @@
 // Stand-in for the GALREVAN FileManagementService platform module (not the real one): node and file query models, the node response.
 using GALREVAN.FileManagementService.Entities;
+using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Entities.Enums;
 using GALREVAN.Metadata.Models.Query;
 
 namespace GALREVAN.FileManagementService.Models
 {
-    /// <summary>
-    /// Filters shared by node listings. Lists that are null or empty filter nothing. Paging is
-    /// applied only when PageSize is given (listings) or defaults to page 1 of 20 (paged reads).
-    /// </summary>
-    public class NodeBaseQueryModel
+    /// <summary>Filters shared by node listings and node searches. Lists that are null or empty filter nothing.</summary>
+    public class NodeBaseQueryModel : PaginationRequest
     {
         public Guid? Id { get; set; }
         public IEnumerable<Guid>? ListId { get; set; }
@@ -17,7 +15,7 @@ namespace GALREVAN.FileManagementService.Models
         public Guid? OwnerId { get; set; }
         public List<string>? Types { get; set; }
         public List<string>? Labels { get; set; }
-        public int? MinimumShouldMatch { get; set; }
+        public string? MinimumShouldMatch { get; set; }
         public List<string>? WorkflowState { get; set; }
         public bool IncludeFile { get; set; }
         public bool? IsPublish { get; set; }
@@ -31,14 +29,21 @@ namespace GALREVAN.FileManagementService.Models
         public DateTime? PublishDateFrom { get; set; }
         public DateTime? PublishDateTo { get; set; }
         public string? RawQueryES { get; set; }
-        public int? CurrentPage { get; set; }
-        public int? PageSize { get; set; }
-        public string? Sort { get; set; }
     }
 
-    /// <summary>A node listing: by type, codes, name, status, text, metadata filters.</summary>
+    /// <summary>
+    /// A node listing: by type, codes, name, status, text, metadata filters. CurrentPage and
+    /// PageSize start unset: a listing (ListAllAsync) pages only when PageSize is given, a paged
+    /// read (GetAllAsync) defaults to page 1 of 20.
+    /// </summary>
     public class NodeQueryModel : NodeBaseQueryModel
     {
+        public NodeQueryModel()
+        {
+            CurrentPage = null;
+            PageSize = null;
+        }
+
         public Guid? ApplicationId { get; set; }
         public string? Type { get; set; }
         public IEnumerable<string>? Codes { get; set; }
@@ -54,7 +59,6 @@ namespace GALREVAN.FileManagementService.Models
         public Guid ApplicationId { get; set; }
         public string? Type { get; set; }
         public List<string>? ListTextSearch { get; set; }
-        public string? FullTextSearch { get; set; }
         public Dictionary<string, string>? Property { get; set; }
     }
 
