@@ -81,16 +81,16 @@ namespace GALREVAN.FileManagementService.Entities
         [NotMapped]
         public List<MetaField>? MetadataContentObj { get; set; }
 
-        /// <summary>MetadataObj as JSON.</summary>
-        [NotMapped]
+        /// <summary>MetadataObj as JSON (left out of serialized nodes, which carry the list).</summary>
+        [NotMapped, System.Text.Json.Serialization.JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public string? MetadataJson
         {
             get => MetadataObj == null ? null : JsonSerializer.Serialize(MetadataObj);
             set => MetadataObj = string.IsNullOrWhiteSpace(value) ? null : JsonSerializer.Deserialize<List<MetaField>>(value);
         }
 
-        /// <summary>MetadataContentObj as JSON.</summary>
-        [NotMapped]
+        /// <summary>MetadataContentObj as JSON (left out of serialized nodes, which carry the list).</summary>
+        [NotMapped, System.Text.Json.Serialization.JsonIgnore, Newtonsoft.Json.JsonIgnore]
         public string? MetadataContentJson
         {
             get => MetadataContentObj == null ? null : JsonSerializer.Serialize(MetadataContentObj);
