@@ -121,7 +121,7 @@ namespace GALREVAN.BaseContact.Business.ResPartners
         }
 
         public virtual async Task<List<ResPartnerEntity>> ListAllAsync(Guid applicationId, ResPartnerQueryModel query) =>
-            (await GetAllAsync(applicationId, query)).Content;
+            (await GetAllAsync(applicationId, query)).Content.ToList();
 
         private static bool ContainsText(ResPartnerEntity partner, string text) =>
             new[] { partner.Code, partner.Name, partner.Email, partner.PhoneNumber }

@@ -111,7 +111,7 @@ namespace GALREVAN.BaseFeedback.Business
             _db.Feedbacks.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id && !x.IsDeleted);
 
         public async Task<List<FeedbackEntity>> ListAllAsync(Guid applicationId, FeedbackQueryModel query) =>
-            (await GetAllAsync(applicationId, query)).Content;
+            (await GetAllAsync(applicationId, query)).Content.ToList();
 
         public async Task<Pagination<FeedbackEntity>> GetAllAsync(Guid applicationId, FeedbackQueryModel query)
         {

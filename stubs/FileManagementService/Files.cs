@@ -29,7 +29,7 @@ namespace GALREVAN.FileManagementService.Business
             if (query.ParentId.HasValue) source = source.Where(x => x.ParentId == query.ParentId);
             var page = await Pagination<FileEntity>.CreateAsync(source.OrderByDescending(x => x.CreatedOnDate),
                 query.CurrentPage ?? 1, query.PageSize ?? 20);
-            page.Content.ForEach(FileMngDataContext.UnpackJsonColumns);
+            foreach (var file in page.Content) FileMngDataContext.UnpackJsonColumns(file);
             return page;
         }
 

@@ -22,11 +22,11 @@ namespace GALREVAN.Framework.Common
             TotalRecords = (int)totalRecords;
             CurrentPage = currentPage;
             PageSize = pageSize;
-            NumberOfRecords = Content.Count;
+            NumberOfRecords = Content.Count();
             TotalPages = pageSize > 0 ? (int)Math.Ceiling(totalRecords / (double)pageSize) : 0;
         }
 
-        public List<T> Content { get; set; } = new();
+        public IEnumerable<T> Content { get; set; } = new List<T>();
         public int CurrentPage { get; set; }
         public int PageSize { get; set; }
         public int NumberOfRecords { get; set; }
