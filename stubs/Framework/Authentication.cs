@@ -1,4 +1,4 @@
-// Stand-in for the GALREVAN Framework platform module (not the real one): the authentication settings (added by the identity helper).
+// Stand-in for the GALREVAN Framework platform module (not the real one): the authentication settings.
 namespace GALREVAN.Framework.ApiUtils.Authentication.AuthConfigs
 {
     /// <summary>
