@@ -202,8 +202,8 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
 
                 foreach (var bucket in composite.Buckets)
                 {
-                    bucket.Key.TryGetValue("catalog", out var catalog);
-                    bucket.Key.TryGetValue("warehouse", out var warehouseId);
+                    bucket.Key.TryGetValue("catalog", out string catalog);
+                    bucket.Key.TryGetValue("warehouse", out string warehouseId);
                     // Buckets whose catalog key is not one of the requested ids, or does not parse
                     // as a Guid, are skipped. Only catalogs already in the result collect
                     // summaries.
@@ -320,14 +320,14 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
             },
             Aggregations = new AggregationDictionary
             {
-                ["unindexed_status"] = new FilterAggregation("unindexed_status")
+                ["unindexed_status"] = (AggregationContainer)new FilterAggregation("unindexed_status")
                 {
                     Filter = !new ExistsQuery
                     {
                         Field = $"additionProperties.{nameof(AdditionPropertiesBase.Status)}"
                     }
                 },
-                ["warehouses"] = new CompositeAggregation("warehouses")
+                ["warehouses"] = (AggregationContainer)new CompositeAggregation("warehouses")
                 {
                     Size = 500,
                     After = after,
@@ -345,7 +345,7 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
                     ],
                     Aggregations = new AggregationDictionary
                     {
-                        ["available"] = new FilterAggregation("available")
+                        ["available"] = (AggregationContainer)new FilterAggregation("available")
                         {
                             Filter = (BuildStatusQuery(0) || !new ExistsQuery
                                      {
@@ -359,11 +359,11 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
                                          Field = "metadata.9520"
                                      })
                         },
-                        ["borrowed"] = new FilterAggregation("borrowed")
+                        ["borrowed"] = (AggregationContainer)new FilterAggregation("borrowed")
                         {
                             Filter = BuildStatusQuery(1)
                         },
-                        ["sample"] = new TopHitsAggregation("sample")
+                        ["sample"] = (AggregationContainer)new TopHitsAggregation("sample")
                         {
                             Size = 1,
                             Source = new SourceFilter

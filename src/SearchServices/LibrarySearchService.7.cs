@@ -9,6 +9,7 @@ using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.Entities.Metadata;
 using Microsoft.Extensions.Logging;
 using System.Net.Http.Json;
+using Elasticsearch.Net;
 using Nest;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -333,7 +334,7 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
                 // Cap Elasticsearch's own execution per page, not just the
                 // application-level document count. Resuming from the _doc
                 // cursor stays deterministic without an unbounded live scan.
-                body.TimeoutInMilliseconds(15_000);
+                body.Timeout("15s");
                 return body;
             }, filters.CancellationToken);
 
@@ -346,11 +347,11 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
             emitted += hits.Count;
             // The sort value of the last hit is kept as the resume point; a null value ends paging
             // below.
-            cursor = hits.LastOrDefault()?.Sort?.LastOrDefault()?.ToString();
+            cursor = hits.LastOrDefault()?.Sorts?.LastOrDefault()?.ToString();
             // Ids that are not valid GUIDs are dropped, so a page can hold fewer ids than hits,
             // while the emitted count still counts every hit.
             yield return hits
-                .Select(hit => Guid.TryParse(hit.Document?.Id, out var id) ? id : Guid.Empty)
+                .Select(hit => Guid.TryParse(hit.Source?.Id, out var id) ? id : Guid.Empty)
                 .Where(id => id != Guid.Empty)
                 .ToArray();
 

@@ -1,3 +1,4 @@
+using Elasticsearch.Net;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Nest;
@@ -43,7 +44,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                 return null;
             }
 
-            using ElasticClient client = await BuildClient(_searchSetting, model.ObjectType);
+            ElasticClient client = await BuildClient(_searchSetting, model.ObjectType);
 
             //Build search query
             QueryContainer baseQuery = BuildQueryContainer(model);
@@ -117,7 +118,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                 ?? throw new InvalidOperationException("Dashboard search settings are unavailable.");
 
             const string objectType = "user-card";
-            using ElasticClient client = await BuildClient(searchSetting, objectType);
+            ElasticClient client = await BuildClient(searchSetting, objectType);
             string indexName = _elasticClientBuilder.BuildIndexName(searchSetting, objectType);
             QueryContainer baseQuery = BuildQueryContainer(new LibrarySearchDocumentQueryModel
             {
@@ -159,7 +160,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                 Query = baseQuery,
                 Aggregations = new AggregationDictionary
                 {
-                    ["active"] = new FilterAggregation("active")
+                    ["active"] = (AggregationContainer)new FilterAggregation("active")
                     {
                         Filter = direct && new TermQuery
                         {
@@ -169,11 +170,11 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                             Value = 32,
                         },
                     },
-                    ["monthly"] = new FilterAggregation("monthly")
+                    ["monthly"] = (AggregationContainer)new FilterAggregation("monthly")
                     {
                         Filter = createdThisMonth,
                     },
-                    ["direct"] = new FilterAggregation("direct")
+                    ["direct"] = (AggregationContainer)new FilterAggregation("direct")
                     {
                         Filter = createdThisMonth && direct,
                     },
@@ -211,7 +212,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                 ?? throw new InvalidOperationException("Dashboard search settings are unavailable.");
 
             const string objectType = "variant";
-            using ElasticClient client = await BuildClient(searchSetting, objectType);
+            ElasticClient client = await BuildClient(searchSetting, objectType);
             string indexName = _elasticClientBuilder.BuildIndexName(searchSetting, objectType);
             QueryContainer baseQuery = BuildQueryContainer(new LibrarySearchDocumentQueryModel
             {
@@ -231,7 +232,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                     Query = baseQuery,
                     Aggregations = new AggregationDictionary
                     {
-                        ["libraries"] = new CompositeAggregation("libraries")
+                        ["libraries"] = (AggregationContainer)new CompositeAggregation("libraries")
                         {
                             Size = 100,
                             After = afterKey,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using Elasticsearch.Net;
 using Nest;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.Framework.Cache;
