@@ -252,7 +252,7 @@ namespace GALREVAN.OrderService.Entities
         public Guid? PartnerId { get; set; }
         public string? PartnersName { get; set; }
         public DateTime? RecordedAt { get; set; }
-        public DateOnly? DueAtDateOnly { get; set; }
+        public DateTime? DueAtDateOnly { get; set; }
         public string? Notes { get; set; }
 
         public string? Metadata

@@ -10,15 +10,9 @@ namespace GALREVAN.OrderService.Entities.Interfaces
         Guid OrderId { get; set; }
         Guid OrderFormId { get; set; }
         Guid ApplicationId { get; set; }
-        Guid OrigLineItemId { get; set; }
-        string? CustomerId { get; set; }
-        string? CustomerName { get; set; }
-        string? Description { get; set; }
         string? ItemId { get; set; }
         string? ItemName { get; set; }
-        string? ItemDescription { get; set; }
         double Quantity { get; set; }
-        string? Unit { get; set; }
         double PlacedPrice { get; set; }
         double ListPrice { get; set; }
         double LineItemDiscountAmount { get; set; }
@@ -26,15 +20,12 @@ namespace GALREVAN.OrderService.Entities.Interfaces
         double ExtendPrice { get; set; }
         double SaleTax { get; set; }
         string? MetaContentType { get; set; }
-        string? MetadataContent { get; set; }
         List<MetadataValue>? MetadataContentObjs { get; set; }
         OrderStatusEnum OrderStatusObj { get; set; }
     }
 
     public interface IOrderPayment
     {
-        Guid PaymentId { get; set; }
-        decimal Amount { get; set; }
         PaymentStatusEnum StatusEnumObj { get; set; }
         DateTime SubmittedTime { get; set; }
     }
@@ -42,18 +33,14 @@ namespace GALREVAN.OrderService.Entities.Interfaces
     public interface IOrderForm
     {
         Guid OrderFormId { get; set; }
-        Guid OrderId { get; set; }
         string? Name { get; set; }
         string? Type { get; set; }
-        string? OrderNumber { get; set; }
         decimal SubTotal { get; set; }
         decimal DiscountAmount { get; set; }
         decimal ShippingTotal { get; set; }
         decimal HandlingTotal { get; set; }
         decimal TaxTotal { get; set; }
         decimal Total { get; set; }
-        OrderStatusEnum StatusEnumObj { get; set; }
-        List<MetadataValue>? MetadataContentObjs { get; set; }
         IEnumerable<ILineItem> LineItems { get; }
         IEnumerable<IOrderPayment> Payments { get; }
     }
@@ -61,10 +48,8 @@ namespace GALREVAN.OrderService.Entities.Interfaces
     public interface IOrderGroup
     {
         Guid Id { get; set; }
-        Guid ApplicationId { get; set; }
         string? Type { get; set; }
         string? Name { get; set; }
-        string? DisplayName { get; set; }
         string? OrderNumber { get; set; }
         string? Description { get; set; }
         string? CustomerId { get; set; }
@@ -75,7 +60,6 @@ namespace GALREVAN.OrderService.Entities.Interfaces
         decimal OrderFormsTotal { get; set; }
         OrderStatusEnum StatusEnumObj { get; set; }
         List<MetadataValue>? MetadataObjs { get; set; }
-        List<MetadataValue>? MetadataContentObjs { get; set; }
         IEnumerable<IOrderForm> OrderForms { get; }
 
         /// <summary>The first form of that type (compared case-insensitively), or null.</summary>

@@ -170,7 +170,7 @@ namespace GALREVAN.SWarehouse.Entities
         public decimal? QtyDone { get; set; }
         public string? Unit { get; set; }
         public string? State { get; set; }
-        public bool? IsDone { get; set; }
+        public bool IsDone { get; set; }
     }
 
     /// <summary>A line of a stock count for one object.</summary>
