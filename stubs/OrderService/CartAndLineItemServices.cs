@@ -24,21 +24,16 @@ namespace GALREVAN.OrderService.Business
     {
         private readonly IOrderGroupFactory _orderGroupFactory;
         private readonly IOrderGroupRepository _orderRepository;
-        private readonly IOrderLineItemRepository _orderLineItemRepository;
         private readonly IOrderService _orderService;
-        private readonly ISequenceService _sequenceService;
-        private readonly IOrderFormRepository _orderFormRepository;
 
+        /// <summary>The line, sequence and form repositories are taken for the product's derived cart; the cart is saved through IOrderService.</summary>
         public CartService(IOrderGroupFactory orderGroupFactory, IOrderGroupRepository orderRepository,
             IOrderLineItemRepository orderLineItemRepository, IOrderService orderService, ISequenceService sequenceService,
             IOrderFormRepository orderFormRepository)
         {
             _orderGroupFactory = orderGroupFactory;
             _orderRepository = orderRepository;
-            _orderLineItemRepository = orderLineItemRepository;
             _orderService = orderService;
-            _sequenceService = sequenceService;
-            _orderFormRepository = orderFormRepository;
         }
 
         public virtual async Task<CartModel> AddItemToCartAsync(Guid applicationId, string cartType, string orderFormType,

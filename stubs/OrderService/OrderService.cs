@@ -261,7 +261,7 @@ namespace GALREVAN.OrderService.Business
         public virtual async Task<IOrderGroup?> FindAsync(Guid applicationId, OrderId orderId, bool isGetDetail = true)
         {
             var cached = await _cacheService.GetOrCreate(OrderCacheHelper.BuildCacheKey(applicationId, orderId),
-                () => FindOrderGroupDetailAsync(applicationId, orderId), 30, 10);
+                () => FindOrderGroupDetailAsync(applicationId, orderId), 10, 5);
             if (cached == null)
             {
                 InvalidCache(applicationId, orderId);
