@@ -5,7 +5,9 @@ using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.ElasticSearch.Builders;
 using GALREVAN.Framework.ElasticSearch.Configs;
 using GALREVAN.SearchService.Business;
+using GALREVAN.OrderService.Business;
 using GALREVAN.SearchService.Common;
+using GALREVAN.SearchService.Repositories.MappingObjects;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -29,6 +31,8 @@ namespace GALREVAN.SearchService
             services.AddSingleton<INodeEsQueryHepper, NodeEsQueryHelper>();
             services.TryAddScoped<ISearchService, ESSearchService>();
             services.AddSingleton<ISearchDocumentConverter<NodeEntity>, NodeSearchDocumentConverter>();
+            services.AddScoped<ISearchDocumentConverter<OrderGroup>, OrderGroupSearchDocumentConverter>();
+            services.AddScoped<ISearchDocumentConverter<OrderLineItem>, OrderLineItemSearchDocumentConverter>();
             services.AddScoped(typeof(ISearchObjectService<>), typeof(SearchObjectService<>));
             return services;
         }
