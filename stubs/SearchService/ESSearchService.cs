@@ -45,7 +45,11 @@ namespace GALREVAN.SearchService.Business
             _log = logger;
         }
 
-        /// <summary>The client for the settings, with the object type's index created when it does not exist yet.</summary>
+        /// <summary>
+        /// The client for the settings, with the object type's index created when it does not exist yet. Its
+        /// mapping keeps the typed metadata lists (metadata.MetadataObj / MetadataContentObj) in _source only, so
+        /// their mixed values don't fix one dynamic field type; every other field is mapped dynamically.
+        /// </summary>
         protected virtual async Task<ElasticClient> BuildClient(ElasticSearchSettings settings, string? objectType)
         {
             var client = _clientBuilder.Build(settings);
@@ -53,7 +57,25 @@ namespace GALREVAN.SearchService.Business
             var exists = await client.Indices.ExistsAsync(index);
             if (exists.ApiCall.HttpStatusCode == 404)
             {
-                var created = await client.Indices.CreateAsync(index);
+                var created = await client.Indices.CreateAsync(new CreateIndexRequest(index)
+                {
+                    Mappings = new TypeMapping
+                    {
+                        Properties = new Properties
+                        {
+                            {
+                                "metadata", new ObjectProperty
+                                {
+                                    Properties = new Properties
+                                    {
+                                        { "MetadataObj", new ObjectProperty { Enabled = false } },
+                                        { "MetadataContentObj", new ObjectProperty { Enabled = false } }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                });
                 if (!created.IsValid && created.ServerError?.Error?.Type != "resource_already_exists_exception")
                     _log.LogWarning("Could not create search index {Index}: {Error}", index, created.ServerError?.ToString());
             }

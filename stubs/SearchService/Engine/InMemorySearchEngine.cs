@@ -86,7 +86,7 @@ public sealed class InMemorySearchEngine
             case [var index] when method == "HEAD":
                 return (ResolveIndices(index, mustExist: false).Count > 0 ? 200 : 404, null);
             case [var index] when method == "PUT":
-                return CreateIndex(index);
+                return CreateIndex(index, Json(body));
             default:
                 throw new SearchEngineException(405, "illegal_argument_exception",
                     $"Incorrect HTTP method for uri [/{path}] and method [{method}] (not served by the in-memory stand-in)");
@@ -166,12 +166,33 @@ public sealed class InMemorySearchEngine
         return index;
     }
 
-    private (int, JObject?) CreateIndex(string name)
+    /// <summary>Creates an index; of an explicit mapping, object fields and "enabled": false (kept in _source, not indexed) are served.</summary>
+    private (int, JObject?) CreateIndex(string name, JObject? body)
     {
         if (_indices.ContainsKey(name))
             throw new SearchEngineException(400, "resource_already_exists_exception", $"index [{name}] already exists");
-        IndexForWrite(name);
+        var index = IndexForWrite(name);
+        if (body?["mappings"]?["properties"] is JObject properties) MapExplicitly(index, properties, "");
         return (200, new JObject { ["acknowledged"] = true, ["shards_acknowledged"] = true, ["index"] = name });
+    }
+
+    private static void MapExplicitly(StoredIndex index, JObject properties, string prefix)
+    {
+        foreach (var p in properties.Properties())
+        {
+            var path = prefix + p.Name;
+            var field = p.Value as JObject ?? throw QueryParser.Parsing($"Expected map for property [{p.Name}]");
+            var type = (string?)field["type"] ?? "object";
+            if (type != "object")
+                throw new SearchEngineException(400, "mapper_parsing_exception", $"The mapping type [{type}] of [{path}] is not served by the in-memory stand-in (dynamic mapping is)");
+            if ((bool?)field["enabled"] == false)
+            {
+                index.Disabled.Add(path);
+                continue;
+            }
+            index.Mapping[path] = FieldKind.Object;
+            if (field["properties"] is JObject inner) MapExplicitly(index, inner, path + ".");
+        }
     }
 
     // ---- writes ----

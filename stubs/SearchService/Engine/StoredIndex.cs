@@ -86,6 +86,8 @@ internal sealed class StoredIndex
 
     public string Name { get; }
     public Dictionary<string, FieldKind> Mapping { get; } = new(StringComparer.Ordinal);
+    /// <summary>Object fields mapped with "enabled": false: kept in _source, neither mapped nor searchable.</summary>
+    public HashSet<string> Disabled { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, StoredDocument> Documents { get; } = new(StringComparer.Ordinal);
     public long NextSeqNo { get; set; }
 
@@ -116,6 +118,7 @@ internal sealed class StoredIndex
 
     private string? Walk(JToken node, string path, Dictionary<string, FieldKind> added)
     {
+        if (Disabled.Contains(path)) return null;
         switch (node)
         {
             case JArray array:
