@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using GALREVAN.SLibrary.DB.Databases;
-using GALREVAN.SLibrary.DB.Entities;
 using GALREVAN.SLibrary.Entities;
 using GALREVAN.SLibrary.Entities.Model;
 using Serilog;

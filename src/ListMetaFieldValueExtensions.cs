@@ -1,5 +1,4 @@
 using GALREVAN.Framework.Entities.Metadata;
-using GALREVAN.Framework.Models;
 
 namespace GALREVAN.SLibrary.Business
 {

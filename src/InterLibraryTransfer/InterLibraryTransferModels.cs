@@ -230,3 +230,114 @@ public class ReceiveReturnOrderRequestModel
     public List<string>? MissingNotFoundItemIds { get; set; }
     public string? Note { get; set; }
 }
+
+// ========== DTO cho danh sách bản sách đủ điều kiện ==========
+
+public class EligibleVariantQueryModel
+{
+    public int CurrentPage { get; set; } = 1;
+    public int PageSize { get; set; } = 20;
+    /// <summary>Thư viện đang thao tác (bắt buộc)</summary>
+    public Guid? CurrentLibraryId { get; set; }
+    public string? CurrentLibraryName { get; set; }
+    /// <summary>Kho của thư viện hiện tại; rỗng thì dùng CurrentWarehouseId</summary>
+    public List<string>? CurrentLibraryWarehouseIds { get; set; }
+    public string? CurrentWarehouseId { get; set; }
+    public Guid? ManagingLibraryId { get; set; }
+    public string? Keyword { get; set; }
+}
+
+public class InterLibraryEligibleVariantModel
+{
+    public Guid Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string CatalogTitle { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Author { get; set; } = string.Empty;
+    public string? ManagingLibraryId { get; set; }
+    public string ManagingLibraryName { get; set; } = string.Empty;
+    public string? CurrentWarehouseId { get; set; }
+    public string CurrentWarehouseName { get; set; } = string.Empty;
+    public string CurrentLibraryId { get; set; } = string.Empty;
+    public string CurrentLibraryName { get; set; } = string.Empty;
+    public string? CirculationStatusCode { get; set; }
+    public string CirculationStatusText { get; set; } = string.Empty;
+    public DateTime? CreatedOnDate { get; set; }
+    public Guid? ParentId { get; set; }
+}
+
+// ========== DTO cho danh sách phiếu luân chuyển / hoàn trả ==========
+
+public class TransferOrderQueryModel
+{
+    public int CurrentPage { get; set; } = 1;
+    public int PageSize { get; set; } = 20;
+    public string? Status { get; set; }
+    public string? Keyword { get; set; }
+    public Guid? LibraryId { get; set; }
+    /// <summary>"outbound" (thư viện gửi) hoặc "inbound" (thư viện nhận)</summary>
+    public string? Direction { get; set; }
+}
+
+public class ReturnOrderQueryModel : TransferOrderQueryModel
+{
+}
+
+public class InterLibraryTransferItemDetailModel
+{
+    public Guid LineItemId { get; set; }
+    public string ItemId { get; set; } = string.Empty;
+    public string ItemName { get; set; } = string.Empty;
+    public string? ManagingLibraryName { get; set; }
+    public string? SourceWarehouseName { get; set; }
+    public string? DestinationWarehouseName { get; set; }
+    public string Status { get; set; } = string.Empty;
+}
+
+// ========== DTO cho tiếp nhận ==========
+
+public class ReceiveTransferItemModel
+{
+    public string ItemId { get; set; } = string.Empty;
+    public string? WarehouseId { get; set; }
+    public string? WarehouseName { get; set; }
+}
+
+public class ReceiveTransferItemV2Model : ReceiveTransferItemModel
+{
+    /// <summary>ACCEPT (mặc định khi trống) hoặc một lý do từ chối như REJECT_MISSING</summary>
+    public string? Decision { get; set; }
+    public string? RejectReasonDetail { get; set; }
+    public string? RejectNote { get; set; }
+}
+
+public class ReceiveTransferV2ResultModel
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public int AcceptedCount { get; set; }
+    public int RejectedCount { get; set; }
+    public Guid? ReturnOrderId { get; set; }
+    public string? ReturnOrderNumber { get; set; }
+    public bool IsOrderCompleted { get; set; }
+}
+
+public class ProcessDamagedLostItemModel
+{
+    public string ItemId { get; set; } = string.Empty;
+    public string? WarehouseId { get; set; }
+    public string? WarehouseName { get; set; }
+    /// <summary>SET_DAMAGED_LOST, SET_DAMAGED_PARTIAL, SET_DAMAGED_TOTAL, SET_LOST, SET_LIQUIDATED hoặc KEEP_EXISTING</summary>
+    public string? Action { get; set; }
+}
+
+public class ReceiveReturnOrderResultModel
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public Guid? ReDispatchOrderId { get; set; }
+    public string? ReDispatchOrderNumber { get; set; }
+    public int ReDispatchItemCount { get; set; }
+    public int ProcessedDamagedCount { get; set; }
+}

@@ -8,22 +8,14 @@ using Microsoft.EntityFrameworkCore;
 using Dapper;
 using Hangfire;
 using GALREVAN.SLibrary.DB;
-using GALREVAN.SLibrary.Business.Models;
 using GALREVAN.SLibrary.Entities;
 using GALREVAN.Framework.Entities.Metadata;
-using GALREVAN.Framework.Models;
-using GALREVAN.FileManagementService.Entities.FileManager;
-using GALREVAN.FileManagementService.Business.Models;
-using GALREVAN.FileManagementService.Business.Interfaces;
-using GALREVAN.SWarehouse.Business.Interfaces;
 using GALREVAN.SWarehouse.Business.Models.StockMoveLine;
 using GALREVAN.SWarehouse.Business.Stock.StockPicking.Models;
 using GALREVAN.SWarehouse.Business.Models.StockMove;
 using GALREVAN.SWarehouse.Entities;
 using GALREVAN.SWarehouse.Entities.Enums;
-using GALREVAN.BaseContact.Business.Interfaces;
 
-using GALREVAN.SLibrary.Business.BorrowRequirements;
 using GALREVAN.Identity.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -97,7 +89,7 @@ public partial class InterLibraryTransferService : IInterLibraryTransferService
 
         // Convert.ToString turns a database null into an empty string, which fails to parse and
         // yields Guid.Empty.
-        Guid accountingObjId = Guid.TryParse(Convert.ToString(orderOriginal.AccountingObjectId), out var accObjId) ? accObjId : Guid.Empty;
+        Guid accountingObjId = Guid.TryParse(Convert.ToString(orderOriginal.AccountingObjectId), out Guid accObjId) ? accObjId : Guid.Empty;
         
         // Correct Target Library ID under return cycle
         var nodeSrcLibId = (rawTargetLibId != null && Guid.TryParse(rawTargetLibId, out var tgtId) && tgtId != Guid.Empty) 

@@ -37,6 +37,7 @@ namespace GALREVAN.SLibrary.Business.Order
         Completed = 8,
         OutOfDate = 27,
         InProgress = 3,
-        InProgressOutOfDate = 5
+        InProgressOutOfDate = 5,
+        PartiallyCompleted = 2
     }
 }

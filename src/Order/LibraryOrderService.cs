@@ -9,7 +9,6 @@ using GALREVAN.OrderService.Entities;
 using GALREVAN.OrderService.Entities.Enums;
 using GALREVAN.OrderService.Entities.Interfaces;
 using GALREVAN.SLibrary.Business.Types;
-using GALREVAN.SLibrary.Entities.Types.Metadata;
 
 namespace GALREVAN.SLibrary.Business.Order;
 

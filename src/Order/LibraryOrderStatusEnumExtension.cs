@@ -43,6 +43,8 @@ public static class LibraryOrderStatusEnumExtension
                 return OrderStatusEnum.Completed;
             case LibraryLineItemStatusEnum.InProgressOutOfDate:
                 return OrderStatusEnum.InProgressOutOfDate;
+            case LibraryLineItemStatusEnum.PartiallyCompleted:
+                return OrderStatusEnum.PartiallyShipped;
             // Line item statuses without a case here also map to InProgress.
             default:
                 return OrderStatusEnum.InProgress;

@@ -37,6 +37,12 @@ public class ReturnHistoryItem
 
     public string CustomerName { get; set; }
 
+    public Guid? PartnerId { get; set; }
+
+    public string? PartnersName { get; set; }
+
+    public string? Notes { get; set; }
+
     public double Quantity { get; set; }
 
     public int Status { get; set; }

@@ -13,6 +13,9 @@ public class VariantCirculationHistoryItem
     public string ReceiptNumber { get; set; }
     public string ReaderCardNumber { get; set; }
     public string ItemId { get; set; } = string.Empty;
+    public string? Barcode { get; set; }
+    public Guid? BorrowerId { get; set; }
+    public string BorrowerName { get; set; } = string.Empty;
     public string ItemName { get; set; } = string.Empty;
     public string CustomerId { get; set; } = string.Empty;
     public string CustomerName { get; set; } = string.Empty;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using GALREVAN.Framework.Entities;
 using GALREVAN.SLibrary.Business.ReaderFinance.Models;
-using GALREVAN.SLibrary.Entities.DbContexts;
 using GALREVAN.SLibrary.Entities.ReaderFinance;
 
 namespace GALREVAN.SLibrary.Business.ReaderFinance;

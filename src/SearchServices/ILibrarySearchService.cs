@@ -1,11 +1,9 @@
 using GALREVAN.ApplicationMng.Entities;
 using GALREVAN.Framework.Business;
-using FileIndexEntity = GALREVAN.FileManagementService.Entities.Index;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.SLibrary.Business.Dashboard;
 using GALREVAN.SLibrary.Business.Node.FilenetRecord.Models;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Models;
 using GALREVAN.OrderService.Business;
 using GALREVAN.SLibrary.Common.SearchServices.QueryModels;
 using GALREVAN.SearchService.Business;

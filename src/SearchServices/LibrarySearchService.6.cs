@@ -7,7 +7,6 @@ using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.ElasticSearch.Abstraction;
 using GALREVAN.Framework.ElasticSearch.Configs;
 using GALREVAN.Framework.ElasticSearch.Extensions;
-using GALREVAN.Identity.Business.Logins;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.SearchService.Entities.Extensions;
@@ -18,7 +17,6 @@ using ISearchService = GALREVAN.SearchService.Business.ISearchService;
 using FileManagementNodeFullResponseModel = GALREVAN.FileManagementService.Models.NodeFullResponseModel;
 using FileSearchQueryModel = GALREVAN.FileManagementService.Models.FileSearchQueryModel;
 using Microsoft.Extensions.Configuration;
-using GALREVAN.SLibrary.Business.Localization;
 using System.Threading.Tasks;
 
 namespace GALREVAN.SLibrary.Business.SearchServices;
@@ -347,7 +345,7 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
                     {
                         ["available"] = (AggregationContainer)new FilterAggregation("available")
                         {
-                            Filter = (BuildStatusQuery(0) || !new ExistsQuery
+                            Filter = (ByStatus(0) || !new ExistsQuery
                                      {
                                          Field = $"additionProperties.{nameof(AdditionPropertiesBase.Status)}"
                                      }) && (new TermQuery
@@ -361,7 +359,7 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
                         },
                         ["borrowed"] = (AggregationContainer)new FilterAggregation("borrowed")
                         {
-                            Filter = BuildStatusQuery(1)
+                            Filter = ByStatus(1)
                         },
                         ["sample"] = (AggregationContainer)new TopHitsAggregation("sample")
                         {

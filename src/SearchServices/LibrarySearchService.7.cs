@@ -16,6 +16,7 @@ using Newtonsoft.Json.Linq;
 using System.Text.Json;
 using GALREVAN.SLibrary.Business.Dashboard;
 using GALREVAN.Framework.Cache;
+using GALREVAN.SLibrary.Entities;
 
 public partial class LibrarySearchService : ESSearchService, ILibrarySearchService
 {
@@ -363,6 +364,19 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
         }
     }
 
+    /// <summary>
+    /// The copies of the application that pass the report's filters.
+    /// </summary>
+    private static QueryContainer BuildVariantReportMetadataFilter(Guid applicationId, QueryFilter filters)
+    {
+        QueryContainer query = new TermQuery
+        {
+            Field = Infer.Field<SearchDocumentResponseModel>(x => x.ApplicationId.Suffix("keyword")),
+            Value = applicationId.ToString()
+        };
+        return query & filters.ToQueryContainer();
+    }
+
     public async Task<ExtraPaginationResponse<SearchDocumentResponseModel>?> SearchAsync1(LibrarySearchDocumentQueryModel model)
     {
         string applicationId = model.ApplicationId.ToString();
@@ -415,6 +429,12 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
         var aggregationDescriptor = BuildAggregations(model);
 
         var indexName = _elasticClientBuilder.BuildIndexName(setting, model.ObjectType);
+        // Without an object type the trailing wildcard lets the search cover every index
+        // sharing this prefix.
+        if (string.IsNullOrEmpty(model.ObjectType))
+        {
+            indexName += "*";
+        }
         var searchRequest = new SearchRequest<SearchDocumentResponseModel>(indexName)
         {
             Query = new BoolQuery

@@ -2,24 +2,14 @@ using Elasticsearch.Net;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Nest;
-using GALREVAN.ApplicationMng.Business.Configs;
-using GALREVAN.ApplicationMng.Business.Constants;
-using GALREVAN.ApplicationMng.Business.TenancyContexts;
-using GALREVAN.ApplicationMng.Entities.Model;
-using GALREVAN.Framework.Business.Configurations;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Common;
-using GALREVAN.Framework.Common.Constants;
 using GALREVAN.Framework.ElasticSearch.Builders;
 using GALREVAN.Framework.ElasticSearch.Configs;
 using GALREVAN.Framework.Entities.Models.ElasticSearch;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.SearchService.Repositories.MappingObjects;
-using GALREVAN.SLibrary.Business.Configurations;
 using GALREVAN.SLibrary.Business.Dashboard;
-using GALREVAN.SLibrary.Business.MessageQueue.SearchServices;
-using GALREVAN.SLibrary.Common.Models;
 using GALREVAN.SLibrary.Common.SearchServices.QueryModels;
 using System;
 using System.Collections.Generic;
@@ -32,69 +22,6 @@ namespace GALREVAN.SLibrary.Business.SearchServices
 {
     public partial class LibrarySearchService : ESSearchService, ILibrarySearchService
     {
-        public async Task<ExtraPaginationResponse<SearchDocumentResponseModel>> SearchAsync(SearchDocumentQueryModel model)
-        {
-            //collect setting
-            ElasticSearchSettings _searchSetting = _searchSettingResolver.GetSetting(model.ApplicationId.ToString());
-
-            // A missing setting for the application gives null to the caller instead of an
-            // exception.
-            if (_searchSetting == null)
-            {
-                return null;
-            }
-
-            ElasticClient client = await BuildClient(_searchSetting, model.ObjectType);
-
-            //Build search query
-            QueryContainer baseQuery = BuildQueryContainer(model);
-            List<ISort> sorts = BuildSorts(model);
-            AggregationDictionary aggregations = BuildAggregations(model);
-
-            string indexName = _elasticClientBuilder.BuildIndexName(_searchSetting, model.ObjectType);
-
-            // Without an object type the trailing wildcard lets the search cover every index
-            // sharing this prefix.
-            if (string.IsNullOrEmpty(model.ObjectType))
-            {
-                indexName += "*";
-            }
-
-            SearchRequest<SearchDocumentResponseModel> searchRequest = new(indexName)
-            {
-                Query = new BoolQuery { Must = [baseQuery] },
-                Aggregations = aggregations,
-                Sort = sorts,
-            };
-
-            // Scores are not computed when sorting by a field, so they are turned on only when the
-            // sort list includes _score.
-            if (sorts != null)
-            {
-                //Has relevance sort
-                if (sorts.Any(s => (s is FieldSort st) && st.Field == "_score"))
-                {
-                    searchRequest.TrackScores = true;
-                }
-            }
-
-            //Check hight light
-            if (model.IsHightLight == true)
-            {
-                //set hight light param
-                searchRequest.Highlight = BuildQuerySearchHighlight();
-            }
-
-            // The serialized string is not used.
-            client.RequestResponseSerializer.SerializeToString(searchRequest);
-
-            // This synchronous search's result is discarded, and the paged call below sends the
-            // request again.
-            client.Search<SearchDocumentResponseModel>(searchRequest);
-
-            return await client.GetPagedAsync(searchRequest, model);
-        }
-
         /// <summary>
         /// Returns three counts within one application's user-card index: active cards in the
         /// direct groups, cards created this month in the monthly groups, and cards in both the
@@ -103,9 +30,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices
         /// </summary>
         public async Task<UserCardDashboardSummary> GetUserCardDashboardSummaryAsync(
             Guid applicationId,
+            DateTime monthStart,
             Guid[] directGroupIds,
-            Guid[] monthlyGroupIds,
-            DateTime monthStart)
+            Guid[] monthlyGroupIds)
         {
             // The dashboard queries need a real application id to scope the base query; an empty
             // Guid is rejected before any settings lookup.
@@ -201,7 +128,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
         /// Counts variant documents per value of DepartmentGroup by paging a composite aggregation
         /// 100 buckets at a time, also recording the total number of matching variants.
         /// </summary>
-        public async Task<VariantDashboardSummary> GetVariantStorageDashboardSummaryAsync(Guid applicationId)
+        public async Task<VariantDashboardSummary> GetVariantDashboardSummaryAsync(Guid applicationId)
         {
             if (applicationId == Guid.Empty)
             {

@@ -1,5 +1,4 @@
 using GALREVAN.OrderService.Entities.Interfaces;
-using GALREVAN.SLibrary.Business.StatusChangeSchedule.Models;
 
 namespace GALREVAN.SLibrary.Business.StatusChangeSchedule;
 

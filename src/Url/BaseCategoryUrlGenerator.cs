@@ -1,9 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using GALREVAN.BaseService.Entities;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Constants;
-using GALREVAN.Framework.Common.DataHelper;
-using GALREVAN.Framework.Common.Extension;
 using GALREVAN.Framework.Entities.Assets.Categories;
 using GALREVAN.UrlMng.Business;
 using GALREVAN.UrlMng.Entities;

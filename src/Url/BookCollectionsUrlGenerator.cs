@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.DataHelper;
 using GALREVAN.SLibrary.Entities;
 using GALREVAN.UrlMng.Business;
 

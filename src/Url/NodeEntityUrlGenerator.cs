@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.Framework.Common.Constants;
-using GALREVAN.Framework.Common.DataHelper;
-using GALREVAN.Framework.Common.Extension;
+using GALREVAN.Framework.Common;
 using GALREVAN.UrlMng.Business;
 using GALREVAN.UrlMng.Entities;
 using System;

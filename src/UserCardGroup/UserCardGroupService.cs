@@ -1,4 +1,3 @@
-using GALREVAN.Framework.Common.DataHelper;
 using GALREVAN.SLibrary.Business.UserCardGroup.Models;
 using GALREVAN.SLibrary.Entities;
 using GALREVAN.BaseContact.Business.ResPartners;

@@ -185,3 +185,17 @@ namespace GALREVAN.Framework.DB.Extensions
         }
     }
 }
+
+namespace GALREVAN.Framework.Common
+{
+    public static class EnumExtensions
+    {
+        /// <summary>The value's [EnumMember(Value)] name, or its member name when it has none.</summary>
+        public static string ToEnumMemberString<T>(this T value) where T : struct, Enum
+        {
+            var member = typeof(T).GetField(value.ToString());
+            return member?.GetCustomAttributes(typeof(System.Runtime.Serialization.EnumMemberAttribute), false)
+                .Cast<System.Runtime.Serialization.EnumMemberAttribute>().FirstOrDefault()?.Value ?? value.ToString();
+        }
+    }
+}

@@ -17,7 +17,6 @@ using GALREVAN.SLibrary.Business.Node.Variant.Interceptors;
 using GALREVAN.SLibrary.Business.Node.Variant.Models;
 using GALREVAN.SLibrary.Business.SearchServices;
 using GALREVAN.SLibrary.Common.LibraryHelper;
-using GALREVAN.SLibrary.Common.Models.Node;
 using GALREVAN.SLibrary.Common.SearchServices.QueryModels;
 using GALREVAN.SLibrary.Models;
 using GALREVAN.SWarehouse.Business.Stock.StockLocation;

@@ -1,6 +1,7 @@
 using GALREVAN.BaseContact.Business.ResPartners;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
+using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.Constants.Constants;
 using GALREVAN.Framework.Hangfire;
 using GALREVAN.Identity.Common;

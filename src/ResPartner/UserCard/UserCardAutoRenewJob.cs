@@ -6,6 +6,7 @@ using GALREVAN.BaseCategory.Business;
 using GALREVAN.BaseContact.Business.ResPartners;
 using GALREVAN.BaseService.Entities;
 using GALREVAN.Identity.Common;
+using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Metadata.Models.Query;
 using GALREVAN.ResContacts.Models;
 using GALREVAN.SLibrary.Business.ResPartner.UserCard.Interceptors;

@@ -10,7 +10,6 @@ using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.Entities.Metadata.Enums;
 using GALREVAN.Framework.Entities.Metadata.Extensions;
-using GALREVAN.Framework.Models;
 using GALREVAN.Identity.Authentication;
 using GALREVAN.Identity.Authentication.Extensions;
 using GALREVAN.Identity.Authentication.Interceptors;

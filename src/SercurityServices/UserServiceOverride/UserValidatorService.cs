@@ -18,7 +18,6 @@ using GALREVAN.SLibrary.Business.SercurityServices.UserPasswordHistories;
 using GALREVAN.SLibrary.Business.SercurityServices.Validator;
 using GALREVAN.SLibrary.Business.SercurityServices.ValidatorModel;
 using GALREVAN.SLibrary.Business.User;
-using GALREVAN.SLibrary.Entities.LibraryPortalUser.Res;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using GALREVAN.SLibrary.Entities;
-using GALREVAN.Framework.Models;
 
 namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes.Helper;
 

@@ -365,7 +365,7 @@ public sealed class SerialOrderService : ISerialOrderService
         prediction.IssueCode = GenerateIssueCode(prediction.IssueLabel, prediction.IssueOrdinal);
         var status = prediction.IsSkipped
             ? SerialIssueStatus.NotIssued
-            : SerialIssueStatus.Planned;
+            : SerialIssueStatus.Expected;
         prediction.Status = status;
         prediction.IsTracked = true;
         var itemName = FirstNonEmpty(

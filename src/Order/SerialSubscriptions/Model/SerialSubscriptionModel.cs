@@ -1,5 +1,3 @@
-using GALREVAN.FileManagementService.Business.FileMng.Models;
-using GALREVAN.SLibrary.Business.Order.Orders.Model;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using GALREVAN.Framework.Constants.Enums;
 using GALREVAN.Framework.Entities.Metadata;
 using System.Text.Json;
 using System.Text.Json.Serialization;

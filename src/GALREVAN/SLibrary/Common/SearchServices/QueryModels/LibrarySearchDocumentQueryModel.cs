@@ -27,6 +27,12 @@ namespace GALREVAN.SLibrary.Common.SearchServices.QueryModels
         /// Lists start empty rather than null, so callers can add items without a null check.
         /// </summary>
         public List<FilterCondition> Conditions { get; set; } = new();
+        /// <summary>
+        /// Lets a long read (such as the variant report) stop between pages; not part of the filter.
+        /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public CancellationToken CancellationToken { get; set; }
     }
 
     public class FilterCondition
