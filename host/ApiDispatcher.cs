@@ -1,4 +1,6 @@
 using System.Reflection;
+using GALREVAN.Framework.Business;
+using GALREVAN.Identity.Business.Authentication;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -8,6 +10,8 @@ namespace GALREVAN.SLibrary.Host;
 /// Does what the platform's controllers do: POST /api/{service}/{method} resolves the registered
 /// service by its interface's name, binds the method's parameters by name from the JSON body,
 /// awaits the call and writes its result as JSON; an exception becomes a 400 with its message.
+/// A RequestUser parameter is the signed-in user (from the token's claims); every service but the
+/// sign-in (SignInManager) needs a signed-in user.
 /// </summary>
 public sealed class ApiDispatcher
 {
@@ -21,14 +25,15 @@ public sealed class ApiDispatcher
 
     public ApiDispatcher(IServiceCollection services)
     {
+        // Services are named by their interface; a class registered as itself (SignInManager,
+        // LibraryReturnService …) by its class name, unless an interface has that name.
         _services = services
-            .Where(d => d.ServiceType.IsInterface && !d.ServiceType.IsGenericTypeDefinition)
+            .Where(d => !d.ServiceType.IsGenericTypeDefinition && d.ServiceType.Namespace?.StartsWith("GALREVAN") == true)
             .GroupBy(d => d.ServiceType.Name, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Last().ServiceType, StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(g => g.Key, g => (g.LastOrDefault(d => d.ServiceType.IsInterface) ?? g.Last()).ServiceType, StringComparer.OrdinalIgnoreCase);
     }
 
-    /// <summary>Extra binders for parameter types that do not come from the body (the signed-in user …).</summary>
-    public static List<Func<HttpContext, Type, object?>> ContextBinders { get; } = new();
+    private static readonly HashSet<string> AnonymousServices = new(StringComparer.OrdinalIgnoreCase) { "SignInManager" };
 
     public async Task InvokeAsync(HttpContext context, string service, string method)
     {
@@ -37,6 +42,14 @@ public sealed class ApiDispatcher
             if (!_services.TryGetValue(service, out var serviceType) && !_services.TryGetValue("I" + service, out serviceType))
             {
                 await WriteAsync(context, StatusCodes.Status404NotFound, new { message = $"Unknown service '{service}'." });
+                return;
+            }
+            var user = context.User.Identity?.IsAuthenticated == true
+                ? context.RequestServices.GetRequiredService<IUserClaimsProvider>().GetRequestUserInfo(context)
+                : null;
+            if (user == null && !AnonymousServices.Contains(serviceType.Name))
+            {
+                await WriteAsync(context, StatusCodes.Status401Unauthorized, new { message = "Sign in first." });
                 return;
             }
             JObject body;
@@ -51,7 +64,7 @@ public sealed class ApiDispatcher
                             || string.Equals(m.Name, method + "Async", StringComparison.OrdinalIgnoreCase))
                 .ToList();
             var chosen = candidates
-                .Select(m => (Method: m, Args: TryBind(context, m, body)))
+                .Select(m => (Method: m, Args: TryBind(context, m, body, user)))
                 .Where(x => x.Args != null)
                 .OrderByDescending(x => x.Method.GetParameters().Count(p => Find(body, p.Name!) != null))
                 .ThenBy(x => x.Method.GetParameters().Length)
@@ -81,7 +94,7 @@ public sealed class ApiDispatcher
         }
     }
 
-    private static object?[]? TryBind(HttpContext context, MethodInfo method, JObject body)
+    private static object?[]? TryBind(HttpContext context, MethodInfo method, JObject body, RequestUser? user)
     {
         var parameters = method.GetParameters();
         var args = new object?[parameters.Length];
@@ -89,8 +102,7 @@ public sealed class ApiDispatcher
         {
             var p = parameters[i];
             if (p.ParameterType == typeof(CancellationToken)) { args[i] = context.RequestAborted; continue; }
-            var fromContext = ContextBinders.Select(b => b(context, p.ParameterType)).FirstOrDefault(v => v != null);
-            if (fromContext != null) { args[i] = fromContext; continue; }
+            if (p.ParameterType == typeof(RequestUser)) { args[i] = user; continue; }
             var token = Find(body, p.Name!);
             if (token != null) { args[i] = token.Type == JTokenType.Null ? null : token.ToObject(p.ParameterType, JsonSerializer.Create(JsonSettings)); continue; }
             if (p.HasDefaultValue) { args[i] = p.DefaultValue; continue; }

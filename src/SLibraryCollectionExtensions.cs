@@ -61,6 +61,8 @@ using System.Text.Json;
 using GALREVAN.SLibrary.Business.SercurityServices.Validator;
 using GALREVAN.SLibrary.Business.InterLibraryTransfer;
 using GALREVAN.SLibrary.Business.ReaderFinance;
+using GALREVAN.SLibrary.Business.SearchServices;
+using GALREVAN.SearchService.Business;
 
 namespace GALREVAN.SLibrary.Business
 {
@@ -175,6 +177,12 @@ namespace GALREVAN.SLibrary.Business
             #region FilenetRecords
 
             services.AddScoped<IFilenetRecordService, FilenetRecordService>();
+
+            // The library search serves both its own interface and the platform's search service,
+            // so the indexers' index/delete calls go through its overrides.
+            services.AddScoped<LibrarySearchService>();
+            services.AddScoped<ILibrarySearchService>(serviceProvider => serviceProvider.GetRequiredService<LibrarySearchService>());
+            services.AddScoped<ISearchService>(serviceProvider => serviceProvider.GetRequiredService<LibrarySearchService>());
 
             // register interceptor login log
             // Proxy DashBoard

@@ -21,6 +21,23 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         builder.UseSetting("SqliteStandIn:ResetOnStart", "true");
     }
 
+    /// <summary>The application the host holds (appsettings.json, "Host").</summary>
+    public Guid ApplicationId => Guid.Parse("3f2b8c1e-5d4a-4e6f-9a7b-1c2d3e4f5a6b");
+
+    /// <summary>Signs in through POST /api/SignInManager/SignIn; returns the sign-in answer.</summary>
+    public Task<(int Status, JToken? Body)> SignInAsync(string userName, string password) =>
+        CallAsync("SignInManager", "SignIn", new { applicationId = ApplicationId, model = new { username = userName, password } });
+
+    /// <summary>A client carrying the token of the given user (the host's administrator by default).</summary>
+    public async Task<HttpClient> ClientForAsync(string userName = "admin", string password = "Admin@12345")
+    {
+        var (_, body) = await SignInAsync(userName, password);
+        var token = body?["Data"]?["AccessToken"]?.ToString() ?? throw new InvalidOperationException($"Sign-in failed: {body}");
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
     /// <summary>A scope over the host's services.</summary>
     public IServiceScope Scope() => Services.CreateScope();
 
