@@ -33,7 +33,16 @@ public static class SqliteStandIn
                 .MakeGenericMethod(contextType).Invoke(null, new object[] { services, connectionString });
         }
         services.AddSingleton(new StandInContexts(contextTypes));
+        // SQLite keeps GUIDs as text: Dapper reads them back into Guid through this handler.
+        Dapper.SqlMapper.AddTypeHandler(new GuidTextHandler());
         return services;
+    }
+
+    private sealed class GuidTextHandler : Dapper.SqlMapper.TypeHandler<Guid>
+    {
+        public override Guid Parse(object value) => value is Guid guid ? guid : Guid.Parse(value.ToString()!);
+
+        public override void SetValue(System.Data.IDbDataParameter parameter, Guid value) => parameter.Value = value.ToString().ToUpperInvariant();
     }
 
     private static void Configure<TContext>(IServiceCollection services, string connectionString) where TContext : DbContext =>
