@@ -63,6 +63,8 @@ using GALREVAN.SLibrary.Business.InterLibraryTransfer;
 using GALREVAN.SLibrary.Business.ReaderFinance;
 using GALREVAN.SLibrary.Business.SearchServices;
 using GALREVAN.SearchService.Business;
+using GALREVAN.ApplicationMng.Business.Interceptors;
+using GALREVAN.SLibrary.Business.Application.Interceptors;
 
 namespace GALREVAN.SLibrary.Business
 {
@@ -295,6 +297,22 @@ namespace GALREVAN.SLibrary.Business
 
             // register inactive account deletion job services
             services.AddScoped<IInactiveAccountScanJob, InactiveAccountScanJob>();
+
+            // The platform's sign-in is this product's: lockout, password lifecycle and a working
+            // session at sign-in, the session ended at sign-out.
+            services.AddScoped<GALREVAN.Identity.Authentication.SignInManager, SercurityServices.SignInOverride.SignInManagerOverride>();
+
+            // Seeders of a new application (rights, roles, navigations, layouts, page content
+            // templates, page contents, modules, portal navigations), run by the application
+            // service after an application is first saved, in their Order.
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryRightsForNewApplicationInterceptor>();
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryRolesForNewApplicationInterceptor>();
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryNavigationsForNewApplicationInterceptor>();
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryLayoutForNewApplicationInterceptor>();
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryPageContentTemplateForNewApplicationInterceptor>();
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryPageContentForNewApplicationInterceptor>();
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryModuleForNewApplicationInterceptor>();
+            services.AddScoped<IApplicationAfterSavedInterceptor, CreateLibraryPortalNavigationForNewApplicationInterceptor>();
             #endregion
 
             #region Định kì bổ sung

@@ -64,8 +64,9 @@ namespace GALREVAN.SLibrary.Business.SercurityServices.Validator
 
             var failedAttemptCount = user.FailedPassCount;
             // Once the failed count reaches the policy limit, the outcome depends on the lockout
-            // window and the auto-unlock rules below.
-            if (failedAttemptCount < policy.MaxFailedLoginAttempts)
+            // window and the auto-unlock rules below. A limit of zero or null turns lockout off.
+            if (policy.MaxFailedLoginAttempts.GetValueOrDefault() <= 0 ||
+                failedAttemptCount < policy.MaxFailedLoginAttempts)
             {
                 return new AccountLockoutStatus
                 {

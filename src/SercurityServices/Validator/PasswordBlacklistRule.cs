@@ -76,6 +76,7 @@ public class PasswordBlacklistRule : IPasswordContentRule
                     "PASSWORD_BLACKLISTED_WARNING",
                     severity: PasswordPolicyViolationSeverity.Warning));
                 break;
+            case PasswordBlacklistEnforcementMode.ExactOnly:
             case PasswordBlacklistEnforcementMode.Reject:
                 result.Add(PasswordPolicyViolationFactory.Create("PASSWORD_BLACKLISTED_REJECTED"));
                 break;

@@ -52,8 +52,8 @@ public class PasswordCompositionRule : IPasswordContentRule
         }
 
         // The special-character check uses the policy's own set, so which characters count depends
-        // on SpecialCharactersForComposition.
-        if (policy.RequireSpecialCharacter && !context.Password.HasSpecialChar(policy.SpecialCharactersForComposition))
+        // on SpecialCharactersForComposition; with none (null), ASCII punctuation counts.
+        if (policy.RequireSpecialCharacter && !context.Password.HasSpecialChar(policy.SpecialCharactersForComposition ?? "!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~"))
         {
             result.Add(PasswordPolicyViolationFactory.Create("PASSWORD_SPECIAL_CHARACTER_REQUIRED"));
         }
