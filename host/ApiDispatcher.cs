@@ -19,7 +19,11 @@ public sealed class ApiDispatcher
     {
         ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
         NullValueHandling = NullValueHandling.Include,
+        Converters = { new JsonElementConverter() },
     };
+
+    /// <summary>Models with System.Text.Json extension data ([JsonExtensionData]) bind with System.Text.Json, as the platform's controllers bind them.</summary>
+    private static readonly System.Text.Json.JsonSerializerOptions StjOptions = new(System.Text.Json.JsonSerializerDefaults.Web);
 
     private readonly Dictionary<string, Type> _services;
 
@@ -104,12 +108,30 @@ public sealed class ApiDispatcher
             if (p.ParameterType == typeof(CancellationToken)) { args[i] = context.RequestAborted; continue; }
             if (p.ParameterType == typeof(RequestUser)) { args[i] = user; continue; }
             var token = Find(body, p.Name!);
-            if (token != null) { args[i] = token.Type == JTokenType.Null ? null : token.ToObject(p.ParameterType, JsonSerializer.Create(JsonSettings)); continue; }
+            if (token != null) { args[i] = token.Type == JTokenType.Null ? null : ToObject(token, p.ParameterType); continue; }
             if (p.HasDefaultValue) { args[i] = p.DefaultValue; continue; }
             if (!p.ParameterType.IsValueType || Nullable.GetUnderlyingType(p.ParameterType) != null) { args[i] = null; continue; }
             return null;
         }
         return args;
+    }
+
+    private static object? ToObject(JToken token, Type type) =>
+        type.GetProperties().Any(x => x.IsDefined(typeof(System.Text.Json.Serialization.JsonExtensionDataAttribute), true))
+            ? System.Text.Json.JsonSerializer.Deserialize(token.ToString(Formatting.None), type, StjOptions)
+            : token.ToObject(type, JsonSerializer.Create(JsonSettings));
+
+    /// <summary>System.Text.Json values (JsonElement) read and written as the JSON they hold.</summary>
+    private sealed class JsonElementConverter : JsonConverter<System.Text.Json.JsonElement>
+    {
+        public override System.Text.Json.JsonElement ReadJson(JsonReader reader, Type objectType, System.Text.Json.JsonElement existingValue, bool hasExistingValue, JsonSerializer serializer) =>
+            System.Text.Json.JsonDocument.Parse(JToken.Load(reader).ToString(Formatting.None)).RootElement.Clone();
+
+        public override void WriteJson(JsonWriter writer, System.Text.Json.JsonElement value, JsonSerializer serializer)
+        {
+            if (value.ValueKind == System.Text.Json.JsonValueKind.Undefined) writer.WriteNull();
+            else writer.WriteRawValue(value.GetRawText());
+        }
     }
 
     private static JToken? Find(JObject body, string name) =>

@@ -150,6 +150,15 @@ namespace GALREVAN.SLibrary.Business
             // Several INodeAfterDeletedInterceptor registrations accumulate; consumers resolving
             // IEnumerable get all of them in registration order.
             services.AddScoped<INodeAfterDeletedInterceptor, LoggingNodeAfterDeletedInterceptor>();
+            services.AddScoped<INodeAfterSavedInterceptor, LoggingNodeAfterSavedInterceptor>();
+            services.AddScoped<INodeBeforeSavedInterceptor, CheckCodeExistNodeBeforeSavedInterceptor>();
+            services.AddScoped<INodeAfterSavedInterceptor, CreateUrlNodeAfterSavedInterceptor>();
+            services.AddScoped<INodeBeforeDeletedInterceptor, NodeBeforeDeletedInterceptorExtend>();
+            services.AddScoped<INodeRepository, GALREVAN.SLibrary.Business.Node.NodeRepositoryExtend>();
+            services.AddScoped<GALREVAN.NodeMng.Business.IFlatNodeRepository, GALREVAN.SLibrary.Business.Node.NodeService.FlatNodeRepositoryExtend>();
+            services.AddScoped<INodeService, SLibraryNodeService>();
+            services.AddScoped<IUrlGenerator<GALREVAN.FileManagementService.Entities.NodeEntity>, NodeEntityUrlGenerator>();
+            services.AddScoped<IUrlGenerator<GALREVAN.Framework.Entities.Assets.Categories.BaseCategoryEntity>, BaseCategoryUrlGenerator>();
 
             #endregion
 
@@ -195,6 +204,7 @@ namespace GALREVAN.SLibrary.Business
             services.AddScoped<IUserCardServices, UserCardService>();
             services.AddScoped<UserCardAutoRenewJob>();
             services.AddScoped<FilenetRecordSearchIndexJob>();
+            services.AddScoped<IFilenetRecordSearchProfileService, FilenetRecordSearchProfileService>();
 
             #endregion
 

@@ -183,9 +183,8 @@ namespace GALREVAN.SLibrary.Business.Node
                     exist.PublishEndDate = node.PublishEndDate;
                     exist.IsSearchable = node.IsSearchable;
 
-                    // Copied as sent, so an update without CreatedOnDate clears the stored
-                    // creation date.
-                    exist.CreatedOnDate = node.CreatedOnDate;
+                    // An update without CreatedOnDate keeps the stored creation date.
+                    exist.CreatedOnDate = node.CreatedOnDate ?? exist.CreatedOnDate;
 
                     exist.RelatedBaseCategory = node.RelatedBaseCategory;
                     exist.RelatedFondId = node.RelatedFondId;

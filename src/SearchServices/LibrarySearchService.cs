@@ -169,6 +169,10 @@ public partial class LibrarySearchService: ESSearchService, ILibrarySearchServic
         {
             containerQuery &= new TermQuery() { Field = Infer.Field<SearchDocumentResponseModel>(x => x.Code.Suffix("keyword")), Value = model.Code };
         }
+        if (model.ParentId != null && model.ParentId != Guid.Empty)
+        {
+            containerQuery &= new TermQuery() { Field = "additionProperties.ParentId.keyword", Value = model.ParentId.ToString() };
+        }
 
         if (model is FilenetRecordQueryModel q)
         {
@@ -257,7 +261,7 @@ public partial class LibrarySearchService: ESSearchService, ILibrarySearchServic
             // Both ends are inclusive, and a null end leaves that side unbounded.
             containerQuery &= new DateRangeQuery()
             {
-                Field = "CreatedOnDate",
+                Field = "additionProperties.CreatedOnDate",
                 GreaterThanOrEqualTo = model.CreatedOnDateFrom,
                 LessThanOrEqualTo = model.CreatedOnDateTo
             };

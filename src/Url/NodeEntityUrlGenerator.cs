@@ -52,9 +52,9 @@ namespace GALREVAN.SLibrary.Business.Url
 
             if (nodeEntity.Type == "filenet-record")
             {
-                // A record whose metadata has no RecordCollectionId field is placed directly under
+                // A record whose metadata has no RecordCollectionExtras field is placed directly under
                 // /thu-vien.
-                var properties = nodeEntity?.MetadataObj?.FirstOrDefault(x=>x.FieldName == "RecordCollectionId");
+                var properties = nodeEntity?.MetadataObj?.FirstOrDefault(x=>x.FieldName == "RecordCollectionExtras");
                 if( properties == null )
                 {
                     return uriRoot+url;

@@ -158,6 +158,11 @@ public sealed class BookCollectionsService(
 
     await repository.SaveAsync(entity);
 
+    if (bookCollectionAfterDeletedInterceptor != null)
+    {
+      await bookCollectionAfterDeletedInterceptor.Intercept(applicationId, entity, actor);
+    }
+
     logger.LogInformation(
         "Collection soft-deleted. Id: {Id}, Code: {Code}, ApplicationId: {ApplicationId}, ActorId: {ActorId}",
         entity.Id,

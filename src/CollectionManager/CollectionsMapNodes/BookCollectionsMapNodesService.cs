@@ -219,16 +219,14 @@ namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes
             var pageSize = Math.Clamp(queryModel.PageSize.GetValueOrDefault(DefaultPageSize), 1, MaxPageSize);
             var (items, totalRecords) = await _repository.FilterAsync(applicationId, collectionId, currentPage, pageSize);
             var nodeIds = items.Select(item => item.NodeId).ToArray();
-            // Only the ids on the current page are passed here, yet the same page number is sent
-            // again. The shown code does not reveal how the node service pages within that id
-            // list.
-            var nodePagination = await _nodeService.GetAllAsync(applicationId, new NodeQueryModel
+            // The ids are already the requested page, so the node service reads them as its first
+            // page; an empty page asks it nothing, as an empty id list filters no node.
+            var nodes = nodeIds.Length == 0 ? new List<FilenetRecordResponseModel>() : (await _nodeService.GetAllAsync(applicationId, new NodeQueryModel
             {
                 ListId = nodeIds,
                 PageSize = pageSize,
-                CurrentPage = currentPage
-            });
-            var nodes = nodePagination.Content.Select(MapToResponse).ToList();
+                CurrentPage = 1
+            })).Content.Select(MapToResponse).ToList();
 
             return new Pagination<FilenetRecordResponseModel>
             {
@@ -286,9 +284,7 @@ namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes
 
             // A missing or unparsable value gives null instead of an exception, and the same holds
             // for RecordNumber below.
-            Guid? recordCollectionId = Guid.TryParse(allMetadata.FirstOrDefault(m =>
-                    string.Equals(m.FieldName, "RecordCollectionId", StringComparison.OrdinalIgnoreCase))
-                ?.FieldValues, out var parsedRecordCollectionId)
+            Guid? recordCollectionId = Guid.TryParse(RecordCollectionExtrasMetadataHelper.Get(node).FirstOrDefault()?.Id.ToString(), out var parsedRecordCollectionId)
                 ? parsedRecordCollectionId
                 : null;
 

@@ -443,7 +443,7 @@ namespace GALREVAN.SLibrary.Business.Node.FilenetRecord
             bool? isDigitized = bool.TryParse(isDigitizedValue, out var b) ? b
                 : isDigitizedValue == "1" ? true
                 : isDigitizedValue == "0" ? false : null;
-            var cvId = allFields.FirstOrDefault(m => string.Equals(m.FieldName, "RecordCollectionId", StringComparison.OrdinalIgnoreCase))?.FieldValues;
+            var cvId = RecordCollectionExtrasMetadataHelper.Get(node).FirstOrDefault()?.Id.ToString();
             var rnRaw = allFields.FirstOrDefault(m => string.Equals(m.FieldName, "RecordNumber", StringComparison.OrdinalIgnoreCase))?.FieldValues;
             int? recordNumber = int.TryParse(rnRaw, out var rn) ? rn : null;
             var catalogStatus = allFields.FirstOrDefault(m => string.Equals(m.FieldName, "CatalogStatus", StringComparison.OrdinalIgnoreCase))?.FieldValues ?? null;

@@ -14,8 +14,6 @@ public class FilenetRecordQueryModel : LibrarySearchDocumentQueryModel
     public bool IncludeWarehouseSummary { get; set; }
     
     public List<string> ListTextSearch { get; set; }
-    
-    public Guid? ParentId { get; set; }
 
     public Guid? RelatedArchiveTypeId { get; set; }
 
@@ -26,13 +24,9 @@ public class FilenetRecordQueryModel : LibrarySearchDocumentQueryModel
     public bool? IsDigitized { get; set; }
 
     /// <summary>
-    /// CreatedOnDateFrom and CreatedOnDateTo, and FromCode and ToCode, each form a range; either
-    /// end may be left null.
+    /// FromCode and ToCode form a range, as CreatedOnDateFrom and CreatedOnDateTo (of the base)
+    /// do; either end may be left null.
     /// </summary>
-    public DateTime? CreatedOnDateFrom { get; set; }
-
-    public DateTime? CreatedOnDateTo { get; set; }
-
     public string FromCode { get; set; }
 
     public string ToCode { get; set; }

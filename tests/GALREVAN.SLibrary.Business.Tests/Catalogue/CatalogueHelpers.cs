@@ -1,0 +1,90 @@
+using System.Collections.Concurrent;
+using GALREVAN.SWarehouse.DB;
+using GALREVAN.SWarehouse.Entities;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+
+namespace GALREVAN.SLibrary.Business.Tests.Catalogue;
+
+/// <summary>Calls and data the catalogue tests share: warehouses, records and copies made through the host.</summary>
+internal static class CatalogueHelpers
+{
+    /// <summary>POST /api/{service}/{method}; asserts a 200 and gives the answer.</summary>
+    public static async Task<JToken> OkAsync(this HostFixture host, HttpClient client, string service, string method, object body)
+    {
+        var (status, answer) = await host.CallAsync(service, method, body, client);
+        Assert.True(status == 200, $"{service}/{method} gave {status}: {answer}");
+        return answer!;
+    }
+
+    /// <summary>POST /api/{service}/{method}; asserts a 400 and gives its message.</summary>
+    public static async Task<string> FailsAsync(this HostFixture host, HttpClient client, string service, string method, object body)
+    {
+        var (status, answer) = await host.CallAsync(service, method, body, client);
+        Assert.True(status == 400, $"{service}/{method} gave {status}: {answer}");
+        return answer!["message"]!.ToString();
+    }
+
+    /// <summary>A warehouse of the host's application (the platform's SWarehouse data).</summary>
+    public static async Task<Guid> WarehouseAsync(this HostFixture host, string name)
+    {
+        using var scope = host.Scope();
+        var db = scope.ServiceProvider.GetRequiredService<SWarehouseDbContext>();
+        var location = new StockLocation { Id = Guid.NewGuid(), ApplicationId = host.ApplicationId, Name = name, CompleteName = name };
+        db.StockLocations.Add(location);
+        await db.SaveChangesAsync();
+        return location.Id;
+    }
+
+    /// <summary>A catalogue record saved through IFilenetRecordService.</summary>
+    public static Task<JToken> RecordAsync(this HostFixture host, HttpClient client, string code, string title, params object[] moreFields) =>
+        host.OkAsync(client, "IFilenetRecordService", "Save", new
+        {
+            applicationId = host.ApplicationId,
+            model = new { code, metadataContentObj = new object[] { new { fieldName = "245a", fieldValues = title } }.Concat(moreFields).ToArray() }
+        });
+
+    /// <summary>Copies of a record created through IVariantService.Create (codes prefix + 4 digits from numberNext).</summary>
+    public static async Task<JArray> CopiesAsync(this HostFixture host, HttpClient client, Guid recordId, Guid warehouseId, string prefix, int numberNext, int count) =>
+        (JArray)await host.OkAsync(client, "IVariantService", "Create", new Dictionary<string, object>
+        {
+            ["applicationId"] = host.ApplicationId,
+            ["model"] = new Dictionary<string, object>
+            {
+                ["parentId"] = recordId, ["prefix"] = prefix, ["numberNext"] = numberNext, ["padding"] = 4, ["recordNumber"] = count,
+                ["952b"] = warehouseId.ToString()
+            }
+        });
+
+    /// <summary>Asks again until the answer satisfies done (background jobs run on the host's Hangfire server).</summary>
+    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> probe, Func<T, bool> done, int seconds = 15)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            var value = await probe();
+            if (done(value) || DateTime.UtcNow > until) return value;
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>The audit lines (ILoggingService writes through ILogger) written from now on.</summary>
+    public static AuditLog CaptureAudit(this HostFixture host)
+    {
+        var log = new AuditLog();
+        host.Services.GetRequiredService<ILoggerFactory>().AddProvider(log);
+        return log;
+    }
+
+    public sealed class AuditLog : ILoggerProvider, ILogger
+    {
+        public ConcurrentQueue<string> Lines { get; } = new();
+        public ILogger CreateLogger(string categoryName) => categoryName.EndsWith("LoggingService") ? this : Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+            Lines.Enqueue(formatter(state, exception));
+        public void Dispose() { }
+    }
+}
