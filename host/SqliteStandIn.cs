@@ -90,7 +90,8 @@ public static class SqliteStandIn
 
     /// <summary>
     /// SQLite can't compare or add up decimal and DateTimeOffset columns in SQL: they are stored as
-    /// REAL and as UTC ticks, so the LINQ that SQL Server runs runs here too.
+    /// REAL and as UTC ticks, so the LINQ that SQL Server runs runs here too. Text compares without
+    /// regard to case (NOCASE), as under the product's SQL Server collation.
     /// </summary>
     private sealed class SqliteModelCustomizer : RelationalModelCustomizer
     {
@@ -101,6 +102,7 @@ public static class SqliteStandIn
             base.Customize(modelBuilder, context);
             foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
             {
+                if (property.ClrType == typeof(string) && property.GetCollation() == null) property.SetCollation("NOCASE");
                 if (property.GetValueConverter() != null) continue;
                 var type = Nullable.GetUnderlyingType(property.ClrType) ?? property.ClrType;
                 if (type == typeof(decimal)) property.SetValueConverter(new CastingConverter<decimal, double>());
