@@ -81,8 +81,6 @@ namespace GALREVAN.BaseFeedback.DB
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             modelBuilder.Entity<FeedbackEntity>();
-            if (Database.IsSqlite())
-                modelBuilder.Entity<FeedbackEntity>().Property(x => x.Type).UseCollation("NOCASE");
         }
     }
 }

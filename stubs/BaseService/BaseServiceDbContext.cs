@@ -16,19 +16,6 @@ namespace GALREVAN.BaseService.DB
         {
             modelBuilder.Entity<ResPartnerEntity>();
             modelBuilder.Entity<Sequence>().HasIndex(x => new { x.ApplicationId, x.Code }).IsUnique();
-            // Codes, types and names compare case-insensitively, as under the product's SQL Server
-            // collation; SQLite needs the column collation for that.
-            if (Database.IsSqlite())
-            {
-                modelBuilder.Entity<ResPartnerEntity>(e =>
-                {
-                    e.Property(x => x.Code).UseCollation("NOCASE");
-                    e.Property(x => x.Type).UseCollation("NOCASE");
-                    e.Property(x => x.Name).UseCollation("NOCASE");
-                    e.Property(x => x.Email).UseCollation("NOCASE");
-                });
-                modelBuilder.Entity<Sequence>().Property(x => x.Code).UseCollation("NOCASE");
-            }
         }
     }
 }
