@@ -122,6 +122,7 @@ namespace GALREVAN.SLibrary.Business
 
             services.AddScoped<IIdentityEmailBuilder, LibraryIdentityEmailBuilder>();
             services.AddScoped<IOrderFormCalculator, GALREVAN.SLibrary.Business.Order.LibraryOrderFormCalculator>();
+            services.AddScoped<ILineItemCalculator, GALREVAN.SLibrary.Business.Order.LibraryLineItemCalculator>();
 
             // Registered after the order services the base library may add, so this registration
             // wins when a single ICartService is resolved.
@@ -169,6 +170,8 @@ namespace GALREVAN.SLibrary.Business
 
             services.AddScoped<LibraryReturnService>();
             services.AddScoped<LibraryRenewalService>();
+            services.AddScoped<IProcessLineItemsService, ProcessLineItemsService>();
+            services.AddScoped<GALREVAN.SLibrary.Business.StatusChangeSchedule.IStatusChangeLineItemsService, GALREVAN.SLibrary.Business.StatusChangeSchedule.StatusChangeLineItemsService>();
 
             // Replaces the order line item repository with the extended one for anything resolving
             // the interface after this point, including LibraryCartService.

@@ -43,7 +43,7 @@ namespace GALREVAN.SLibrary.Business.Order
                 {
                     lineItem.OrderStatusObj = orderGroup.StatusEnumObj;
                     lineItem.MetadataContentObjs ??= new List<MetadataValue>();
-                    lineItem.MetadataContentObjs.SetMetadataValue("customTermEndDate", orderGroup.CustomTermEndDate?.ToString() ?? string.Empty);
+                    lineItem.MetadataContentObjs.SetMetadataValue("customTermEndDate", orderGroup.CustomTermEndDate?.ToString("yyyy-MM-dd") ?? string.Empty);
                 }
 
                 return;

@@ -61,11 +61,12 @@ public class ProcessLineItemsService : IProcessLineItemsService
             {
                 LibraryLineItemStatusEnum.Completed.ToOrderStatusEnum(),
                 LibraryLineItemStatusEnum.InProgress.ToOrderStatusEnum(),
+                LibraryLineItemStatusEnum.InProgressOutOfDate.ToOrderStatusEnum(),
                 LibraryLineItemStatusEnum.OutOfDate.ToOrderStatusEnum()
             }
         };
         var rels = await _orderLineItemRepository.GetAllAsync(appId, queryOrder);
-        // When none of the requested items is an original line in one of the three states, the
+        // When none of the requested items is an original line in one of these states, the
         // request fails before any change is made.
         if (rels.Content is null || !rels.Content.Any())
         {
@@ -170,9 +171,8 @@ public class ProcessLineItemsService : IProcessLineItemsService
 
         var statusCheckDuplicateLineItemBorrowBuy = new List<OrderStatusEnum>
         {
-            LibraryLineItemStatusEnum.Completed.ToOrderStatusEnum(),
             LibraryLineItemStatusEnum.InProgress.ToOrderStatusEnum(),
-            LibraryLineItemStatusEnum.OutOfDate.ToOrderStatusEnum()
+            LibraryLineItemStatusEnum.InProgressOutOfDate.ToOrderStatusEnum()
         };
 
         // An order holding several of the items appears more than once here. The order query is
@@ -204,9 +204,9 @@ public class ProcessLineItemsService : IProcessLineItemsService
                 ListOrderStatusObj = statusCheckDuplicateLineItemBorrowBuy
             };
             var lineItemRels = await _orderLineItemRepository.GetAllAsync(appId, queryOrderLineItem);
-            // An order stays PartiallyShipped while any original line is still Completed,
-            // InProgress or OutOfDate. The order becomes Completed only when none of its lines is
-            // in those states.
+            // An order stays PartiallyShipped while any original line is still on loan
+            // (InProgress or InProgressOutOfDate). The order becomes Completed only when none of
+            // its lines is in those states.
             order.StatusEnumObj = lineItemRels.Content.Any() ? LibraryOrderStatusEnum.PartiallyShipped.ToOrderStatusEnum() : LibraryOrderStatusEnum.Completed.ToOrderStatusEnum();
 
             // Interceptors run in ascending Order before the save and after it. The cache entry is

@@ -1,4 +1,6 @@
 // Stand-in for the GALREVAN OrderService platform module (not the real one): order groups with their forms, lines, payments and addresses, ids and query models.
+using System.ComponentModel;
+using System.Globalization;
 using GALREVAN.Framework.Common;
 using GALREVAN.Metadata.Models.Query;
 using GALREVAN.OrderService.Entities;
@@ -9,6 +11,7 @@ using Newtonsoft.Json;
 namespace GALREVAN.OrderService.Business
 {
     /// <summary>The id of an order group; converts to and from a Guid.</summary>
+    [TypeConverter(typeof(GuidIdConverter))]
     public readonly record struct OrderId(Guid Value)
     {
         public static implicit operator Guid(OrderId id) => id.Value;
@@ -17,6 +20,7 @@ namespace GALREVAN.OrderService.Business
     }
 
     /// <summary>The id of an order form; converts to and from a Guid.</summary>
+    [TypeConverter(typeof(GuidIdConverter))]
     public readonly record struct OrderFormId(Guid Value)
     {
         public static implicit operator Guid(OrderFormId id) => id.Value;
@@ -25,11 +29,26 @@ namespace GALREVAN.OrderService.Business
     }
 
     /// <summary>The id of an order line; converts to and from a Guid.</summary>
+    [TypeConverter(typeof(GuidIdConverter))]
     public readonly record struct OrderLineItemId(Guid Value)
     {
         public static implicit operator Guid(OrderLineItemId id) => id.Value;
         public static implicit operator OrderLineItemId(Guid id) => new(id);
         public override string ToString() => Value.ToString();
+    }
+
+    /// <summary>Reads an order, form or line id from the text of its Guid, as a request carries it.</summary>
+    public sealed class GuidIdConverter : TypeConverter
+    {
+        private readonly Type _type;
+
+        public GuidIdConverter(Type type) => _type = type;
+
+        public override bool CanConvertFrom(ITypeDescriptorContext? context, Type sourceType) =>
+            sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+
+        public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value) =>
+            value is string text ? Activator.CreateInstance(_type, Guid.Parse(text)) : base.ConvertFrom(context, culture, value);
     }
 
     /// <summary>An order group with its forms (and their lines and payments) and addresses.</summary>
