@@ -116,20 +116,21 @@ public static class ReturnReceiptBuilder
         Guid actorId,
         CommandLineItemModel? returnRequest = null)
     {
-        // Only an original loan line (not itself a return copy) that is still Borrowed or Renewed
+        // Only an original loan line (not itself a return copy) that is still Borrowed or Overdue
         // may be returned; anything else means the loan changed since it was loaded.
         if (loan.OrigLineItemId != Guid.Empty
-            || (loan.OrderStatusObj != OrderStatusEnum.Borrowed && loan.OrderStatusObj != OrderStatusEnum.Renewed))
+            || (loan.OrderStatusObj != OrderStatusEnum.Borrowed && loan.OrderStatusObj != OrderStatusEnum.Overdue))
         {
             throw new ArgumentException("LoanChangedPleaseReload");
         }
 
         loan.MetadataContentObjs ??= new List<MetadataValue>();
         var customTermEndDate = loan.MetadataContentObjs.GetMetadataValue("customTermEndDate");
-        // Overdue only when the due date parses and falls strictly before the business date,
-        // comparing dates alone; a missing or unparsable due date counts as returned on time.
+        // Returned late (OutOfDate) only when the due date parses and falls strictly before the
+        // business date, comparing dates alone; a missing or unparsable due date counts as
+        // returned on time.
         loan.OrderStatusObj = DateTime.TryParse(customTermEndDate, out var dueDate) && dueDate.Date < businessDate.Date
-            ? OrderStatusEnum.Overdue
+            ? OrderStatusEnum.OutOfDate
             : OrderStatusEnum.Returned;
         // Return date is stored as yyyy-MM-dd from the business date, not from recordedAt.
         loan.MetadataContentObjs.SetMetadataValue("NgayTra", businessDate.ToString("yyyy-MM-dd"));

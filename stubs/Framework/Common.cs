@@ -33,13 +33,19 @@ namespace GALREVAN.Framework.Common
         public int TotalRecords { get; set; }
         public int TotalPages { get; set; }
 
-        /// <summary>Counts the query, then reads the requested page of it (pages count from 1).</summary>
+        /// <summary>
+        /// Counts the query, then reads the requested page of it (pages count from 1); a query of
+        /// a database asynchronously, one over a list in memory as it is.
+        /// </summary>
         public static async Task<Pagination<T>> CreateAsync(IQueryable<T> source, int currentPage, int pageSize)
         {
             currentPage = Math.Max(currentPage, 1);
             pageSize = Math.Max(pageSize, 1);
+            var page = source.Skip((currentPage - 1) * pageSize).Take(pageSize);
+            if (source.Provider is not Microsoft.EntityFrameworkCore.Query.IAsyncQueryProvider)
+                return new Pagination<T>(page.ToList(), source.Count(), currentPage, pageSize);
             var total = await source.CountAsync();
-            var items = await source.Skip((currentPage - 1) * pageSize).Take(pageSize).ToListAsync();
+            var items = await page.ToListAsync();
             return new Pagination<T>(items, total, currentPage, pageSize);
         }
     }

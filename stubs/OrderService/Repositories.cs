@@ -139,12 +139,13 @@ namespace GALREVAN.OrderService.Business
                 var states = queryModel.WorkflowStates.Select(x => x.Trim().ToLower()).ToList();
                 query = query.Where(x => states.Contains(x.WorkflowState!.ToLower()));
             }
+            // A text is found anywhere in the number, name, customer or description; its '*' and '?' are wildcards.
             var texts = (queryModel.ListTextSearch ?? new List<string>()).Append(queryModel.FullTextSearch)
-                .Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x!.Trim().ToLower()).ToList();
+                .Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => "%" + x!.Trim().ToLower().Replace('*', '%').Replace('?', '_') + "%").ToList();
             foreach (var text in texts)
             {
-                query = query.Where(x => x.OrderNumber!.ToLower().Contains(text) || x.Name!.ToLower().Contains(text)
-                    || x.CustomerName!.ToLower().Contains(text) || x.Description!.ToLower().Contains(text));
+                query = query.Where(x => EF.Functions.Like(x.OrderNumber!.ToLower(), text) || EF.Functions.Like(x.Name!.ToLower(), text)
+                    || EF.Functions.Like(x.CustomerName!.ToLower(), text) || EF.Functions.Like(x.Description!.ToLower(), text));
             }
             if (queryModel.OrderDateFrom.HasValue) query = query.Where(x => x.OrderDate >= queryModel.OrderDateFrom);
             if (queryModel.OrderDateTo.HasValue) query = query.Where(x => x.OrderDate <= queryModel.OrderDateTo);
