@@ -50,8 +50,8 @@ public class SerialSubscriptionAfterSavedInterceptor : ISerialSubscriptionAfterS
                 entityCode: nameof(GALREVAN.OrderService.Entities.BaseOrderEntity),
                 entityId: newOrder.Id.ToString(),
                 message: loggingMessage,
-                affectedDataAfter,
-                affectedDataBefore);
+                affectedDataBefore,
+                affectedDataAfter);
         }
         catch (Exception ex)
         {
