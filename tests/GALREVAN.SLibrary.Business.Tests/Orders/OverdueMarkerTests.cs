@@ -1,7 +1,6 @@
 using System.Globalization;
 using GALREVAN.Framework.Business;
 using GALREVAN.OrderService.Business;
-using GALREVAN.OrderService.Entities;
 using GALREVAN.SLibrary.Business.StatusChangeSchedule;
 using GALREVAN.SLibrary.Host;
 using Hangfire;

@@ -3,7 +3,6 @@ using GALREVAN.SLibrary.Business.Order.SerialSubscriptions.Model;
 using GALREVAN.SLibrary.Business.Order.SerialSubscriptions.Service;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 
 namespace GALREVAN.SLibrary.Business.Tests.Orders;
