@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 namespace GALREVAN.SLibrary.Business.Tests.Orders;
 
 /// <summary>Returns with receipts and history (ORD12), renewal (ORD13) and stock quants (ORD15) through the host.</summary>
-[Collection(OrdersCollection.Name)]
 public class CirculationJobTests : IClassFixture<HostFixture>
 {
     private readonly HostFixture _host;

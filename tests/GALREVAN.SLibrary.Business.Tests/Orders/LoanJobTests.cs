@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 namespace GALREVAN.SLibrary.Business.Tests.Orders;
 
 /// <summary>The loan jobs (ORD1-ORD7, ORD11, ORD14) through the host as it joins them.</summary>
-[Collection(OrdersCollection.Name)]
 public class LoanJobTests : IClassFixture<HostFixture>
 {
     private readonly HostFixture _host;

@@ -97,14 +97,3 @@ internal sealed class AuditLog : ILoggerProvider
         }
     }
 }
-
-/// <summary>
-/// The classes of this area, each with its own host, run one after another and apart from the
-/// parallel ones: the code enqueues Hangfire jobs through the static BackgroundJob, which goes to
-/// the storage of the host started last.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class OrdersCollection
-{
-    public const string Name = "Orders hosts";
-}

@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 namespace GALREVAN.SLibrary.Business.Tests.Orders;
 
 /// <summary>The overdue marker (ORD14), scheduled by the host, on loans of its own host.</summary>
-[Collection(OrdersCollection.Name)]
 public class OverdueMarkerTests : IClassFixture<HostFixture>
 {
     private readonly HostFixture _host;

@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 namespace GALREVAN.SLibrary.Business.Tests.Orders;
 
 /// <summary>Serial orders (ORD8): issues predicted from a frequency and a numbering pattern, received one at a time.</summary>
-[Collection(OrdersCollection.Name)]
 public class SerialJobTests : IClassFixture<HostFixture>
 {
     private const int Expected = 0, Arrived = 1, NotIssued = 20;

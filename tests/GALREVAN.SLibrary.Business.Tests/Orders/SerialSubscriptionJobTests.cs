@@ -8,7 +8,6 @@ using NPOI.XSSF.UserModel;
 namespace GALREVAN.SLibrary.Business.Tests.Orders;
 
 /// <summary>Serial subscription profiles (ORD9) with the Excel import, and their audit (ORD10).</summary>
-[Collection(OrdersCollection.Name)]
 public class SerialSubscriptionJobTests : IClassFixture<HostFixture>
 {
     private readonly HostFixture _host;
