@@ -124,6 +124,7 @@ namespace GALREVAN.SLibrary.Business
 
             services.AddScoped<IIdentityEmailBuilder, LibraryIdentityEmailBuilder>();
             services.AddScoped<IOrderFormCalculator, GALREVAN.SLibrary.Business.Order.LibraryOrderFormCalculator>();
+            services.AddScoped<ILineItemCalculator, GALREVAN.SLibrary.Business.Order.LibraryLineItemCalculator>();
 
             // Registered after the order services the base library may add, so this registration
             // wins when a single ICartService is resolved.
@@ -152,6 +153,15 @@ namespace GALREVAN.SLibrary.Business
             // Several INodeAfterDeletedInterceptor registrations accumulate; consumers resolving
             // IEnumerable get all of them in registration order.
             services.AddScoped<INodeAfterDeletedInterceptor, LoggingNodeAfterDeletedInterceptor>();
+            services.AddScoped<INodeAfterSavedInterceptor, LoggingNodeAfterSavedInterceptor>();
+            services.AddScoped<INodeBeforeSavedInterceptor, CheckCodeExistNodeBeforeSavedInterceptor>();
+            services.AddScoped<INodeAfterSavedInterceptor, CreateUrlNodeAfterSavedInterceptor>();
+            services.AddScoped<INodeBeforeDeletedInterceptor, NodeBeforeDeletedInterceptorExtend>();
+            services.AddScoped<INodeRepository, GALREVAN.SLibrary.Business.Node.NodeRepositoryExtend>();
+            services.AddScoped<GALREVAN.NodeMng.Business.IFlatNodeRepository, GALREVAN.SLibrary.Business.Node.NodeService.FlatNodeRepositoryExtend>();
+            services.AddScoped<INodeService, SLibraryNodeService>();
+            services.AddScoped<IUrlGenerator<GALREVAN.FileManagementService.Entities.NodeEntity>, NodeEntityUrlGenerator>();
+            services.AddScoped<IUrlGenerator<GALREVAN.Framework.Entities.Assets.Categories.BaseCategoryEntity>, BaseCategoryUrlGenerator>();
 
             #endregion
 
@@ -171,6 +181,8 @@ namespace GALREVAN.SLibrary.Business
 
             services.AddScoped<LibraryReturnService>();
             services.AddScoped<LibraryRenewalService>();
+            services.AddScoped<IProcessLineItemsService, ProcessLineItemsService>();
+            services.AddScoped<GALREVAN.SLibrary.Business.StatusChangeSchedule.IStatusChangeLineItemsService, GALREVAN.SLibrary.Business.StatusChangeSchedule.StatusChangeLineItemsService>();
 
             // Replaces the order line item repository with the extended one for anything resolving
             // the interface after this point, including LibraryCartService.
@@ -197,6 +209,7 @@ namespace GALREVAN.SLibrary.Business
             services.AddScoped<IUserCardServices, UserCardService>();
             services.AddScoped<UserCardAutoRenewJob>();
             services.AddScoped<FilenetRecordSearchIndexJob>();
+            services.AddScoped<IFilenetRecordSearchProfileService, FilenetRecordSearchProfileService>();
 
             #endregion
 
