@@ -11,13 +11,7 @@ var services = builder.Services;
 var configuration = builder.Configuration;
 
 services.AddHttpContextAccessor();
-// The host's own storage and job activator, registered before AddHangfire (which would take the
-// process-wide JobStorage.Current and JobActivator.Current): several hosts in one process (the
-// tests) each keep theirs, and its jobs run on its own services.
-var jobStorage = new InMemoryStorage();
-services.AddSingleton<JobStorage>(jobStorage);
-services.AddSingleton<JobActivator>(sp => new Hangfire.AspNetCore.AspNetCoreJobActivator(sp.GetRequiredService<IServiceScopeFactory>()));
-services.AddHangfire(x => x.UseStorage(jobStorage));
+services.AddHangfire(x => x.UseInMemoryStorage());
 services.AddHangfireServer(o => o.Queues = HostQueues.All);
 
 // The platform's modules (stand-ins), then this assembly's own registrations, which override them.
