@@ -1,5 +1,4 @@
 using GALREVAN.Identity.Business;
-using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.Common;
 using GALREVAN.Identity.DB;
 using GALREVAN.Identity.Models.UserModels;
