@@ -201,6 +201,12 @@ namespace GALREVAN.SLibrary.Business
             // register interceptor login log
             // Proxy DashBoard
             services.AddScoped<ILibraryDashboardService, LibraryDashboardService>();
+            // Monthly statistics; the concrete type too, for the save JobSaveAsync queues on it.
+            services.AddScoped<IETLLibraryStatisticcRepository, ETLLibraryStatisticcRepository>();
+            services.AddScoped<ETLLibraryStatisticcService>();
+            services.AddScoped<IETLLibraryStatisticcService>(serviceProvider => serviceProvider.GetRequiredService<ETLLibraryStatisticcService>());
+            // Reading-session registrations go through the duplicate guard.
+            services.AddScoped<GALREVAN.BaseFeedback.Business.IFeedbackService, GALREVAN.SLibrary.Business.Feedback.LibraryFeedbackService>();
             services.AddScoped<IUserAfterSignInInterceptor, LibraryLoggingAfterSignInInterceptor>();
             // Import and export registrations for user management are added by that extension
             // using the same configuration.

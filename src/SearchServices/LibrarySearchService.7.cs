@@ -265,6 +265,8 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
 
         var client = await BuildClient(setting, objectType);
         var indexName = _elasticClientBuilder.BuildIndexName(setting, objectType);
+        // Without an object type the documents are looked for in every index of the prefix.
+        if (string.IsNullOrEmpty(objectType)) indexName += "*";
         var deleteRequest = new DeleteByQueryRequest(indexName)
         {
             Query = new TermsQuery
@@ -332,6 +334,7 @@ public partial class LibrarySearchService : ESSearchService, ILibrarySearchServi
                     .Sort(s => s.Field("_doc", SortOrder.Ascending))
                     .Source(SearchSourceDescriptorExtensions.IncludeAll)
                     .Query(_ => query);
+                if (cursor != null) body.SearchAfter(cursor);
                 // Cap Elasticsearch's own execution per page, not just the
                 // application-level document count. Resuming from the _doc
                 // cursor stays deterministic without an unbounded live scan.

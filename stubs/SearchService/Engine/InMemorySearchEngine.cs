@@ -328,7 +328,7 @@ public sealed class InMemorySearchEngine
         body ??= new JObject();
         foreach (var p in body.Properties())
         {
-            if (p.Name is not ("query" or "from" or "size" or "sort" or "aggs" or "aggregations" or "track_total_hits" or "track_scores" or "_source")
+            if (p.Name is not ("query" or "from" or "size" or "sort" or "search_after" or "aggs" or "aggregations" or "track_total_hits" or "track_scores" or "_source")
                 && !IgnoredSearchKeys.Contains(p.Name))
                 throw QueryParser.Parsing($"Unknown key for a START_OBJECT in [{p.Name}] (not served by the in-memory stand-in)");
         }
@@ -355,6 +355,8 @@ public sealed class InMemorySearchEngine
         var tracked = sorter.SortsOnScoreOnly || (bool?)body["track_scores"] == true;
         var source = new SourceFiltering(body["_source"]);
         var sorted = sorter.Sort(hits);
+        // search_after: the page resumes after the sort values of the previous page's last hit.
+        if (body["search_after"] is JArray after) sorted = sorted.Where(r => sorter.IsAfter(r.Values, after)).ToList();
         var written = sorted.Select(r => HitsWriter.Write(r.Hit, sorter.IsEmpty ? null : r.Values, tracked, source));
 
         var result = new JObject { ["took"] = 1, ["timed_out"] = false, ["_shards"] = Shards() };

@@ -100,6 +100,28 @@ internal sealed class Sorter
         return new SortValue(picked, null, kind != FieldKind.Double);
     }
 
+    /// <summary>Whether a hit's sort values come after search_after's, one a sort key (numbers may come as text).</summary>
+    public bool IsAfter(SortValue[] values, JArray after)
+    {
+        if (_keys.Count == 0 || after.Count != _keys.Count)
+            throw new SearchEngineException(400, "illegal_argument_exception", $"search_after has {after.Count} value(s) but the sort has {_keys.Count} field(s)");
+        for (var i = 0; i < _keys.Count; i++)
+        {
+            var token = after[i];
+            var value = token.Type switch
+            {
+                JTokenType.Null => new SortValue(null, null, false),
+                JTokenType.Integer or JTokenType.Float => new SortValue((double)token, null, values[i].IsLong),
+                _ when values[i].Number != null && double.TryParse((string?)token, System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var number) => new SortValue(number, null, values[i].IsLong),
+                _ => new SortValue(null, (string?)token, false)
+            };
+            var c = Compare(values[i], value, _keys[i]);
+            if (c != 0) return c > 0;
+        }
+        return false;
+    }
+
     private static int Compare(SortValue a, SortValue b, Key key)
     {
         if (a.Missing || b.Missing)

@@ -312,7 +312,7 @@ public static class QueryFilterEsExtensions
                         new ExistsQuery { Field = esField },
                         new BoolQuery
                         {
-                            MustNot = new List<QueryContainer> { new TermQuery { Field = esFieldKeyword, Value = string.Empty } }
+                            MustNot = new List<QueryContainer> { new TermQuery { Field = esFieldKeyword, Value = string.Empty, IsVerbatim = true } }
                         }
                     }
                 };
