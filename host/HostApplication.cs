@@ -1,4 +1,6 @@
 using GALREVAN.ApplicationMng.Entities;
+using GALREVAN.BaseService.Business.Sequence;
+using GALREVAN.BaseService.Entities;
 using GALREVAN.Framework.Constants.Constants;
 using GALREVAN.Identity.Business;
 using GALREVAN.Identity.Common;
@@ -13,8 +15,9 @@ namespace GALREVAN.SLibrary.Host;
 
 /// <summary>
 /// What the platform would hold before this assembly runs: one application (saved through the
-/// ApplicationMng stand-in, so its after-saved interceptors seed it) and its administrator, from
-/// the "Host" section; and the recurring jobs the code means to be scheduled, for that application.
+/// ApplicationMng stand-in, so its after-saved interceptors seed it), its administrator and its
+/// numbering sequences, from the "Host" section; and the recurring jobs the code means to be
+/// scheduled, for that application.
 /// </summary>
 public static class HostApplication
 {
@@ -48,6 +51,15 @@ public static class HostApplication
                 Password = configuration["Host:Administrator:Password"],
                 IsSuperUser = true,
             }, system);
+        }
+
+        // The application's numbering sequences ("Host:Sequences"), such as "user-card", from
+        // which a card saved with the empty-Guid code placeholder takes its code.
+        var sequences = scope.ServiceProvider.GetRequiredService<ISequenceService>();
+        foreach (var sequence in configuration.GetSection("Host:Sequences").Get<List<Sequence>>() ?? new())
+        {
+            if ((await sequences.GetNextSequenceByCode(applicationId, sequence.Code, false)).Value == null)
+                await sequences.SaveAsync(applicationId, sequence, false);
         }
     }
 

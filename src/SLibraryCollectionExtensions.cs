@@ -166,6 +166,9 @@ namespace GALREVAN.SLibrary.Business
             // tạo log PartnerCode khi save và delete
             services.AddScoped<IRespartnerAfterSavedInterceptor, LoggingRespartnerAfterSavedInterceptor>();
             services.AddScoped<IRespartnerAfterDeletedInterceptor, LoggingRespartnerAfterDeletedInterceptor>();
+            // Card code from the "user-card" sequence before save; card name copied to its loans after save.
+            services.AddScoped<IRespartnerBeforeSaveInterceptor, CreateSequenceCodeResPartnerBeforeSavedInterceptor>();
+            services.AddScoped<IRespartnerAfterSavedInterceptor, CheckNameAfterSaveResPartnerIntercepter>();
             services.AddScoped<IOrderGroupAfterSavedInterceptor, LoggingOrderGroupAfterSavedInterceptor>();
             // Two after-saved interceptors for order groups are registered, logging first and then
             // indexing; resolving a single one returns only the last.
@@ -206,6 +209,7 @@ namespace GALREVAN.SLibrary.Business
 
             services.AddScoped<IUserCardServices, UserCardService>();
             services.AddScoped<UserCardAutoRenewJob>();
+            services.AddScoped<GALREVAN.SLibrary.Business.ResPartner.Synchronized.IUpdateStatusService, GALREVAN.SLibrary.Business.ResPartner.Synchronized.UpdateStatusService>();
             services.AddScoped<FilenetRecordSearchIndexJob>();
             services.AddScoped<IFilenetRecordSearchProfileService, FilenetRecordSearchProfileService>();
 

@@ -39,7 +39,7 @@ public class UpdateStatusService : IUpdateStatusService
             PageSize = 20,
             Sort = "-code",
             ToDate = DateTime.Now,
-            Type = "reader-card",
+            Type = "user-card",
             MetaDataQueries = new List<MetadataFilterQuery>
             {
                 new MetadataFilterQuery

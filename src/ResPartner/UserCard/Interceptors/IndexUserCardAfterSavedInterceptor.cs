@@ -80,7 +80,7 @@ public sealed class IndexUserCardAfterSavedInterceptor : IUserCardAfterSavedInte
 
     public async Task DeleteAsync(Guid applicationId, IReadOnlyCollection<string> ids)
     {
-        await _searchService.DeleteManyAsync(applicationId.ToString(), ids);
+        await _searchService.DeleteManyAsync(applicationId.ToString(), "user-card", ids);
     }
 
     private static bool IsUserCard(ResPartnerEntity resPartner)
