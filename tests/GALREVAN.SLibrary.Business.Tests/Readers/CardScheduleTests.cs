@@ -52,7 +52,6 @@ public class CardScheduleTests : IClassFixture<HostFixture>
         var unknownType = await SaveAsync(desk, "AR-UNKNOWN-1", expired, true, Guid.NewGuid());
 
         Trigger($"user-card-auto-renew-{desk.App}");
-        await Task.Delay(200);
         await ReaderDesk.JobsIdleAsync();
 
         foreach (var id in new[] { noDuration, zeroMonths, unknownType })

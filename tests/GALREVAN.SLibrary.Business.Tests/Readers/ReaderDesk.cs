@@ -51,9 +51,16 @@ internal sealed class ReaderDesk
     public static string? Meta(JToken entity, string field) =>
         (string?)entity["MetadataContentObjs"]!.FirstOrDefault(m => string.Equals((string?)m["FieldName"], field, StringComparison.OrdinalIgnoreCase))?["FieldValues"];
 
-    /// <summary>Waits (up to 10 s) until the host's Hangfire server has no job enqueued or running.</summary>
-    public static Task JobsIdleAsync() =>
-        EventuallyAsync(() => Task.FromResult(JobStorage.Current.GetMonitoringApi().GetStatistics()), x => x.Enqueued + x.Processing == 0);
+    /// <summary>Waits (up to 10 s) until the host's Hangfire server has had no job enqueued or running for 100 ms.</summary>
+    public static async Task JobsIdleAsync()
+    {
+        for (int i = 0, idle = 0; i < 100 && idle < 2; i++)
+        {
+            var statistics = JobStorage.Current.GetMonitoringApi().GetStatistics();
+            idle = statistics.Enqueued + statistics.Processing == 0 ? idle + 1 : 0;
+            await Task.Delay(100);
+        }
+    }
 
     /// <summary>Waits (up to 10 s) for a background job's effect.</summary>
     public static async Task<T> EventuallyAsync<T>(Func<Task<T>> read, Func<T, bool> done)
