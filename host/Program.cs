@@ -37,6 +37,7 @@ app.UseAuthorization();
 
 app.MapPost("/api/{service}/{method}", (HttpContext context, string service, string method) =>
     context.RequestServices.GetRequiredService<ApiDispatcher>().InvokeAsync(context, service, method));
+app.MapSessionEndpoints();
 
 app.Run();
 
