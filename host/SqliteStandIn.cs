@@ -48,6 +48,7 @@ public static class SqliteStandIn
     private static void Configure<TContext>(IServiceCollection services, string connectionString) where TContext : DbContext =>
         services.ConfigureDbContext<TContext>(o => o
             .UseSqlite(connectionString, x => x.CommandTimeout(30))
+            .AddInterceptors(CaseInsensitiveTextSearch.Instance)
             .ReplaceService<IModelCustomizer, SqliteModelCustomizer>());
 
     /// <summary>Creates the tables of every context; a table that already exists is passed over.</summary>
@@ -87,6 +88,28 @@ public static class SqliteStandIn
     }
 
     public sealed record StandInContexts(IReadOnlyList<Type> Types);
+
+    /// <summary>
+    /// LINQ's string.Contains becomes SQLite's instr, which tells case apart; under the product's
+    /// SQL Server collation it doesn't. Each connection gets an instr that ignores case.
+    /// </summary>
+    private sealed class CaseInsensitiveTextSearch : Microsoft.EntityFrameworkCore.Diagnostics.DbConnectionInterceptor
+    {
+        public static readonly CaseInsensitiveTextSearch Instance = new();
+
+        public override void ConnectionOpened(System.Data.Common.DbConnection connection, Microsoft.EntityFrameworkCore.Diagnostics.ConnectionEndEventData eventData) =>
+            Register(connection);
+
+        public override Task ConnectionOpenedAsync(System.Data.Common.DbConnection connection, Microsoft.EntityFrameworkCore.Diagnostics.ConnectionEndEventData eventData, CancellationToken cancellationToken = default)
+        {
+            Register(connection);
+            return Task.CompletedTask;
+        }
+
+        private static void Register(System.Data.Common.DbConnection connection) =>
+            ((SqliteConnection)connection).CreateFunction("instr", (string? text, string? part) =>
+                text == null || part == null ? (long?)null : text.IndexOf(part, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
+    }
 
     /// <summary>
     /// SQLite can't compare or add up decimal and DateTimeOffset columns in SQL: they are stored as
