@@ -136,7 +136,7 @@ public class SearchJobTests : IClassFixture<HostFixture>
         // No forceRefresh below: each index write (or delete) clears the cached summary.
         var recordId = (Guid)(await RecordAsync(app, "S3-0001", "Kinh tế học"))["Id"]!;
         var otherId = (Guid)(await RecordAsync(app, "S3-0002", "Vi mô"))["Id"]!;
-        await CopyAsync(app, recordId, "S3V0001", Guid.NewGuid().ToString());
+        var copyId = (Guid)(await CopyAsync(app, recordId, "S3V0001", Guid.NewGuid().ToString()))["Id"]!;
         var indexed = await EventuallyAsync(() => _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app }),
             summary => (int)summary["Catalog"]!["TotalRecords"]! == 2 && (int)summary["Variant"]!["TotalRecords"]! == 1);
         Assert.Equal(1, (int)indexed["Variant"]!["TotalRecords"]!);
@@ -144,6 +144,9 @@ public class SearchJobTests : IClassFixture<HostFixture>
         var unindexed = await EventuallyAsync(() => _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app }),
             summary => (int)summary["Catalog"]!["TotalRecords"]! == 1);
         Assert.Equal(1, (int)unindexed["Catalog"]!["TotalRecords"]!);
+        // The platform's delete without an object type looks in every index of the application.
+        await _host.OkAsync("ISearchService", "DeleteMany", new { applicationId = app.ToString(), documentIds = new[] { copyId.ToString() } });
+        Assert.Equal(0, (int)(await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app }))["Variant"]!["TotalRecords"]!);
 
         var card = await _host.OkAsync("IUserCardServices", "Save", new
         {
