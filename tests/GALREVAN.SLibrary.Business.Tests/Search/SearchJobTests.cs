@@ -137,12 +137,16 @@ public class SearchJobTests : IClassFixture<HostFixture>
         var recordId = (Guid)(await RecordAsync(app, "S3-0001", "Kinh tế học"))["Id"]!;
         var otherId = (Guid)(await RecordAsync(app, "S3-0002", "Vi mô"))["Id"]!;
         var copyId = (Guid)(await CopyAsync(app, recordId, "S3V0001", Guid.NewGuid().ToString()))["Id"]!;
-        var indexed = await EventuallyAsync(() => _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app }),
-            summary => (int)summary["Catalog"]!["TotalRecords"]! == 2 && (int)summary["Variant"]!["TotalRecords"]! == 1);
+        // The indexing jobs run in the background: wait on the index itself, so no summary is
+        // computed (and cached) while a write is still on its way.
+        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "variant" }), found => (int)found["TotalRecords"]! == 1);
+        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "filenet-record" }), found => (int)found["TotalRecords"]! == 2);
+        var indexed = await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app });
+        Assert.Equal(2, (int)indexed["Catalog"]!["TotalRecords"]!);
         Assert.Equal(1, (int)indexed["Variant"]!["TotalRecords"]!);
         await _host.OkAsync("IFilenetRecordService", "Delete", new { applicationId = app, ids = new[] { otherId } });
-        var unindexed = await EventuallyAsync(() => _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app }),
-            summary => (int)summary["Catalog"]!["TotalRecords"]! == 1);
+        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "filenet-record" }), found => (int)found["TotalRecords"]! == 1);
+        var unindexed = await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app });
         Assert.Equal(1, (int)unindexed["Catalog"]!["TotalRecords"]!);
         // The platform's delete without an object type looks in every index of the application.
         await _host.OkAsync("ISearchService", "DeleteMany", new { applicationId = app.ToString(), documentIds = new[] { copyId.ToString() } });
@@ -157,10 +161,9 @@ public class SearchJobTests : IClassFixture<HostFixture>
         Assert.Equal(1, (int)saved["UserCard"]!["ActiveCards"]!);
 
         await _host.OkAsync("IUserCardServices", "Delete", new { appId = app, ids = new[] { (Guid)card["Id"]! } });
-        var deleted = await EventuallyAsync(() => _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app }),
-            summary => (int)summary["UserCard"]!["ActiveCards"]! == 0);
+        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "user-card" }), found => (int)found["TotalRecords"]! == 0);
+        var deleted = await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app });
         Assert.Equal(0, (int)deleted["UserCard"]!["ActiveCards"]!);
-        Assert.Equal(0, (int)(await _host.SearchAsync(new { applicationId = app, objectType = "user-card" }))["TotalRecords"]!);
     }
 
     [Fact]
