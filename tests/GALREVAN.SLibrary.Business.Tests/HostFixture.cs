@@ -51,6 +51,22 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         return ((int)response.StatusCode, string.IsNullOrEmpty(text) ? null : JToken.Parse(text));
     }
 
+    /// <summary>POST /api/{service}/{method}; asserts a 200 and gives the answer (JSON null for none).</summary>
+    public async Task<JToken> OkAsync(HttpClient client, string service, string method, object body)
+    {
+        var (status, answer) = await CallAsync(service, method, body, client);
+        Assert.True(status == 200, $"{service}/{method} answered {status}: {answer}");
+        return answer ?? JValue.CreateNull();
+    }
+
+    /// <summary>POST /api/{service}/{method}; asserts a 400 and gives its message.</summary>
+    public async Task<string> FailsAsync(HttpClient client, string service, string method, object body)
+    {
+        var (status, answer) = await CallAsync(service, method, body, client);
+        Assert.True(status == 400, $"{service}/{method} answered {status}: {answer}");
+        return answer!["message"]!.ToString();
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);

@@ -10,22 +10,6 @@ namespace GALREVAN.SLibrary.Business.Tests.Catalogue;
 /// <summary>Calls and data the catalogue tests share: warehouses, records and copies made through the host.</summary>
 internal static class CatalogueHelpers
 {
-    /// <summary>POST /api/{service}/{method}; asserts a 200 and gives the answer.</summary>
-    public static async Task<JToken> OkAsync(this HostFixture host, HttpClient client, string service, string method, object body)
-    {
-        var (status, answer) = await host.CallAsync(service, method, body, client);
-        Assert.True(status == 200, $"{service}/{method} gave {status}: {answer}");
-        return answer!;
-    }
-
-    /// <summary>POST /api/{service}/{method}; asserts a 400 and gives its message.</summary>
-    public static async Task<string> FailsAsync(this HostFixture host, HttpClient client, string service, string method, object body)
-    {
-        var (status, answer) = await host.CallAsync(service, method, body, client);
-        Assert.True(status == 400, $"{service}/{method} gave {status}: {answer}");
-        return answer!["message"]!.ToString();
-    }
-
     /// <summary>A warehouse of the host's application (the platform's SWarehouse data).</summary>
     public static async Task<Guid> WarehouseAsync(this HostFixture host, string name)
     {

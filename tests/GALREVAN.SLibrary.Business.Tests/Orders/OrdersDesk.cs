@@ -24,20 +24,10 @@ internal sealed class OrdersDesk
     public Guid App => _host.ApplicationId;
 
     /// <summary>Calls a service and expects a 200; gives the answer.</summary>
-    public async Task<JToken> OkAsync(string service, string method, object body)
-    {
-        var (status, answer) = await _host.CallAsync(service, method, body, _client);
-        Assert.True(status == 200, $"{service}/{method}: {status} {answer}");
-        return answer!;
-    }
+    public Task<JToken> OkAsync(string service, string method, object body) => _host.OkAsync(_client, service, method, body);
 
     /// <summary>Calls a service and expects a 400; gives its message.</summary>
-    public async Task<string> FailAsync(string service, string method, object body)
-    {
-        var (status, answer) = await _host.CallAsync(service, method, body, _client);
-        Assert.True(status == 400, $"{service}/{method}: {status} {answer}");
-        return answer!["message"]!.ToString();
-    }
+    public Task<string> FailAsync(string service, string method, object body) => _host.FailsAsync(_client, service, method, body);
 
     /// <summary>A loan: a "borrow" group with one "borrow" form holding a line per item, on loan until the due date.</summary>
     public Task<JToken> LendAsync(string number, DateTime due, params string[] itemIds) =>

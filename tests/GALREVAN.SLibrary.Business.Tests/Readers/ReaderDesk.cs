@@ -23,20 +23,10 @@ internal sealed class ReaderDesk
     public Guid App => _host.ApplicationId;
 
     /// <summary>Calls a service and expects a 200; gives the answer.</summary>
-    public async Task<JToken> OkAsync(string service, string method, object body)
-    {
-        var (status, answer) = await _host.CallAsync(service, method, body, _client);
-        Assert.True(status == 200, $"{service}/{method}: {status} {answer}");
-        return answer ?? JValue.CreateNull();
-    }
+    public Task<JToken> OkAsync(string service, string method, object body) => _host.OkAsync(_client, service, method, body);
 
     /// <summary>Calls a service and expects a 400; gives its message.</summary>
-    public async Task<string> FailAsync(string service, string method, object body)
-    {
-        var (status, answer) = await _host.CallAsync(service, method, body, _client);
-        Assert.True(status == 400, $"{service}/{method}: {status} {answer}");
-        return answer!["message"]!.ToString();
-    }
+    public Task<string> FailAsync(string service, string method, object body) => _host.FailsAsync(_client, service, method, body);
 
     /// <summary>Saves a reader card (IUserCardServices.Save) from the request model's fields.</summary>
     public Task<JToken> SaveCardAsync(object model) => OkAsync("IUserCardServices", "Save", new { appId = App, model });

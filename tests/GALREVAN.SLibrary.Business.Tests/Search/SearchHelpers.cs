@@ -20,12 +20,8 @@ internal static class SearchHelpers
         await host.CallAsync(service, method, body, await Clients.GetValue(host, h => h.ClientForAsync()));
 
     /// <summary>POST /api/{service}/{method} as the administrator; asserts a 200 and gives the answer.</summary>
-    public static async Task<JToken> OkAsync(this HostFixture host, string service, string method, object body)
-    {
-        var (status, answer) = await host.AdminCallAsync(service, method, body);
-        Assert.True(status == 200, $"{service}/{method} gave {status}: {answer}");
-        return answer!;
-    }
+    public static async Task<JToken> OkAsync(this HostFixture host, string service, string method, object body) =>
+        await host.OkAsync(await Clients.GetValue(host, h => h.ClientForAsync()), service, method, body);
 
     /// <summary>Asks again until the answer satisfies done (indexing runs in the host's Hangfire jobs).</summary>
     public static async Task<T> EventuallyAsync<T>(Func<Task<T>> probe, Func<T, bool> done, int seconds = 15)

@@ -17,7 +17,7 @@ public class InterLibraryTransferTests : IClassFixture<HostFixture>
     public InterLibraryTransferTests(HostFixture host) => _host = host;
 
     private async Task<string> Fail(HttpClient client, string method, object request) =>
-        await _host.FailAsync(client, Transfer, method, new { applicationId = _host.ApplicationId, request });
+        await _host.FailsAsync(client, Transfer, method, new { applicationId = _host.ApplicationId, request });
 
     [Fact]
     public async Task EveryTransferJobIsJoinedToTheServiceTheHostCalls()

@@ -20,7 +20,7 @@ public class ReaderFinanceTests : IClassFixture<HostFixture>
     public ReaderFinanceTests(HostFixture host) => _host = host;
 
     private async Task<JToken> Ok(HttpClient client, string method, object body) => await _host.OkAsync(client, Finance, method, body);
-    private async Task<string> Fail(HttpClient client, string method, object body) => await _host.FailAsync(client, Finance, method, body);
+    private async Task<string> Fail(HttpClient client, string method, object body) => await _host.FailsAsync(client, Finance, method, body);
 
     private Task<JToken> NewInvoice(HttpClient client, Guid reader, decimal amount) =>
         Ok(client, "CreateInvoice", new { applicationId = _host.ApplicationId, actorId = Actor, request = new { readerId = reader, paymentTypeCode = "MANUAL_FEE", amount } });
