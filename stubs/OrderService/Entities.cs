@@ -74,38 +74,14 @@ namespace GALREVAN.OrderService.Entities
         }
     }
 
-    /// <summary>An order group (a loan, a cart, a serial subscription …): table BaseOrders.</summary>
-    [Table("BaseOrders")]
-    public class BaseOrderEntity : OrderAuditEntity
+    /// <summary>
+    /// An order entity with two stored metadata texts (Metadata, MetadataContent) and their parsed
+    /// lists, kept in step: a change through either is what gets saved.
+    /// </summary>
+    public abstract class OrderMetadataEntity : OrderAuditEntity
     {
         private readonly MetadataText _contentPair = new();
         private readonly MetadataText _metadataPair = new();
-
-        [Key]
-        public Guid Id { get; set; }
-        public Guid ApplicationId { get; set; }
-        public string? Type { get; set; }
-        public string? Name { get; set; }
-        public string? DisplayName { get; set; }
-        public string? OrderNumber { get; set; }
-        public string? Description { get; set; }
-        public string? CustomerId { get; set; }
-        public string? CustomerName { get; set; }
-        public string? CustomerAddressId { get; set; }
-        public string? SupplierAddressId { get; set; }
-        public string? BillingCurrency { get; set; }
-        public int Status { get; set; }
-        public string? WorkflowState { get; set; }
-        public DateTime? OrderDate { get; set; }
-        public DateOnly? OrderAtDateOnly { get; set; }
-        public DateTime? CustomTermEndDate { get; set; }
-        public DateTime? LastPaymentDate { get; set; }
-        [Precision(18, 2)]
-        public decimal OrderFormsTotal { get; set; }
-        public Guid? PartnersFormId { get; set; }
-        public string? PartnersName { get; set; }
-        public bool IsSync { get; set; }
-        public string? MetaContentType { get; set; }
 
         public string? Metadata
         {
@@ -134,6 +110,37 @@ namespace GALREVAN.OrderService.Entities
             get => _contentPair.Values;
             set => _contentPair.Values = value;
         }
+    }
+
+    /// <summary>An order group (a loan, a cart, a serial subscription …): table BaseOrders.</summary>
+    [Table("BaseOrders")]
+    public class BaseOrderEntity : OrderMetadataEntity
+    {
+        [Key]
+        public Guid Id { get; set; }
+        public Guid ApplicationId { get; set; }
+        public string? Type { get; set; }
+        public string? Name { get; set; }
+        public string? DisplayName { get; set; }
+        public string? OrderNumber { get; set; }
+        public string? Description { get; set; }
+        public string? CustomerId { get; set; }
+        public string? CustomerName { get; set; }
+        public string? CustomerAddressId { get; set; }
+        public string? SupplierAddressId { get; set; }
+        public string? BillingCurrency { get; set; }
+        public int Status { get; set; }
+        public string? WorkflowState { get; set; }
+        public DateTime? OrderDate { get; set; }
+        public DateOnly? OrderAtDateOnly { get; set; }
+        public DateTime? CustomTermEndDate { get; set; }
+        public DateTime? LastPaymentDate { get; set; }
+        [Precision(18, 2)]
+        public decimal OrderFormsTotal { get; set; }
+        public Guid? PartnersFormId { get; set; }
+        public string? PartnersName { get; set; }
+        public bool IsSync { get; set; }
+        public string? MetaContentType { get; set; }
 
         /// <summary>Status as the enum.</summary>
         [NotMapped]
@@ -146,11 +153,8 @@ namespace GALREVAN.OrderService.Entities
 
     /// <summary>A form of an order group (a borrow, a return, a renewal …): table BaseOrderForms.</summary>
     [Table("BaseOrderForms")]
-    public class BaseOrderFormEntity : OrderAuditEntity
+    public class BaseOrderFormEntity : OrderMetadataEntity
     {
-        private readonly MetadataText _contentPair = new();
-        private readonly MetadataText _metadataPair = new();
-
         [Key]
         public Guid OrderFormId { get; set; }
         public Guid OrderId { get; set; }
@@ -179,32 +183,6 @@ namespace GALREVAN.OrderService.Entities
         public bool IsSync { get; set; }
         public string? MetaContentType { get; set; }
 
-        public string? Metadata
-        {
-            get => _metadataPair.Text;
-            set => _metadataPair.Text = value;
-        }
-
-        public string? MetadataContent
-        {
-            get => _contentPair.Text;
-            set => _contentPair.Text = value;
-        }
-
-        [NotMapped]
-        public List<MetadataValue>? MetadataObjs
-        {
-            get => _metadataPair.Values;
-            set => _metadataPair.Values = value;
-        }
-
-        [NotMapped]
-        public List<MetadataValue>? MetadataContentObjs
-        {
-            get => _contentPair.Values;
-            set => _contentPair.Values = value;
-        }
-
         [NotMapped]
         public OrderStatusEnum StatusEnumObj
         {
@@ -218,11 +196,8 @@ namespace GALREVAN.OrderService.Entities
     /// columns the product's Dapper upsert names.
     /// </summary>
     [Table("BaseOrderLineItems")]
-    public class BaseOrderLineItemEntity : OrderAuditEntity, ILineItem
+    public class BaseOrderLineItemEntity : OrderMetadataEntity, ILineItem
     {
-        private readonly MetadataText _contentPair = new();
-        private readonly MetadataText _metadataPair = new();
-
         [Key]
         public Guid LineItemId { get; set; }
         public Guid OrderId { get; set; }
@@ -254,32 +229,6 @@ namespace GALREVAN.OrderService.Entities
         public DateTime? RecordedAt { get; set; }
         public DateTime? DueAtDateOnly { get; set; }
         public string? Notes { get; set; }
-
-        public string? Metadata
-        {
-            get => _metadataPair.Text;
-            set => _metadataPair.Text = value;
-        }
-
-        public string? MetadataContent
-        {
-            get => _contentPair.Text;
-            set => _contentPair.Text = value;
-        }
-
-        [NotMapped]
-        public List<MetadataValue>? MetadataObjs
-        {
-            get => _metadataPair.Values;
-            set => _metadataPair.Values = value;
-        }
-
-        [NotMapped]
-        public List<MetadataValue>? MetadataContentObjs
-        {
-            get => _contentPair.Values;
-            set => _contentPair.Values = value;
-        }
 
         /// <summary>Status as the enum.</summary>
         [NotMapped]
