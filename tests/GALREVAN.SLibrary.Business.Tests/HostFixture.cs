@@ -67,6 +67,34 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         return answer!["message"]!.ToString();
     }
 
+    /// <summary>How long a wait for a background job lasts: long enough for a loaded machine (a wait ends as soon as the effect is there).</summary>
+    public static readonly TimeSpan JobWait = TimeSpan.FromMinutes(2);
+
+    /// <summary>Asks again until the answer satisfies done or the wait runs out (background jobs run on the host's Hangfire server).</summary>
+    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> probe, Func<T, bool> done)
+    {
+        var until = DateTime.UtcNow + JobWait;
+        while (true)
+        {
+            var value = await probe();
+            if (done(value) || DateTime.UtcNow > until) return value;
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>Waits until the host's Hangfire server has had no job enqueued or running for 100 ms; fails the test when the wait runs out.</summary>
+    public static async Task JobsIdleAsync()
+    {
+        var until = DateTime.UtcNow + JobWait;
+        for (var idle = 0; idle < 2;)
+        {
+            var statistics = Hangfire.JobStorage.Current.GetMonitoringApi().GetStatistics();
+            idle = statistics.Enqueued + statistics.Processing == 0 ? idle + 1 : 0;
+            if (idle == 0 && DateTime.UtcNow > until) Assert.Fail($"Background jobs still enqueued or running after {JobWait}.");
+            await Task.Delay(100);
+        }
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);

@@ -41,18 +41,6 @@ internal static class CatalogueHelpers
             }
         });
 
-    /// <summary>Asks again until the answer satisfies done (background jobs run on the host's Hangfire server).</summary>
-    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> probe, Func<T, bool> done, int seconds = 15)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            var value = await probe();
-            if (done(value) || DateTime.UtcNow > until) return value;
-            await Task.Delay(100);
-        }
-    }
-
     /// <summary>The audit lines (ILoggingService writes through ILogger) written from now on.</summary>
     public static AuditLog CaptureAudit(this HostFixture host)
     {

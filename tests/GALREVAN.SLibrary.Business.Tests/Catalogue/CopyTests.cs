@@ -42,7 +42,7 @@ public class CopyTests : IClassFixture<HostFixture>
         Assert.Equal(" CPA0007,CPA0008;", holdings);
 
         // The record listing's warehouse summary (search engine on) counts the indexed copies per warehouse.
-        var summary = await CatalogueHelpers.EventuallyAsync(async () =>
+        var summary = await HostFixture.EventuallyAsync(async () =>
         {
             using var scope = _host.Scope();
             var summaries = await scope.ServiceProvider.GetRequiredService<ILibrarySearchService>().GetCatalogWarehouseSummaryAsync(_host.ApplicationId, new[] { recordId });
@@ -63,11 +63,11 @@ public class CopyTests : IClassFixture<HostFixture>
         await _host.CopiesAsync(client, first, warehouse, "CPB", 1, 2);
         await _host.CopiesAsync(client, second, warehouse, "CPC", 1, 1);
 
-        var byCode = await CatalogueHelpers.EventuallyAsync(() => SearchAsync(client, new { code = "CPB0002" }),
+        var byCode = await HostFixture.EventuallyAsync(() => SearchAsync(client, new { code = "CPB0002" }),
             x => x["Content"]!.Any());
         Assert.Equal("CPB0002", byCode["Content"]!.Single()["Code"]!.ToString());
 
-        var byRecord = await CatalogueHelpers.EventuallyAsync(() => SearchAsync(client, new { parentId = first }),
+        var byRecord = await HostFixture.EventuallyAsync(() => SearchAsync(client, new { parentId = first }),
             x => x["Content"]!.Count() >= 2);
         Assert.Equal(new[] { "CPB0001", "CPB0002" }, byRecord["Content"]!.Select(x => x["Code"]!.ToString()).OrderBy(x => x));
 
@@ -83,7 +83,7 @@ public class CopyTests : IClassFixture<HostFixture>
 
         var copyId = (Guid)byCode["Content"]!.Single()["Id"]!;
         await _host.OkAsync(client, "IVariantService", "Delete", new { applicationId = App, ids = new[] { copyId } });
-        var afterDelete = await CatalogueHelpers.EventuallyAsync(() => SearchAsync(client, new { code = "CPB0002" }),
+        var afterDelete = await HostFixture.EventuallyAsync(() => SearchAsync(client, new { code = "CPB0002" }),
             x => !x["Content"]!.Any());
         Assert.Empty(afterDelete["Content"]!);
     }
@@ -106,7 +106,7 @@ public class CopyTests : IClassFixture<HostFixture>
         });
         Assert.Equal(3, (int)started["Total"]!);
 
-        var batch = await CatalogueHelpers.EventuallyAsync(
+        var batch = await HostFixture.EventuallyAsync(
             () => _host.OkAsync(client, "IVariantBatchService", "GetBatch", new { applicationId = App, batchId = (Guid)started["Id"]! }),
             x => x["Status"]!.ToString() is "Completed" or "Failed" or "CompletedWithError");
         Assert.Equal("Completed", batch["Status"]!.ToString());
@@ -134,7 +134,7 @@ public class CopyTests : IClassFixture<HostFixture>
         });
         Assert.Empty(queued);
 
-        var moved = await CatalogueHelpers.EventuallyAsync(() => IssuesAsync(issues), x => x.All(i => i.ParentId != recordId));
+        var moved = await HostFixture.EventuallyAsync(() => IssuesAsync(issues), x => x.All(i => i.ParentId != recordId));
         var copy = await _host.OkAsync(client, "IVariantService", "FindByCode", new { applicationId = App, code = "CPS01" });
         Assert.Equal(recordId, (Guid)copy["ParentId"]!);
         Assert.All(moved, x => Assert.Equal((Guid)copy["Id"]!, x.ParentId));
@@ -184,7 +184,7 @@ public class CopyTests : IClassFixture<HostFixture>
             }
         }));
 
-        var stored = await CatalogueHelpers.EventuallyAsync(() => SearchAsync(client, new { parentId = recordId }), x => x["Content"]!.Any());
+        var stored = await HostFixture.EventuallyAsync(() => SearchAsync(client, new { parentId = recordId }), x => x["Content"]!.Any());
         Assert.Equal("CPR0010", stored["Content"]!.Single()["Code"]!.ToString());
     }
 

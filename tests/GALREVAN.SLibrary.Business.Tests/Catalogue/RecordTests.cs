@@ -52,13 +52,13 @@ public class RecordTests : IClassFixture<HostFixture>
         var client = await _host.ClientForAsync();
         var id = (Guid)(await _host.RecordAsync(client, "RC2-REC", "Indexed record"))["Id"]!;
 
-        var found = await CatalogueHelpers.EventuallyAsync(() => SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count > 0);
+        var found = await HostFixture.EventuallyAsync(() => SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count > 0);
         Assert.Equal("RC2-REC", found.Single());
         Assert.Single(await SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC", CreatedOnDateFrom = DateTime.UtcNow.AddDays(-1) }));
         Assert.Empty(await SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC", CreatedOnDateFrom = DateTime.UtcNow.AddDays(1) }));
 
         await _host.OkAsync(client, "IFilenetRecordService", "Delete", new { applicationId = App, ids = new[] { id } });
-        var gone = await CatalogueHelpers.EventuallyAsync(() => SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count == 0);
+        var gone = await HostFixture.EventuallyAsync(() => SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count == 0);
         Assert.Empty(gone);
     }
 

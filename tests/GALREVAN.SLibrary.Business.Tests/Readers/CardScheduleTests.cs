@@ -28,7 +28,7 @@ public class CardScheduleTests : IClassFixture<HostFixture>
 
         Trigger($"user-card-auto-renew-{desk.App}");
 
-        var card = await ReaderDesk.EventuallyAsync(() => desk.CardAsync(renewed), x => DateOf(x) != expired);
+        var card = await HostFixture.EventuallyAsync(() => desk.CardAsync(renewed), x => DateOf(x) != expired);
         Assert.Equal(Today.AddMonths(12), DateOf(card));
         Assert.Equal(Today.ToString("yyyy-MM-dd 00:00:00"), ReaderDesk.Meta(card, "RenewalDate"));
         var history = Assert.Single(JArray.Parse(ReaderDesk.Meta(card, "HistoryLimitDetails")!));
@@ -37,7 +37,7 @@ public class CardScheduleTests : IClassFixture<HostFixture>
         var document = Assert.Single(await desk.IndexedCardsAsync("AR-RENEW-1"));
         Assert.Equal(Today.AddMonths(12), ((DateTime)document["AdditionProperties"]!["ExpiryDate"]!).Date);
 
-        await ReaderDesk.JobsIdleAsync();
+        await HostFixture.JobsIdleAsync();
         Assert.Equal(expired, DateOf(await desk.CardAsync(notAuto)));
         Assert.Equal(Today.AddDays(5), DateOf(await desk.CardAsync(current)));
     }
@@ -52,7 +52,7 @@ public class CardScheduleTests : IClassFixture<HostFixture>
         var unknownType = await SaveAsync(desk, "AR-UNKNOWN-1", expired, true, Guid.NewGuid());
 
         Trigger($"user-card-auto-renew-{desk.App}");
-        await ReaderDesk.JobsIdleAsync();
+        await HostFixture.JobsIdleAsync();
 
         foreach (var id in new[] { noDuration, zeroMonths, unknownType })
         {
@@ -72,9 +72,9 @@ public class CardScheduleTests : IClassFixture<HostFixture>
 
         Trigger($"user-card-status-{desk.App}");
 
-        var expired = await ReaderDesk.EventuallyAsync(() => desk.CardAsync(pastActive), x => (int?)x["CardStatus"] != 32);
+        var expired = await HostFixture.EventuallyAsync(() => desk.CardAsync(pastActive), x => (int?)x["CardStatus"] != 32);
         Assert.Equal(23, (int?)expired["CardStatus"]);
-        await ReaderDesk.JobsIdleAsync();
+        await HostFixture.JobsIdleAsync();
         Assert.Equal(32, (int?)(await desk.CardAsync(futureActive))["CardStatus"]);
         Assert.Equal(27, (int?)(await desk.CardAsync(pastLocked))["CardStatus"]);
     }

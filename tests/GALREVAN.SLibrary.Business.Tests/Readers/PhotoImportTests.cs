@@ -34,7 +34,7 @@ public class PhotoImportTests : IClassFixture<HostFixture>
         Assert.Equal(new[] { "PH-NONE-1.png:ReaderNotFound", "PH-OK-1.jpg:Valid", "notes.txt:UnsupportedExtension" }, Outcomes(validated["Details"]!));
 
         var jobId = Process(desk, batchId);
-        var batch = await ReaderDesk.EventuallyAsync(() => desk.OkAsync("IUserCardPhotoImportService", "Get", new { applicationId = desk.App, batchId }),
+        var batch = await HostFixture.EventuallyAsync(() => desk.OkAsync("IUserCardPhotoImportService", "Get", new { applicationId = desk.App, batchId }),
             x => (string?)x["Status"] is "Completed" or "CompletedWithError" or "Failed");
         Assert.Equal("CompletedWithError", (string?)batch["Status"]);
         Assert.Equal((3, 1, 2), Counts(batch));

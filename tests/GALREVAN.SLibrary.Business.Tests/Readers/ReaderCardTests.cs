@@ -115,7 +115,7 @@ public class ReaderCardTests : IClassFixture<HostFixture>
         Assert.Equal("R", (string?)document["Metadata"]!["FullNameInitial"]);
 
         await desk.OkAsync("IUserCardServices", "Delete", new { appId = desk.App, ids = new[] { id } });
-        Assert.Empty(await ReaderDesk.EventuallyAsync(() => desk.IndexedCardsAsync("IDX-0042"), x => x.Length == 0));
+        Assert.Empty(await HostFixture.EventuallyAsync(() => desk.IndexedCardsAsync("IDX-0042"), x => x.Length == 0));
     }
 
     [Fact]
@@ -149,11 +149,11 @@ public class ReaderCardTests : IClassFixture<HostFixture>
         var loan = await SaveLoanAsync(desk, "RC-NAME-1", "Old name");
         var otherLoan = await SaveLoanAsync(desk, "RC-NAME-2", "Someone else");
         // The copy runs in a background job after each save; the first save's job ends before the rename.
-        await ReaderDesk.JobsIdleAsync();
+        await HostFixture.JobsIdleAsync();
 
         await desk.SaveCardAsync(new { id, code = "RC-NAME-1", name = "New name" });
 
-        var renamed = await ReaderDesk.EventuallyAsync(() => FindOrderAsync(desk, loan), x => (string?)x["CustomerName"] == "New name");
+        var renamed = await HostFixture.EventuallyAsync(() => FindOrderAsync(desk, loan), x => (string?)x["CustomerName"] == "New name");
         Assert.Equal("New name", (string?)renamed["CustomerName"]);
         Assert.All(renamed["OrderFormEntities"]!.SelectMany(f => f["LineItemEntities"]!), line => Assert.Equal("New name", (string?)line["CustomerName"]));
         Assert.Equal("Someone else", (string?)(await FindOrderAsync(desk, otherLoan))["CustomerName"]);

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Hangfire;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
@@ -41,28 +40,6 @@ internal sealed class ReaderDesk
     public static string? Meta(JToken entity, string field) =>
         (string?)entity["MetadataContentObjs"]!.FirstOrDefault(m => string.Equals((string?)m["FieldName"], field, StringComparison.OrdinalIgnoreCase))?["FieldValues"];
 
-    /// <summary>Waits (up to 10 s) until the host's Hangfire server has had no job enqueued or running for 100 ms.</summary>
-    public static async Task JobsIdleAsync()
-    {
-        for (int i = 0, idle = 0; i < 100 && idle < 2; i++)
-        {
-            var statistics = JobStorage.Current.GetMonitoringApi().GetStatistics();
-            idle = statistics.Enqueued + statistics.Processing == 0 ? idle + 1 : 0;
-            await Task.Delay(100);
-        }
-    }
-
-    /// <summary>Waits (up to 10 s) for a background job's effect.</summary>
-    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        var value = await read();
-        for (var i = 0; i < 100 && !done(value); i++)
-        {
-            await Task.Delay(100);
-            value = await read();
-        }
-        return value;
-    }
 }
 
 /// <summary>Keeps the messages the audit log (the logging stand-in's ILogger) is told.</summary>

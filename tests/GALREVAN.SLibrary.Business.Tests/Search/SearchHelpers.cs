@@ -23,18 +23,6 @@ internal static class SearchHelpers
     public static async Task<JToken> OkAsync(this HostFixture host, string service, string method, object body) =>
         await host.OkAsync(await Clients.GetValue(host, h => h.ClientForAsync()), service, method, body);
 
-    /// <summary>Asks again until the answer satisfies done (indexing runs in the host's Hangfire jobs).</summary>
-    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> probe, Func<T, bool> done, int seconds = 15)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            var value = await probe();
-            if (done(value) || DateTime.UtcNow > until) return value;
-            await Task.Delay(100);
-        }
-    }
-
     /// <summary>ILibrarySearchService.FilterAsync(LibrarySearchDocumentQueryModel) through the host.</summary>
     public static Task<JToken> SearchAsync(this HostFixture host, object model) =>
         host.OkAsync("ILibrarySearchService", "Filter", new { model });

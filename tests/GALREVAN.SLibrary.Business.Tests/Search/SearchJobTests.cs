@@ -55,7 +55,7 @@ public class SearchJobTests : IClassFixture<HostFixture>
         await RecordAsync(app, "S1-0002", "Nhập môn mạng máy tính");
         await _host.OkAsync("IUserCardServices", "Save", new { appId = app, model = new { code = "SJC0001", name = "Le Van Cuong" } });
 
-        var records = await EventuallyAsync(
+        var records = await HostFixture.EventuallyAsync(
             () => _host.SearchAsync(new { applicationId = app, objectType = "filenet-record", filters = Filter("Name", "Contains", "cơ sở") }),
             page => (int)page["TotalRecords"]! == 1);
         Assert.Equal(["S1-0001"], Codes(records));
@@ -64,7 +64,7 @@ public class SearchJobTests : IClassFixture<HostFixture>
         Assert.Equal(["SJC0001"], Codes(cards));
 
         // The platform's forms, which the library search overrides: without an object type every index of the application.
-        var all = await EventuallyAsync(() => _host.OkAsync("ISearchService", "Search", new { model = new { applicationId = app } }),
+        var all = await HostFixture.EventuallyAsync(() => _host.OkAsync("ISearchService", "Search", new { model = new { applicationId = app } }),
             page => (int)page["TotalRecords"]! == 3);
         Assert.Equal(["S1-0001", "S1-0002", "SJC0001"], Codes(all));
         var titled = await _host.OkAsync("ISearchService", "Filter", new { model = new { applicationId = app, objectType = "filenet-record", title = "mạng" } });
@@ -87,7 +87,7 @@ public class SearchJobTests : IClassFixture<HostFixture>
             applicationId = app, type = "variant",
             property = new Dictionary<string, string> { ["ParentId"] = recordId.ToString(), ["GroupNames"] = "[\"952b\"]" }
         };
-        var documents = await EventuallyAsync(() => _host.OkAsync("ILibrarySearchService", "FilterSearchDocument", new { applicationId = app, query }),
+        var documents = await HostFixture.EventuallyAsync(() => _host.OkAsync("ILibrarySearchService", "FilterSearchDocument", new { applicationId = app, query }),
             page => (int)page["TotalRecords"]! == 3);
         Assert.Equal(3, (int)documents["TotalRecords"]!);
         Assert.Equal(2, (int)documents["ExtraData"]!["952b"]![w1]!);
@@ -139,13 +139,13 @@ public class SearchJobTests : IClassFixture<HostFixture>
         var copyId = (Guid)(await CopyAsync(app, recordId, "S3V0001", Guid.NewGuid().ToString()))["Id"]!;
         // The indexing jobs run in the background: wait on the index itself, so no summary is
         // computed (and cached) while a write is still on its way.
-        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "variant" }), found => (int)found["TotalRecords"]! == 1);
-        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "filenet-record" }), found => (int)found["TotalRecords"]! == 2);
+        await HostFixture.EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "variant" }), found => (int)found["TotalRecords"]! == 1);
+        await HostFixture.EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "filenet-record" }), found => (int)found["TotalRecords"]! == 2);
         var indexed = await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app });
         Assert.Equal(2, (int)indexed["Catalog"]!["TotalRecords"]!);
         Assert.Equal(1, (int)indexed["Variant"]!["TotalRecords"]!);
         await _host.OkAsync("IFilenetRecordService", "Delete", new { applicationId = app, ids = new[] { otherId } });
-        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "filenet-record" }), found => (int)found["TotalRecords"]! == 1);
+        await HostFixture.EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "filenet-record" }), found => (int)found["TotalRecords"]! == 1);
         var unindexed = await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app });
         Assert.Equal(1, (int)unindexed["Catalog"]!["TotalRecords"]!);
         // The platform's delete without an object type looks in every index of the application.
@@ -161,7 +161,7 @@ public class SearchJobTests : IClassFixture<HostFixture>
         Assert.Equal(1, (int)saved["UserCard"]!["ActiveCards"]!);
 
         await _host.OkAsync("IUserCardServices", "Delete", new { appId = app, ids = new[] { (Guid)card["Id"]! } });
-        await EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "user-card" }), found => (int)found["TotalRecords"]! == 0);
+        await HostFixture.EventuallyAsync(() => _host.SearchAsync(new { applicationId = app, objectType = "user-card" }), found => (int)found["TotalRecords"]! == 0);
         var deleted = await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app });
         Assert.Equal(0, (int)deleted["UserCard"]!["ActiveCards"]!);
     }
@@ -186,7 +186,7 @@ public class SearchJobTests : IClassFixture<HostFixture>
         }
         await CheckInAsync(app, DateTime.Now);
 
-        var summary = await EventuallyAsync(() => _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app, forceRefresh = true }),
+        var summary = await HostFixture.EventuallyAsync(() => _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app, forceRefresh = true }),
             s => (int)s["Catalog"]!["TotalRecords"]! == 1 && (int)s["Variant"]!["TotalRecords"]! == 2);
         var counted = Assert.Single(summary["Variant"]!["Libraries"]!);
         Assert.Equal(library, (Guid)counted["LibraryId"]!);
@@ -224,7 +224,7 @@ public class SearchJobTests : IClassFixture<HostFixture>
         foreach (var (code, warehouse, status) in new[] { ("S5V0001", w1, 0), ("S5V0002", w1, 1), ("S5V0003", w2, 0) })
             copies.Add((Guid)(await CopyAsync(app, recordId, code, warehouse, status))["Id"]!);
 
-        var summary = await EventuallyAsync(
+        var summary = await HostFixture.EventuallyAsync(
             () => _host.OkAsync("ILibrarySearchService", "GetCatalogWarehouseSummary", new { applicationId = app, catalogIds = new[] { recordId } }),
             s => s[recordId.ToString()]!.Sum(w => (int)w["TotalCount"]!) == 3);
         var warehouses = summary[recordId.ToString()]!.ToDictionary(w => w["WarehouseId"]!.ToString());

@@ -123,7 +123,7 @@ public class StatisticsTests : IClassFixture<HostFixture>
 
         // The job queues the save of the date's month.
         await _host.OkAsync("IETLLibraryStatisticcService", "JobSave", new { applicationId = app, date = new DateTime(2024, 4, 15) });
-        var april = await EventuallyAsync(() => GetAsync(app, 4, 2024), s => s.Type != JTokenType.Null);
+        var april = await HostFixture.EventuallyAsync(() => GetAsync(app, 4, 2024), s => s.Type != JTokenType.Null);
         Assert.Equal(new Dictionary<string, int> { ["Sách"] = 1 }, Counts(april, "BooksCountObjs"));
         Assert.Equal(0, (int)april["RegisterIndividual"]!);
     }

@@ -240,7 +240,7 @@ public class SecurityJobTests : IClassFixture<HostFixture>
         await _host.SetParameterAsync(app, "MAXIMUM_INACTIVE_DAYS", "30");
 
         _host.Services.GetRequiredService<IRecurringJobManager>().Trigger($"inactive-account-scan-{app}");
-        for (var i = 0; i < 100 && (await _host.UserAsync(app, idleId)).IsActive != false; i++) await Task.Delay(100);
+        await HostFixture.EventuallyAsync(() => _host.UserAsync(app, idleId), u => u.IsActive == false);
 
         var idle = await _host.UserAsync(app, idleId);
         Assert.False(idle.IsActive);
