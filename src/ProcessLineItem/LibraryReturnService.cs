@@ -385,9 +385,12 @@ public class LibraryReturnService
         var sql = lines.Join(forms, line => line.OrderFormId, form => form.OrderFormId, (line, form) => new ReturnHistoryItem
         {
             OrderFormId = form.OrderFormId, OrderId = line.OrderId, LineItemId = line.LineItemId, ItemId = line.ItemId, Quantity = line.Quantity,
-            PartnerId = line.PartnerId, PartnersName = line.PartnersName, RecordedAt = line.RecordedAt, Status = line.Status, Notes = line.Notes
+            PartnerId = line.PartnerId, PartnersName = line.PartnersName, RecordedAt = line.RecordedAt, Status = line.Status, Notes = line.Notes,
+            BorrowNumber = form.OrderNumber, ReceiptSequence = form.Name, MetadataContent = line.MetadataContent
         }).OrderByDescending(x => x.RecordedAt ?? DateTime.MinValue).ThenBy(x => x.LineItemId);
-        return await Pagination<ReturnHistoryItem>.CreateAsync(sql, page, pageSize);
+        var result = await Pagination<ReturnHistoryItem>.CreateAsync(sql, page, pageSize);
+        foreach (var item in result.Content) item.ReadDates();
+        return result;
     }
 
     public async Task<Pagination<VariantCirculationHistoryItem>> GetVariantCirculationHistoryAsync(Guid appId, string barcode, int page = 1, int pageSize = 20)

@@ -157,11 +157,11 @@ public class ProcessLineItemsService : IProcessLineItemsService
         // Saving is awaited before returning, so the caller gets the changed line items only after
         // the loans, orders, cache and follow-up forms have been written. An exception raised in
         // those steps reaches the caller.
-        await Task.Run(async () => { await ProcessLineItemsSaveOrder(lineItems, requestModel, appId, actor); });
+        await Task.Run(async () => { await ProcessLineItemsSaveOrder(lineItems, lineItemResult.Cast<BaseOrderLineItemEntity>().ToList(), requestModel, appId, actor); });
         return lineItemResult;
     }
 
-    private async Task ProcessLineItemsSaveOrder(List<BaseOrderLineItemEntity> lineItems, CommandLineItemModel requestModel, Guid appId, RequestUser actor)
+    private async Task ProcessLineItemsSaveOrder(List<BaseOrderLineItemEntity> lineItems, List<BaseOrderLineItemEntity> processedLineItems, CommandLineItemModel requestModel, Guid appId, RequestUser actor)
     {
 
         // Line items are saved before order statuses are recomputed, because the per-order query
@@ -225,7 +225,7 @@ public class ProcessLineItemsService : IProcessLineItemsService
                 await afterSavedInterceptor.Intercept(order, actor);
             }
         }
-        await Task.Run(async () => { await ProcessLineItemPostStep(orders, lineItems, requestModel, appId, actor); });
+        await Task.Run(async () => { await ProcessLineItemPostStep(orders, processedLineItems, requestModel, appId, actor); });
     }
 
     private async Task ProcessLineItemPostStep(List<BaseOrderEntity> orders, List<BaseOrderLineItemEntity> lineItems, CommandLineItemModel requestModel, Guid appId, RequestUser actor)
@@ -285,34 +285,9 @@ public class ProcessLineItemsService : IProcessLineItemsService
                         CapturedPaymentTotal = orderFormBorrow.CapturedPaymentTotal,
                         MetaContentType = orderFormBorrow.MetaContentType
                     };
-                    // The same status filter as the first pass runs again here, this time on the
-                    // updated statuses, to decide which items are copied into the form.
+                    // Each line the command processed is copied into the form.
                     foreach (var item in lineItems.Where(x => x.OrderId == order.Id))
                     {
-                        switch (requestModel.Command)
-                        {
-                            case "return":
-                                if (item.OrderStatusObj == LibraryLineItemStatusEnum.Completed.ToOrderStatusEnum()
-                                    || item.OrderStatusObj == LibraryLineItemStatusEnum.OutOfDate.ToOrderStatusEnum())
-                                {
-                                    continue;
-                                }
-                                break;
-                            case "cancel-return":
-                                if (item.OrderStatusObj == LibraryLineItemStatusEnum.InProgress.ToOrderStatusEnum())
-                                {
-                                    continue;
-                                }
-                                break;
-                            case "borrow-extend":
-                                if (item.OrderStatusObj == LibraryLineItemStatusEnum.Completed.ToOrderStatusEnum()
-                                    || item.OrderStatusObj == LibraryLineItemStatusEnum.OutOfDate.ToOrderStatusEnum())
-                                {
-                                    continue;
-                                }
-                                break;
-                        }
-
                         // Each copy gets a new LineItemId and points back through OrigLineItemId.
                         // A non-empty OrigLineItemId keeps copies out of the status queries above.
                         // MetadataContentObjs is assigned, not deep-copied, here.

@@ -14,7 +14,8 @@ namespace GALREVAN.OrderService.Entities
     /// from the text when first read, and once read (or set) it is what the text is made from,
     /// so a change made through either one is what gets saved. Text that does not parse as a
     /// list of fields reads as a null list and is kept as it is (setting a null list keeps the
-    /// text too).
+    /// text too). A JSON reader replaces a list rather than adding to the one parsed from the
+    /// text, so an entity read or bound with both gets each field once.
     /// </summary>
     public sealed class MetadataText
     {
@@ -96,7 +97,7 @@ namespace GALREVAN.OrderService.Entities
         }
 
         /// <summary>The parsed Metadata.</summary>
-        [NotMapped]
+        [NotMapped, JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<MetadataValue>? MetadataObjs
         {
             get => _metadataPair.Values;
@@ -104,7 +105,7 @@ namespace GALREVAN.OrderService.Entities
         }
 
         /// <summary>The parsed MetadataContent.</summary>
-        [NotMapped]
+        [NotMapped, JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<MetadataValue>? MetadataContentObjs
         {
             get => _contentPair.Values;
@@ -257,7 +258,7 @@ namespace GALREVAN.OrderService.Entities
             set => _contentPair.Text = value;
         }
 
-        [NotMapped]
+        [NotMapped, JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<MetadataValue>? MetadataContentObjs
         {
             get => _contentPair.Values;

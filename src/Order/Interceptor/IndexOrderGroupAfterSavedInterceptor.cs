@@ -38,7 +38,7 @@ public class IndexOrderGroupAfterSavedInterceptor : IOrderGroupAfterSavedInterce
     public async Task Intercept(BaseOrderEntity order, RequestUser actor)
     {
         // Enqueues and returns straight away, so indexing happens outside the save.
-        EnqueueJob(new Guid("7476732d-6c61-6e67-736f-6e0000000000"), order, actor);
+        EnqueueJob(order.ApplicationId, order, actor);
     }
 
     private void EnqueueJob(Guid applicationId,BaseOrderEntity? order,RequestUser actor)

@@ -26,8 +26,7 @@ public class IndexOrderGroupBeforeSaveInterceptor : IOrderGroupBeforeSaveInterce
     public int Order { get; set; }
     public async Task Intercept(BaseOrderEntity order, RequestUser actor)
     {
-        // The application id is fixed here rather than taken from the order or the actor.
-        EnqueueJob(Guid.Parse("7476732d-6c61-6e67-736f-6e0000000000"), order, actor);
+        EnqueueJob(order.ApplicationId, order, actor);
     }
         private void EnqueueJob(Guid applicationId, BaseOrderEntity order, RequestUser actor)
         {
@@ -50,7 +49,7 @@ public class IndexOrderGroupBeforeSaveInterceptor : IOrderGroupBeforeSaveInterce
             };
 
             var orderLineitemsRes =
-                await _orderLineItemRepository.GetAllAsync(Guid.Parse("7476732d-6c61-6e67-736f-6e0000000000"), option);
+                await _orderLineItemRepository.GetAllAsync(applicationId, option);
             foreach (var itemLineRes in orderLineitemsRes.Content)
             {
                 // Each line item is mapped to the search type before it is indexed.

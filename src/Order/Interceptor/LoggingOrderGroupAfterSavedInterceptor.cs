@@ -28,9 +28,8 @@ public class LoggingOrderGroupAfterSavedInterceptor: IOrderGroupAfterSavedInterc
             strConent = $"Mượn sách thành công, số phiếu: [{order.OrderNumber}], Mã ĐKCB: ";
         else strConent = $"Trả sách thành công, số phiếu: [{order.OrderNumber}], Mã ĐKCB: ";
         
-         // The event uses the local server time and the same fixed application id as the indexing
-         // job.
-         await _loggingService.TrackEventAsync(Guid.Parse("7476732d-6c61-6e67-736f-6e0000000000"),actor,"",
+         // The event uses the local server time and the saved order's application id.
+         await _loggingService.TrackEventAsync(order.ApplicationId,actor,"",
             ActionEvent.Create, "","",strConent,DateTime.Now);
     }
 }

@@ -13,23 +13,23 @@ public class CirculationJobTests : IClassFixture<HostFixture>
     public CirculationJobTests(HostFixture host) => _host = host;
 
     [Fact]
-    public async Task ReturnHistoryListsTheLinesOfReturnReceipts()
+    public async Task ReturnCommandWritesAReceiptOfItsLinesThatTheHistoryListsWithItsNumberAndDates()
     {
         var desk = await OrdersDesk.OpenAsync(_host);
-        var loan = (JObject)await desk.LendAsync("ORD12-1", DateTime.Today.AddDays(7), "ORD12-A");
-        var loanLine = OrdersDesk.Lines(loan).Single();
-        ((JArray)loan["OrderFormEntities"]!).Add(JObject.FromObject(new { Type = "return", Name = "1", LineItemEntities = new[]
-        {
-            new { ItemId = "ORD12-A", Quantity = 1.0, Status = OrdersDesk.Returned, OrigLineItemId = loanLine["LineItemId"] },
-        } }));
-        var saved = await desk.SaveOrderAsync(loan);
-        var receipt = saved["OrderFormEntities"]!.Single(f => (string?)f["Type"] == "return");
+        var due = DateTime.Today.AddDays(7);
+        var loan = await desk.LendAsync("ORD12-1", due, "ORD12-A", "ORD12-B");
 
+        await desk.CommandAsync("return", null, "ORD12-A", "ORD12-B");
+
+        var receipt = (await desk.FindOrderAsync(loan["Id"]!.ToString()))["OrderFormEntities"]!.Single(f => (string?)f["Type"] == "return");
+        Assert.Equal(new[] { "ORD12-A", "ORD12-B" }, receipt["LineItemEntities"]!.Select(l => (string?)l["ItemId"]).OrderBy(x => x));
         var history = await desk.OkAsync("LibraryReturnService", "GetHistoryAsync", new { appId = desk.App, customerId = (string?)null, page = 1, pageSize = 50 });
-
         var item = history["Content"]!.Single(x => (string?)x["ItemId"] == "ORD12-A");
         Assert.Equal(receipt["OrderFormId"]!.ToString(), item["OrderFormId"]!.ToString());
         Assert.Equal(OrdersDesk.Returned, (int)item["Status"]!);
+        Assert.Equal("ORD12-1/T1", (string?)item["ReceiptNumber"]);
+        Assert.Equal(due.ToString("yyyy-MM-dd"), (string?)item["DueOn"]);
+        Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), (string?)item["ReturnedOn"]);
     }
 
     [Fact]

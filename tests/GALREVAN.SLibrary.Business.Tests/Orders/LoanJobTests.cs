@@ -33,6 +33,7 @@ public class LoanJobTests : IClassFixture<HostFixture>
         Assert.Equal(new[] { "ORD1-A", "ORD1-B" }, lines.Select(l => (string?)l["ItemId"]));
         Assert.All(lines, l => Assert.Equal(OrdersDesk.OnLoan, (int)l["Status"]!));
         Assert.All(lines, l => Assert.Equal(due, DateTime.Parse(OrdersDesk.Meta(l, "customTermEndDate")!)));
+        Assert.All(lines, l => Assert.Single(l["MetadataContentObjs"]!, m => (string?)m["FieldName"] == "SortOrder"));
         Assert.Equal("reader-ord1", (string?)lines[0]["CustomerId"]);
 
         var listed = await desk.OkAsync("IOrderService", "GetAllAsync", new { applicationId = desk.App, queryModel = new { Type = "borrow", CustomerId = "reader-ord1" } });
@@ -159,21 +160,27 @@ public class LoanJobTests : IClassFixture<HostFixture>
         var loan = await desk.LendAsync("ORD7-1", DateTime.Today.AddDays(7), "ORD7-A");
         var draft = await desk.SaveOrderAsync(new { Type = "borrow", OrderNumber = "ORD7-2", Status = 0, OrderFormEntities = new[] { new { Type = "borrow", Name = "borrow" } } });
 
-        Assert.Single(audit.WithMessage("[ORD7-1]"));
+        Assert.Equal(desk.App, Assert.Single(audit.WithMessage("[ORD7-1]"))["ApplicationId"]);
         Assert.Empty(audit.WithMessage("[ORD7-2]"));
         Assert.NotNull(await IndexedOrderAsync(loan["Id"]!.ToString()));
         Assert.Null(await IndexedOrderAsync(draft["Id"]!.ToString(), TimeSpan.FromSeconds(1)));
+        var lines = await HostFixture.EventuallyAsync(() => desk.OkAsync("ILibrarySearchService", "FilterLineItem", new
+        {
+            applicationId = desk.App,
+            query = new { applicationId = desk.App, type = "lineitem-borrow", pageSize = 1000 }
+        }), x => x["Content"]!.Any(l => (string?)l["ItemId"] == "ORD7-A"));
+        Assert.Contains(lines["Content"]!, l => (string?)l["ItemId"] == "ORD7-A" && (string?)l["CustomerName"] == "Reader ORD7-1");
     }
 
-    /// <summary>The order's document in the search index (the interceptors index under their fixed application), once the queued job has run.</summary>
+    /// <summary>The order's document in the search index of the host's application, once the queued job has run.</summary>
     private async Task<SearchDocumentResponseModel?> IndexedOrderAsync(string id, TimeSpan? wait = null)
     {
-        var until = DateTime.UtcNow + (wait ?? TimeSpan.FromSeconds(15));
+        var until = DateTime.UtcNow + (wait ?? HostFixture.JobWait);
         while (true)
         {
             using var scope = _host.Scope();
             var search = scope.ServiceProvider.GetRequiredService<ISearchService>();
-            var found = await search.FilterAsync(new SearchDocumentQueryModel { ApplicationId = Guid.Parse("7476732d-6c61-6e67-736f-6e0000000000"), Id = Guid.Parse(id), ObjectType = "order-borrow", PageSize = 1 });
+            var found = await search.FilterAsync(new SearchDocumentQueryModel { ApplicationId = _host.ApplicationId, Id = Guid.Parse(id), ObjectType = "order-borrow", PageSize = 1 });
             var document = found?.Content?.FirstOrDefault();
             if (document != null || DateTime.UtcNow > until) return document;
             await Task.Delay(200);
@@ -204,6 +211,8 @@ public class LoanJobTests : IClassFixture<HostFixture>
         Assert.Equal(OrdersDesk.OnLoan, (int)lineB["Status"]!);
         Assert.Null(OrdersDesk.Meta(lineB, "NgayTra"));
         Assert.Equal(OrdersDesk.PartiallyShipped, (int)reopened["Status"]!);
+        Assert.Equal(new[] { "ORD11-A", "ORD11-B" }, OrdersDesk.Lines(reopened, "return").Select(l => (string?)l["ItemId"]).OrderBy(x => x));
+        Assert.Equal("ORD11-B", (string?)OrdersDesk.Lines(reopened, "cancel-return").Single()["ItemId"]);
     }
 
     [Fact]

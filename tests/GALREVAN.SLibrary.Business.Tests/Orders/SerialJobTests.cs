@@ -32,6 +32,7 @@ public class SerialJobTests : IClassFixture<HostFixture>
         var nodes = await desk.OkAsync("INodeService", "ListAllAsync", new { applicationId = desk.App, query = new { Type = "serial-issue" } });
         var node = nodes.Single(n => (string?)n["ObjectId"] == catalog);
         Assert.Equal("Bao Nhan Dan - So 1", (string?)node["Name"]);
+        Assert.Equal(order["Id"]!.ToString(), (string?)node["MetadataContentObj"]!.Single(m => (string?)m["FieldName"] == "OrderId")["FieldValues"]);
         var listed = await desk.OkAsync("ISerialOrderService", "GetSerialOrders", new { applicationId = desk.App, filterModel = new { Keyword = "ORD8-1" } });
         Assert.Equal(order["Id"]!.ToString(), listed["Content"]!.Single()["Id"]!.ToString());
     }
@@ -53,6 +54,7 @@ public class SerialJobTests : IClassFixture<HostFixture>
         Assert.StartsWith("Trạng thái xử lý kỳ phát hành không hợp lệ.", stillExpected);
         Assert.All(done["Predictions"]!, i => Assert.Equal(Arrived, (int)i["Status"]!));
         Assert.Equal("Không có kỳ phát hành nào đang chờ xử lý.", nothingLeft);
+        Assert.Equal("Serial subscription was not found.", await desk.FailAsync("ISerialOrderService", "GetSerialOrderById", new { applicationId = desk.App, id = Guid.NewGuid() }));
     }
 
     [Fact]

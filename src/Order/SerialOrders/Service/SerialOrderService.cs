@@ -117,7 +117,7 @@ public sealed class SerialOrderService : ISerialOrderService
 
         // FindAsync can return any order type, so other types are reported as not found rather
         // than read as serial subscriptions.
-        if (!string.Equals(orderGroup.Type, "serial-subscription", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(orderGroup?.Type, "serial-subscription", StringComparison.OrdinalIgnoreCase))
         {
             throw new KeyNotFoundException("Serial subscription was not found.");
         }
@@ -193,7 +193,7 @@ public sealed class SerialOrderService : ISerialOrderService
             (OrderId)requestModel.OrderId,
             true);
 
-        if (!string.Equals(orderGroup.Type, "serial-subscription", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(orderGroup?.Type, "serial-subscription", StringComparison.OrdinalIgnoreCase))
         {
             throw new KeyNotFoundException("Serial subscription was not found.");
         }
@@ -288,7 +288,7 @@ public sealed class SerialOrderService : ISerialOrderService
         MetadataFieldHelper.UpdateOrInsertMetadata(issueNode.MetadataContentObj, "TypeNewspaper", serialResponse.CatalogName, MetafieldTypeEnum.Text);
         MetadataFieldHelper.UpdateOrInsertMetadata(issueNode.MetadataContentObj, "TypeNewspaperId", serialResponse.CatalogId, MetafieldTypeEnum.Text);
         MetadataFieldHelper.UpdateOrInsertMetadata(issueNode.MetadataContentObj, "LineItemId", orderLineItem.LineItemId.ToString(), MetafieldTypeEnum.Text);
-        MetadataFieldHelper.UpdateOrInsertMetadata(issueNode.MetadataContentObj, "OrderId", serialResponse.CatalogName, MetafieldTypeEnum.Text);
+        MetadataFieldHelper.UpdateOrInsertMetadata(issueNode.MetadataContentObj, "OrderId", serialResponse.Id.ToString(), MetafieldTypeEnum.Text);
         MetadataFieldHelper.UpdateOrInsertMetadata(issueNode.MetadataContentObj, "ReceiveQuantity", orderLineItem.Quantity.ToString(), MetafieldTypeEnum.Text);
         MetadataFieldHelper.UpdateOrInsertMetadata(issueNode.MetadataContentObj, "OrderName", serialResponse.CatalogName, MetafieldTypeEnum.Text);
 
