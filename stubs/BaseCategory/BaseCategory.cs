@@ -1,10 +1,12 @@
-// Stand-in for the GALREVAN BaseCategory platform module (not the real one): categories (reader types, archive types …) with metadata, stored in [dbo].[BaseCategories].
+// Stand-in for the GALREVAN BaseCategory platform module (not the real one): categories (reader types, archive types …) with metadata, stored in [dbo].[BaseCategories], and their save with its URL hook.
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Text.Json;
 using GALREVAN.BaseCategory.Business.Categories;
 using GALREVAN.BaseCategory.DB;
 using GALREVAN.Framework.Entities.Assets.Categories;
+using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Entities.Metadata;
+using GALREVAN.UrlMng.Business;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -57,6 +59,9 @@ namespace GALREVAN.BaseCategory.Business
 
         /// <summary>The application's categories of that type that are not deleted, by sort order and code.</summary>
         Task<IEnumerable<BaseCategoryEntity>> ListAllAsync(Guid applicationId, string type);
+
+        /// <summary>Stores the category (a new one when its Id is empty or not stored), then the URL that IUrlGenerator&lt;BaseCategoryEntity&gt; gives it.</summary>
+        Task<BaseCategoryEntity> SaveAsync(Guid applicationId, BaseCategoryEntity category, RequestUser actor);
     }
 
     public static class BaseCategoryServiceCollectionExtensions
@@ -76,8 +81,15 @@ namespace GALREVAN.BaseCategory.Business.Categories
     public class BaseCategoryService : GALREVAN.BaseCategory.Business.IBaseCategoryService
     {
         private readonly BaseCategoryDbContext _dbContext;
+        private readonly IUrlGenerator<BaseCategoryEntity> _urlGenerator;
+        private readonly IUrlMngService _urlMngService;
 
-        public BaseCategoryService(BaseCategoryDbContext dbContext) => _dbContext = dbContext;
+        public BaseCategoryService(BaseCategoryDbContext dbContext, IUrlGenerator<BaseCategoryEntity> urlGenerator, IUrlMngService urlMngService)
+        {
+            _dbContext = dbContext;
+            _urlGenerator = urlGenerator;
+            _urlMngService = urlMngService;
+        }
 
         public async Task<BaseCategoryEntity?> FindAsync(Guid applicationId, string type, Guid id)
         {
@@ -95,6 +107,29 @@ namespace GALREVAN.BaseCategory.Business.Categories
                 .OrderBy(x => x.SortOrder).ThenBy(x => x.Code)
                 .ToListAsync();
             return categories.Select(Unpack).ToList();
+        }
+
+        public async Task<BaseCategoryEntity> SaveAsync(Guid applicationId, BaseCategoryEntity category, RequestUser actor)
+        {
+            var stored = await _dbContext.BaseCategories.AsNoTracking().FirstOrDefaultAsync(x => x.Id == category.Id && x.ApplicationId == applicationId);
+            category.ApplicationId = applicationId;
+            if (stored == null)
+            {
+                if (category.Id == Guid.Empty) category.Id = Guid.NewGuid();
+                category.CreateTracking(actor.UserId);
+                _dbContext.BaseCategories.Add(category);
+            }
+            else
+            {
+                (category.CreatedByUserId, category.CreatedOnDate) = (stored.CreatedByUserId, stored.CreatedOnDate);
+                category.UpdateTracking(actor.UserId);
+                _dbContext.BaseCategories.Update(category);
+            }
+            await _dbContext.SaveChangesAsync();
+
+            // The after-saved URL hook, as the node and collection saves run theirs.
+            await new BaseUrlInterceptor<BaseCategoryEntity>(_urlGenerator, _urlMngService).Intercept(applicationId, stored == null ? null! : Unpack(stored), category, actor);
+            return category;
         }
 
         private static BaseCategoryEntity Unpack(BaseCategoryEntity category)

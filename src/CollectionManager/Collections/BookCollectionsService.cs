@@ -103,6 +103,7 @@ public sealed class BookCollectionsService(
     ValidateActor(actor);
 
     var existingEntity = await repository.FindAsync(applicationId, id);
+    var storedEntity = existingEntity?.Clone();
     // Update doubles as create: an unknown id yields a fresh entity that keeps the caller's id
     // instead of a new one.
     var entity = existingEntity ?? new CollectionEntity
@@ -127,9 +128,9 @@ public sealed class BookCollectionsService(
     var updateEntity = existingEntity;
     if (bookCollectionAfterSavedInterceptor != null)
     {
-      // The hook gets the entity as mapped before saving and the entity the repository returned
-      // after saving.
-      await bookCollectionAfterSavedInterceptor.Intercept(applicationId, entity, updateEntity, actor);
+      // The hook gets the entity as it was stored before the change (null for a new one) and the
+      // entity the repository returned after saving.
+      await bookCollectionAfterSavedInterceptor.Intercept(applicationId, storedEntity, updateEntity, actor);
     }
 
     logger.LogInformation(

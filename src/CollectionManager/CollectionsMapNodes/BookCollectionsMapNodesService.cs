@@ -123,9 +123,8 @@ namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes
                     continue;
                 }
 
-                // The two boolean arguments are passed as false. Their meaning is defined by
-                // INodeService.
-                await _nodeService.SaveAsync(applicationId, node, false, false, actor);
+                // Saved through the filenet record service, which also reindexes the record.
+                await _filenetRecordService.SaveAsync(applicationId, node, actor);
                 processedNodeIds.Add(nodeId);
             }
 
@@ -181,8 +180,6 @@ namespace GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes
                     continue;
                 }
 
-                // Removal saves through the filenet record service, whereas adding saves through
-                // the node service.
                 await _filenetRecordService.SaveAsync(applicationId, node, actor);
                 processedNodeIds.Add(nodeId);
             }

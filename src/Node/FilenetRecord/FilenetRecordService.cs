@@ -271,9 +271,10 @@ namespace GALREVAN.SLibrary.Business.Node.FilenetRecord
 
         private async Task<NodeEntity> BuildNodeAsync(Guid applicationId, FilenetRecordRequestModel model, RequestUser actor)
         {
-            // The same list becomes both MetadataObj and MetadataContentObj, and the title is
-            // built from it.
+            // The same list becomes both MetadataObj and MetadataContentObj; the catalogue fields
+            // are applied to it and the title is built from it.
             var metadata = model.MetadataContentObj ?? new List<MetaField>();
+            ApplyCatalogRecord(metadata, model);
             var title = BuildTitle(metadata);
 
             var node = new NodeEntity

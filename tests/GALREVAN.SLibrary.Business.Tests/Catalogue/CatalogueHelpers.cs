@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using GALREVAN.SLibrary.Business.Node.FilenetRecord.Models;
+using GALREVAN.SLibrary.Business.SearchServices;
 using GALREVAN.SWarehouse.DB;
 using GALREVAN.SWarehouse.Entities;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,6 +30,16 @@ internal static class CatalogueHelpers
             applicationId = host.ApplicationId,
             model = new { code, metadataContentObj = new object[] { new { fieldName = "245a", fieldValues = title } }.Concat(moreFields).ToArray() }
         });
+
+    /// <summary>The codes of the records the record search finds (the search FilenetRecordService runs when the search engine is on, UseSearchEngine).</summary>
+    public static async Task<List<string?>> SearchRecordsAsync(this HostFixture host, FilenetRecordQueryModel query)
+    {
+        using var scope = host.Scope();
+        query.ApplicationId = host.ApplicationId;
+        query.ObjectType = "filenet-record";
+        var result = await scope.ServiceProvider.GetRequiredService<ILibrarySearchService>().FilterAsync(query);
+        return result.Content.Select(x => x.Code).ToList();
+    }
 
     /// <summary>Copies of a record created through IVariantService.Create (codes prefix + 4 digits from numberNext).</summary>
     public static async Task<JArray> CopiesAsync(this HostFixture host, HttpClient client, Guid recordId, Guid warehouseId, string prefix, int numberNext, int count) =>

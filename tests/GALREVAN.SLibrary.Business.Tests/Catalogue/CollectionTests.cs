@@ -1,6 +1,6 @@
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.Framework.Entities.Assets.Categories;
 using GALREVAN.SLibrary.Business.CollectionManager.CollectionsMapNodes;
+using GALREVAN.SLibrary.Business.Node.FilenetRecord.Models;
 using GALREVAN.UrlMng.Business;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -36,6 +36,7 @@ public class CollectionTests : IClassFixture<HostFixture>
         var updated = await _host.OkAsync(client, "IBookCollectionsService", "Update",
             new { applicationId = App, id, request = new { code = "CL1", name = "Sách cổ", type = "2", sortOrder = 3 } });
         Assert.Equal(3, (int)updated["SortOrder"]!);
+        Assert.Contains(System.Text.Json.JsonSerializer.Serialize("Sách quý hiếm"), audit.Lines.Single(x => x.Contains("Cập nhật bộ sưu tập sách Sách cổ thành công: CL1")));
         Assert.Equal("/thu-vien/sach-co.html", await UrlAsync("CollectionEntity", id));
         var listed = await _host.OkAsync(client, "IBookCollectionsService", "Filter", new { applicationId = App, queryModel = new { code = "CL1" } });
         Assert.Equal("Sách cổ", listed["Content"]!.Single()["Name"]!.ToString());
@@ -52,6 +53,7 @@ public class CollectionTests : IClassFixture<HostFixture>
         var collectionId = (Guid)(await CreateAsync(client, "CL2", "Văn học"))["Id"]!;
         var recordId = (Guid)(await _host.RecordAsync(client, "CL2-REC", "Truyện Kiều"))["Id"]!;
         Assert.Equal("/thu-vien/cl2-rec.html", await UrlAsync("NodeTypeFilenetRecord", recordId));
+        await HostFixture.EventuallyAsync(() => _host.SearchRecordsAsync(new FilenetRecordQueryModel { Code = "CL2-REC" }), x => x.Count > 0);
 
         var added = await _host.OkAsync(client, "IBookCollectionsMapNodesService", "AddNodesToCollection",
             new { applicationId = App, collectionId, nodeIds = new[] { recordId, Guid.NewGuid() } });
@@ -67,6 +69,7 @@ public class CollectionTests : IClassFixture<HostFixture>
         var collection = await _host.OkAsync(client, "IBookCollectionsService", "Filter", new { applicationId = App, queryModel = new { code = "CL2" } });
         Assert.Equal(1, (int)collection["Content"]!.Single()["NumberOfItems"]!);
         Assert.Equal("/thu-vien/cl2/cl2-rec.html", await UrlAsync("NodeTypeFilenetRecord", recordId));
+        Assert.Equal(["CL2-REC"], await HostFixture.EventuallyAsync(() => _host.SearchRecordsAsync(new FilenetRecordQueryModel { RecordCollectionId = collectionId }), x => x.Count > 0));
 
         var secondId = (Guid)(await _host.RecordAsync(client, "CL2-REC2", "Lục Vân Tiên"))["Id"]!;
         await _host.OkAsync(client, "IBookCollectionsMapNodesService", "AddNodesToCollection",
@@ -95,9 +98,11 @@ public class CollectionTests : IClassFixture<HostFixture>
         Assert.Matches(@"^/thu-vien/tap-san-\d{6}\.html$", nodes.GenerateUri("NodeTypeFilenetRecordCollection", new NodeEntity { Type = "filenet-record-collection", Code = "Tập san" }));
         Assert.Equal("/folder-1.html", nodes.GenerateUri("NodeEntity", new NodeEntity { Type = "folder", Code = "folder-1" }));
 
-        var categories = scope.ServiceProvider.GetRequiredService<IUrlGenerator<BaseCategoryEntity>>();
-        Assert.Equal("/thu-vien/luu-tru.html", categories.GenerateUri("BaseCategoryEntity", new BaseCategoryEntity { Type = "filenet-archive-type", Code = "Lưu trữ" }));
-        Assert.Null(categories.GenerateUri("BaseCategoryEntity", new BaseCategoryEntity { Type = "reader-type", Code = "Lưu trữ" }));
+        var client = await _host.ClientForAsync();
+        var archiveType = await _host.OkAsync(client, "IBaseCategoryService", "Save", new { applicationId = App, category = new { type = "filenet-archive-type", code = "Sach Quy" } });
+        var readerType = await _host.OkAsync(client, "IBaseCategoryService", "Save", new { applicationId = App, category = new { type = "reader-type", code = "Sach Quy" } });
+        Assert.Equal("/thu-vien/sach-quy.html", await UrlAsync("BaseCategoryEntity", (Guid)archiveType["Id"]!));
+        Assert.Null(await UrlAsync("BaseCategoryEntity", (Guid)readerType["Id"]!));
     }
 
     [Fact]

@@ -16,21 +16,14 @@ public class RecordTests : IClassFixture<HostFixture>
 
     private object App => _host.ApplicationId;
 
-    /// <summary>The record search FilenetRecordService runs when the search engine is on (UseSearchEngine).</summary>
-    private async Task<List<string?>> SearchRecordsAsync(FilenetRecordQueryModel query)
-    {
-        using var scope = _host.Scope();
-        query.ApplicationId = _host.ApplicationId;
-        query.ObjectType = "filenet-record";
-        var result = await scope.ServiceProvider.GetRequiredService<ILibrarySearchService>().FilterAsync(query);
-        return result.Content.Select(x => x.Code).ToList();
-    }
-
     [Fact]
     public async Task RecordIsSavedReadListedAndDeleted()
     {
         var client = await _host.ClientForAsync();
-        var saved = await _host.RecordAsync(client, "RC1-REC", "Sông núi", new { fieldName = "100a", fieldValues = "Nguyễn Trãi" });
+        var saved = await _host.OkAsync(client, "IFilenetRecordService", "Save", new
+        {
+            applicationId = App, model = new { code = "RC1-REC", catalogRecord = new Dictionary<string, string> { ["245a"] = "Sông núi", ["100a"] = "Nguyễn Trãi" } }
+        });
         var id = (Guid)saved["Id"]!;
 
         var read = await _host.OkAsync(client, "IFilenetRecordService", "GetById", new { applicationId = App, id });
@@ -52,13 +45,13 @@ public class RecordTests : IClassFixture<HostFixture>
         var client = await _host.ClientForAsync();
         var id = (Guid)(await _host.RecordAsync(client, "RC2-REC", "Indexed record"))["Id"]!;
 
-        var found = await HostFixture.EventuallyAsync(() => SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count > 0);
+        var found = await HostFixture.EventuallyAsync(() => _host.SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count > 0);
         Assert.Equal("RC2-REC", found.Single());
-        Assert.Single(await SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC", CreatedOnDateFrom = DateTime.UtcNow.AddDays(-1) }));
-        Assert.Empty(await SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC", CreatedOnDateFrom = DateTime.UtcNow.AddDays(1) }));
+        Assert.Single(await _host.SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC", CreatedOnDateFrom = DateTime.UtcNow.AddDays(-1) }));
+        Assert.Empty(await _host.SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC", CreatedOnDateFrom = DateTime.UtcNow.AddDays(1) }));
 
         await _host.OkAsync(client, "IFilenetRecordService", "Delete", new { applicationId = App, ids = new[] { id } });
-        var gone = await HostFixture.EventuallyAsync(() => SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count == 0);
+        var gone = await HostFixture.EventuallyAsync(() => _host.SearchRecordsAsync(new FilenetRecordQueryModel { Code = "RC2-REC" }), x => x.Count == 0);
         Assert.Empty(gone);
     }
 
