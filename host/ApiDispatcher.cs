@@ -9,7 +9,8 @@ namespace GALREVAN.SLibrary.Host;
 /// <summary>
 /// Does what the platform's controllers do: POST /api/{service}/{method} resolves the registered
 /// service by its interface's name, binds the method's parameters by name from the JSON body,
-/// awaits the call and writes its result as JSON; an exception becomes a 400 with its message.
+/// awaits the call and writes its result as JSON (a stream as the list of what it yields); an
+/// exception becomes a 400 with its message.
 /// A RequestUser parameter is the signed-in user (from the token's claims); every service but the
 /// sign-in (SignInManager) needs a signed-in user.
 /// </summary>
@@ -87,6 +88,11 @@ public sealed class ApiDispatcher
                 var resultProperty = task.GetType().GetProperty("Result");
                 result = resultProperty != null && resultProperty.PropertyType.Name != "VoidTaskResult" ? resultProperty.GetValue(task) : null;
             }
+            // A stream (IAsyncEnumerable<T>) is written as the list of what it yields.
+            var stream = result?.GetType().GetInterfaces().FirstOrDefault(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IAsyncEnumerable<>));
+            if (stream != null)
+                result = await (Task<List<object?>>)typeof(ApiDispatcher).GetMethod(nameof(ToListAsync), BindingFlags.NonPublic | BindingFlags.Static)!
+                    .MakeGenericMethod(stream.GetGenericArguments()).Invoke(null, [result, context.RequestAborted])!;
             await WriteAsync(context, StatusCodes.Status200OK, result);
         }
         catch (Exception ex)
@@ -132,6 +138,13 @@ public sealed class ApiDispatcher
             if (value.ValueKind == System.Text.Json.JsonValueKind.Undefined) writer.WriteNull();
             else writer.WriteRawValue(value.GetRawText());
         }
+    }
+
+    private static async Task<List<object?>> ToListAsync<T>(IAsyncEnumerable<T> stream, CancellationToken cancellationToken)
+    {
+        var items = new List<object?>();
+        await foreach (var item in stream.WithCancellation(cancellationToken)) items.Add(item);
+        return items;
     }
 
     private static JToken? Find(JObject body, string name) =>

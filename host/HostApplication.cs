@@ -5,6 +5,7 @@ using GALREVAN.Framework.Constants.Constants;
 using GALREVAN.Identity.Business;
 using GALREVAN.Identity.Common;
 using GALREVAN.Identity.Models.UserModels;
+using GALREVAN.SLibrary.Business;
 using GALREVAN.SLibrary.Business.ResPartner.Synchronized;
 using GALREVAN.SLibrary.Business.ResPartner.UserCard;
 using GALREVAN.SLibrary.Business.SercurityServices.InactiveAccountMng;
@@ -71,6 +72,7 @@ public static class HostApplication
         jobs.AddOrUpdate<UserCardAutoRenewJob>($"user-card-auto-renew-{applicationId}", x => x.ExecuteAsync(applicationId), Cron.Daily());
         jobs.AddOrUpdate<IUpdateStatusService>($"user-card-status-{applicationId}", x => x.UpdateStatus(applicationId), Cron.Daily());
         jobs.AddOrUpdate<OverdueLineItemsJob>($"line-item-overdue-{applicationId}", x => x.RunAsync(applicationId), Cron.Daily());
+        jobs.AddOrUpdate<LibraryStatisticsJob>($"library-statistics-{applicationId}", x => x.Run(applicationId), Cron.Daily());
     }
 }
 
@@ -79,4 +81,10 @@ public class OverdueLineItemsJob(IStatusChangeLineItemsService service)
 {
     public Task RunAsync(Guid applicationId) =>
         service.PatchUpdateStatusLineItemAsync(applicationId, DateTime.Now, UserConstants.InternalSystemUserId, true);
+}
+
+/// <summary>The statistics job: it enqueues the save of the month of the day it runs on.</summary>
+public class LibraryStatisticsJob(IETLLibraryStatisticcService service)
+{
+    public void Run(Guid applicationId) => service.JobSaveAsync(applicationId, DateTime.Now);
 }

@@ -66,12 +66,12 @@ namespace GALREVAN.SLibrary.Business
 
         /// <summary>
         /// The month window runs from the first to the last calendar day, e.g. year 2024, month 2
-        /// gives 1 Feb to 29 Feb. Both bounds are midnight, so how the last day's later times are
-        /// treated depends on the query side.
+        /// gives 1 Feb 00:00 to the last instant of 29 Feb, so the queries' inclusive upper bound
+        /// takes the last day whole.
         /// </summary>
         private async Task<ETLLibraryStatisticc> GenerateStatistic(Guid applicationId, int month, int year){
             var fromDate = new DateTime(year,month,1);
-            var toDate = new DateTime(year,month,1).AddMonths(1).AddDays(-1);
+            var toDate = new DateTime(year,month,1).AddMonths(1).AddTicks(-1);
             // The daily borrower count uses today's date, not the requested month, so every month
             // generated in one run gets the same value.
             var borrowedForDay = await _orderService.GetAllAsync(applicationId, new BaseOrderQueryModel()

@@ -150,24 +150,25 @@ public class LibraryDashboardService : ILibraryDashboardService
             var tomorrow = today.AddDays(1);
             var nextMonth = monthStart.AddMonths(1);
 
+            // A check-out is recorded as a CheckedOut row of its own (its CheckInTime is the
+            // check-out time), so check-ins and visits count the CheckedIn rows only.
             result.TotalCheckInsToday = await _libraryDb.ReaderAttendanceLogs.AsNoTracking()
-                .Where(x => x.ApplicationId == applicationId && x.CheckInTime >= today && x.CheckInTime < tomorrow)
+                .Where(x => x.ApplicationId == applicationId && x.Status == ReaderAttendanceStatus.CheckedIn && x.CheckInTime >= today && x.CheckInTime < tomorrow)
                 .LongCountAsync();
 
             result.TotalCheckOutsToday = await _libraryDb.ReaderAttendanceLogs.AsNoTracking()
                 .Where(x => x.ApplicationId == applicationId && x.CheckOutTime.HasValue && x.CheckOutTime >= today && x.CheckOutTime < tomorrow)
                 .LongCountAsync();
 
-            // CurrentlyInLibrary only counts check-ins from today that are still in the CheckedIn
-            // status. Someone checked in since an earlier day is not counted.
-            result.CurrentlyInLibrary = await _libraryDb.ReaderAttendanceLogs.AsNoTracking()
-                .Where(x => x.ApplicationId == applicationId && x.Status == ReaderAttendanceStatus.CheckedIn && x.CheckInTime >= today && x.CheckInTime < tomorrow)
-                .LongCountAsync();
+            // A check-out closes a check-in of the same day and leaves that row CheckedIn, so the
+            // readers still in the library are today's check-ins less today's check-outs. Someone
+            // checked in since an earlier day is not counted.
+            result.CurrentlyInLibrary = result.TotalCheckInsToday - result.TotalCheckOutsToday;
 
             // The month window is [monthStart, monthStart + 1 month). For example, a monthStart of
             // Mar 1 runs up to, but not including, Apr 1.
             result.TotalVisitsThisMonth = await _libraryDb.ReaderAttendanceLogs.AsNoTracking()
-                .Where(x => x.ApplicationId == applicationId && x.CheckInTime >= monthStart && x.CheckInTime < nextMonth)
+                .Where(x => x.ApplicationId == applicationId && x.Status == ReaderAttendanceStatus.CheckedIn && x.CheckInTime >= monthStart && x.CheckInTime < nextMonth)
                 .LongCountAsync();
         }
         catch (Exception ex)

@@ -35,12 +35,12 @@ public class LibraryFeedbackService : FeedbackService, IFeedbackService
                 if (!string.IsNullOrEmpty(registerTime) && !string.IsNullOrEmpty(registerLocation))
                 {
                     // A single large page lists all of the creator's feedback matching this time
-                    // and location.
+                    // and location; a feedback that names no creator is saved under the actor.
                     var querry = new FeedbackQueryModel
                     {
                         CurrentPage = 1,
                         PageSize = 9999,
-                        CreatedByUserId = feedback.CreatedByUserId,
+                        CreatedByUserId = feedback.CreatedByUserId ?? actorId,
                         MetaDataQueries = new List<MetadataFilterQuery>
                         {
                             new MetadataFilterQuery

@@ -203,7 +203,7 @@ namespace GALREVAN.SLibrary.Business.SercurityServices.UserServiceOverride
             newUser.PasswordSalt = Utils.PasswordCreateSalt();
             // A profile-only account gets a random 10-character password that is hashed and not
             // returned. The user can log in only after the password is set some other way.
-            if (string.IsNullOrEmpty(newUser.Password))
+            if (!hasPassword)
             {
                 newUser.Password = Utils.PasswordGenerateHmac(Utils.PasswordRandomString(10), newUser.PasswordSalt);
             }

@@ -26,7 +26,7 @@ public class DashboardTests : IClassFixture<HostFixture>
         {
             var library = scope.ServiceProvider.GetRequiredService<SLibraryDbContext>();
             foreach (var t in new[] { month, month.AddMinutes(-1), next })
-                library.ReaderAttendanceLogs.Add(new ReaderAttendanceLog { Id = Guid.NewGuid(), ApplicationId = app, CardNumber = "DB-C", ReaderName = "R", CheckInTime = t, CreatedOnDate = t, Status = ReaderAttendanceStatus.CheckedOut, CheckOutTime = t.AddHours(1) });
+                library.ReaderAttendanceLogs.Add(new ReaderAttendanceLog { Id = Guid.NewGuid(), ApplicationId = app, CardNumber = "DB-C", ReaderName = "R", CheckInTime = t, CreatedOnDate = t, Status = ReaderAttendanceStatus.CheckedIn });
             await library.SaveChangesAsync();
             var contacts = scope.ServiceProvider.GetRequiredService<BaseServiceDbContext>();
             foreach (var (t, deleted) in new[] { (month.AddDays(1), false), (month.AddDays(-1), false), (month.AddDays(2), true), (next, false) })
@@ -39,6 +39,18 @@ public class DashboardTests : IClassFixture<HostFixture>
         Assert.Equal(2, (int)summary["Catalog"]!["NewRecordsThisMonth"]!);
         Assert.Equal(1, (int)summary["ReaderAttendance"]!["TotalVisitsThisMonth"]!);
         Assert.Equal(1, (int)summary["UserCard"]!["PendingApproval"]!);
+    }
+
+    [Fact]
+    public async Task ACheckOutEndsAVisitRatherThanCountingAsAnother()
+    {
+        var app = Guid.NewGuid();
+        foreach (var cardNumber in new[] { "DB-A", "DB-B" })
+            await _host.OkAsync("IReaderAttendanceService", "CheckIn", new { applicationId = app, userName = "librarian", model = new { cardNumber, warehouseId = "room-1" } });
+        await _host.OkAsync("IReaderAttendanceService", "CheckOut", new { applicationId = app, userName = "guard", model = new { cardNumber = "DB-B" } });
+
+        var attendance = (await _host.OkAsync("ILibraryDashboardService", "GetSummary", new { applicationId = app, forceRefresh = true }))["ReaderAttendance"]!;
+        Assert.Equal([1, 2, 1, 2], new[] { "CurrentlyInLibrary", "TotalCheckInsToday", "TotalCheckOutsToday", "TotalVisitsThisMonth" }.Select(k => (int)attendance[k]!));
     }
 
     [Fact]

@@ -10,7 +10,7 @@ public class FeedbackTests : IClassFixture<HostFixture>
     private readonly HostFixture _host;
     public FeedbackTests(HostFixture host) => _host = host;
 
-    private static object Session(Guid creator, string time, string place, int status = 1, Guid? id = null) => new
+    private static object Session(Guid? creator, string time, string place, int status = 1, Guid? id = null) => new
     {
         id = id ?? Guid.NewGuid(), type = "reading-session", statusObj = status, createdByUserId = creator,
         metadataContentObjs = new[] { new { fieldName = "RegisterTime", fieldValues = time }, new { fieldName = "RegisterLocation", fieldValues = place } }
@@ -49,9 +49,12 @@ public class FeedbackTests : IClassFixture<HostFixture>
         Assert.Equal(200, (await SaveAsync(app, Session(reader, "2024-05-02 08:00", "Phòng đọc 2"))).Status);
         Assert.Equal(200, (await SaveAsync(app, Session(reader, "2024-05-02 14:00", "Phòng đọc 1"))).Status);
         Assert.Equal(200, (await SaveAsync(app, Session(other, "2024-05-02 08:00", "Phòng đọc 1"))).Status);
+        // Sessions that name no creator are saved under their actors (a new one each call here), so they do not clash either.
+        Assert.Equal(200, (await SaveAsync(app, Session(null, "2024-05-02 10:00", "Phòng đọc 1"))).Status);
+        Assert.Equal(200, (await SaveAsync(app, Session(null, "2024-05-02 10:00", "Phòng đọc 1"))).Status);
         // Saving the registration itself again is no clash.
         Assert.Equal(200, (await SaveAsync(app, Session(reader, "2024-05-02 08:00", "Phòng đọc 1", id: first))).Status);
-        Assert.Equal(4, await StoredAsync(app));
+        Assert.Equal(6, await StoredAsync(app));
     }
 
     [Fact]

@@ -232,11 +232,11 @@ public class SearchJobTests : IClassFixture<HostFixture>
         Assert.Equal([1, 1, 0], new[] { "TotalCount", "AvailableCount", "BorrowedCount" }.Select(k => (int)warehouses[w2][k]!));
         Assert.Equal("Kho " + w1[..4], warehouses[w1]["WarehouseName"]!.ToString());
 
-        using var scope = _host.Scope();
-        var search = scope.ServiceProvider.GetRequiredService<ILibrarySearchService>();
-        var ids = new List<Guid>();
-        var inW1 = new QueryFilter { Conditions = [new FilterCondition { Filters = [new FieldFilter { FieldName = "952b", Comparisons = [new CompareModel { Value = w1 }] }] }] };
-        await foreach (var batch in search.ReadVariantReportIdsAsync(app, inW1)) ids.AddRange(batch);
-        Assert.Equal(copies.Take(2).Order(), ids.Order());
+        // The report's id stream, through the host: the list of the pages it yields.
+        var pages = await _host.OkAsync("ILibrarySearchService", "ReadVariantReportIds", new
+        {
+            applicationId = app, filters = new { Conditions = new[] { new { Filters = new[] { new { FieldName = "952b", Comparisons = new[] { new { Value = w1 } } } } } } }
+        });
+        Assert.Equal(copies.Take(2).Order(), pages.SelectMany(page => page).Select(id => (Guid)id).Order());
     }
 }

@@ -5,6 +5,7 @@ using GALREVAN.Identity.Entities.Enums;
 using GALREVAN.OrderService.DB;
 using GALREVAN.OrderService.Entities;
 using GALREVAN.OrderService.Entities.Enums;
+using Hangfire;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using static GALREVAN.SLibrary.Business.Tests.Search.SearchHelpers;
@@ -93,7 +94,7 @@ public class StatisticsTests : IClassFixture<HostFixture>
         await BorrowAsync(app, new DateTime(2024, 4, 1, 9, 0, 0), OrderStatusEnum.InProgress, "reader-2", null, (books, "Sách"));
         await NodeAsync(app, "filenet-record", "ST-R1", new DateTime(2024, 3, 5, 9, 0, 0), books, "Sách");
         await NodeAsync(app, "filenet-record", "ST-R2", new DateTime(2024, 3, 20, 15, 0, 0), books, "Sách");
-        await NodeAsync(app, "filenet-record", "ST-R3", new DateTime(2024, 3, 30, 8, 0, 0), papers, "Báo");
+        await NodeAsync(app, "filenet-record", "ST-R3", new DateTime(2024, 3, 31, 23, 0, 0), papers, "Báo");
         await NodeAsync(app, "filenet-record", "ST-R4", new DateTime(2024, 4, 2, 8, 0, 0), books, "Sách");
         await NodeAsync(app, "variant", "ST-V1", new DateTime(2024, 3, 6, 10, 0, 0));
         await NodeAsync(app, "variant", "ST-V2", new DateTime(2024, 3, 7, 10, 0, 0));
@@ -126,6 +127,11 @@ public class StatisticsTests : IClassFixture<HostFixture>
         var april = await HostFixture.EventuallyAsync(() => GetAsync(app, 4, 2024), s => s.Type != JTokenType.Null);
         Assert.Equal(new Dictionary<string, int> { ["Sách"] = 1 }, Counts(april, "BooksCountObjs"));
         Assert.Equal(0, (int)april["RegisterIndividual"]!);
+
+        // The host schedules the job for its application, run with the date of the day it runs on.
+        _host.Services.GetRequiredService<IRecurringJobManager>().Trigger($"library-statistics-{_host.ApplicationId}");
+        var today = DateTime.Now;
+        Assert.Equal(today.Month, (int)(await HostFixture.EventuallyAsync(() => GetAsync(_host.ApplicationId, today.Month, today.Year), s => s.Type != JTokenType.Null))["Month"]!);
     }
 
     [Fact]

@@ -92,6 +92,14 @@ public class SecurityRuleTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task AWhitespacePasswordCountsAsNoneAndGetsARandomOne()
+    {
+        var app = await _host.NewApplicationAsync();
+        await _host.NewUserAsync(app, "sec-blank", " ");
+        Assert.NotEqual(200, (await _host.SignInAsync(app, "sec-blank", " ")).Body!["Code"]!.Value<int>());
+    }
+
+    [Fact]
     public async Task WithoutAFailedAttemptLimitSignInsAreCountedButNeverLock()
     {
         // The policy is on but none is stored: the defaults have no limit.
