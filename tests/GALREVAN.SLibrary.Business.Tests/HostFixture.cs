@@ -70,10 +70,10 @@ public sealed class HostFixture : WebApplicationFactory<Program>
     /// <summary>How long a wait for a background job lasts: long enough for a loaded machine (a wait ends as soon as the effect is there).</summary>
     public static readonly TimeSpan JobWait = TimeSpan.FromMinutes(2);
 
-    /// <summary>Asks again until the answer satisfies done or the wait runs out (background jobs run on the host's Hangfire server).</summary>
-    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> probe, Func<T, bool> done)
+    /// <summary>Asks again until the answer satisfies done or the wait (JobWait unless given) runs out (background jobs run on the host's Hangfire server).</summary>
+    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> probe, Func<T, bool> done, TimeSpan? wait = null)
     {
-        var until = DateTime.UtcNow + JobWait;
+        var until = DateTime.UtcNow + (wait ?? JobWait);
         while (true)
         {
             var value = await probe();

@@ -173,19 +173,14 @@ public class LoanJobTests : IClassFixture<HostFixture>
     }
 
     /// <summary>The order's document in the search index of the host's application, once the queued job has run.</summary>
-    private async Task<SearchDocumentResponseModel?> IndexedOrderAsync(string id, TimeSpan? wait = null)
-    {
-        var until = DateTime.UtcNow + (wait ?? HostFixture.JobWait);
-        while (true)
+    private Task<SearchDocumentResponseModel?> IndexedOrderAsync(string id, TimeSpan? wait = null) =>
+        HostFixture.EventuallyAsync(async () =>
         {
             using var scope = _host.Scope();
             var search = scope.ServiceProvider.GetRequiredService<ISearchService>();
             var found = await search.FilterAsync(new SearchDocumentQueryModel { ApplicationId = _host.ApplicationId, Id = Guid.Parse(id), ObjectType = "order-borrow", PageSize = 1 });
-            var document = found?.Content?.FirstOrDefault();
-            if (document != null || DateTime.UtcNow > until) return document;
-            await Task.Delay(200);
-        }
-    }
+            return found?.Content?.FirstOrDefault();
+        }, document => document != null, wait);
 
     [Fact]
     public async Task LoanIsExtendedReturnedAndItsReturnCancelledByLineCommands()
