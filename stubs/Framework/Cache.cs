@@ -16,24 +16,37 @@ namespace GALREVAN.Framework.Cache
     public class MemoryCacheService : ICacheService
     {
         private readonly IMemoryCache _cache;
+        private readonly object _gate = new();
+        // Counts removals: a value loaded while one ran may have been read before the change it
+        // drops, so it is returned but not cached (it would outlive the removal).
+        private long _removals;
 
         public MemoryCacheService(IMemoryCache cache) => _cache = cache;
 
         public async Task<T> GetOrCreate<T>(string key, Func<Task<T>> factory, int absoluteExpirationMinutes, int slidingExpirationMinutes)
         {
             if (_cache.TryGetValue(key, out T? cached)) return cached!;
+            var removals = Volatile.Read(ref _removals);
             var value = await factory();
-            _cache.Set(key, value, new MemoryCacheEntryOptions
+            lock (_gate)
             {
-                AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(Math.Max(absoluteExpirationMinutes, 1)),
-                SlidingExpiration = TimeSpan.FromMinutes(Math.Max(slidingExpirationMinutes, 1)),
-            });
+                if (_removals == removals)
+                    _cache.Set(key, value, new MemoryCacheEntryOptions
+                    {
+                        AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(Math.Max(absoluteExpirationMinutes, 1)),
+                        SlidingExpiration = TimeSpan.FromMinutes(Math.Max(slidingExpirationMinutes, 1)),
+                    });
+            }
             return value;
         }
 
         public Task Remove(string key)
         {
-            _cache.Remove(key);
+            lock (_gate)
+            {
+                _removals++;
+                _cache.Remove(key);
+            }
             return Task.CompletedTask;
         }
     }
