@@ -126,10 +126,10 @@ public class LibraryReturnService
                     _db.BaseOrderLineItems.Add(ReturnReceiptBuilder.ReturnLine(loan, returnForm, businessDate, recordedAt, actor.UserId, request));
                     returnedLoans.Add(loan);
                 }
-                // Order status is derived from the loan lines as they were read under lock. Any
-                // line in Borrowing, Overdue or Returned makes the order Partial; otherwise it
-                // becomes Fulfilled.
-                order.StatusEnumObj = originalLines.Any(x => x.OrderId == order.Id && (x.OrderStatusObj == OrderStatusEnum.Borrowing || x.OrderStatusObj == OrderStatusEnum.Overdue || x.OrderStatusObj == OrderStatusEnum.Returned))
+                // Order status is derived from the loan lines read under lock, after the returned
+                // ones were marked above. Any line still in Borrowing or Overdue makes the order
+                // Partial; otherwise it becomes Fulfilled.
+                order.StatusEnumObj = originalLines.Any(x => x.OrderId == order.Id && (x.OrderStatusObj == OrderStatusEnum.Borrowing || x.OrderStatusObj == OrderStatusEnum.Overdue))
                     ? OrderStatusEnum.Partial : OrderStatusEnum.Fulfilled;
                 order.LastModifiedOnDate = recordedAt; order.LastModifiedByUserId = actor.UserId;
             }
