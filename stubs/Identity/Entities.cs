@@ -71,9 +71,8 @@ namespace GALREVAN.Identity.DB.Entities
         public List<string>? LabelsObjs { get; set; }
     }
 
-    /// <summary>A role of one application; its rights are the IdmRoleMapRights rows.</summary>
-    [Table("IdmRoles")]
-    public class IdmRole : BaseEntity
+    /// <summary>A role or right of one application, identified by its code.</summary>
+    public abstract class IdmCodedEntity : BaseEntity
     {
         public Guid ApplicationId { get; set; }
         public string Code { get; set; } = string.Empty;
@@ -82,14 +81,16 @@ namespace GALREVAN.Identity.DB.Entities
         public string? Content { get; set; }
     }
 
+    /// <summary>A role of one application; its rights are the IdmRoleMapRights rows.</summary>
+    [Table("IdmRoles")]
+    public class IdmRole : IdmCodedEntity
+    {
+    }
+
     /// <summary>A right (permission code) of one application.</summary>
     [Table("IdmRights")]
-    public class IdmRight : BaseEntity
+    public class IdmRight : IdmCodedEntity
     {
-        public Guid ApplicationId { get; set; }
-        public string Code { get; set; } = string.Empty;
-        public string? Name { get; set; }
-        public string? Content { get; set; }
     }
 
     [Table("IdmUserMapRoles")]

@@ -139,35 +139,8 @@ namespace GALREVAN.UsersMng.ImportExportBusiness
             _logger = logger;
         }
 
-        public async Task<int> ImportJsonRights(Guid applicationId, string pathFile)
-        {
-            var stored = await _db.IdmRights.Where(x => x.ApplicationId == applicationId).ToListAsync();
-            var count = 0;
-            foreach (var item in await JsonImportFile.ReadItemsAsync(pathFile, _logger))
-            {
-                var code = JsonImportFile.Text(item, "code");
-                if (code == null)
-                {
-                    _logger.LogWarning("A right without a code in {Path} was passed over.", pathFile);
-                    continue;
-                }
-                var right = stored.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase));
-                if (right == null)
-                {
-                    right = new IdmRight { Id = Guid.NewGuid(), ApplicationId = applicationId };
-                    right.CreateTracking(Framework.Constants.Constants.UserConstants.InternalSystemUserId);
-                    _db.IdmRights.Add(right);
-                    stored.Add(right);
-                }
-                right.Code = code;
-                right.Name = JsonImportFile.Name(item);
-                right.Content = item.ToString(Formatting.None);
-                count++;
-            }
-            await _db.SaveChangesAsync();
-            _logger.LogInformation("Imported {Count} rights into application {ApplicationId} from {Path}.", count, applicationId, pathFile);
-            return count;
-        }
+        public Task<int> ImportJsonRights(Guid applicationId, string pathFile) =>
+            IdentityImportFile.StoreAsync(_db, _db.IdmRights, applicationId, pathFile, "right", _logger);
     }
 
     public class RoleImportExportService : IRoleImportExportService
@@ -181,30 +154,9 @@ namespace GALREVAN.UsersMng.ImportExportBusiness
             _logger = logger;
         }
 
-        public async Task<int> ImportJsonRoles(Guid applicationId, string pathFile)
-        {
-            var stored = await _db.IdmRoles.Where(x => x.ApplicationId == applicationId).ToListAsync();
-            var count = 0;
-            foreach (var item in await JsonImportFile.ReadItemsAsync(pathFile, _logger))
+        public Task<int> ImportJsonRoles(Guid applicationId, string pathFile) =>
+            IdentityImportFile.StoreAsync(_db, _db.IdmRoles, applicationId, pathFile, "role", _logger, async (role, item) =>
             {
-                var code = JsonImportFile.Text(item, "code");
-                if (code == null)
-                {
-                    _logger.LogWarning("A role without a code in {Path} was passed over.", pathFile);
-                    continue;
-                }
-                var role = stored.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase));
-                if (role == null)
-                {
-                    role = new IdmRole { Id = Guid.NewGuid(), ApplicationId = applicationId };
-                    role.CreateTracking(Framework.Constants.Constants.UserConstants.InternalSystemUserId);
-                    _db.IdmRoles.Add(role);
-                    stored.Add(role);
-                }
-                role.Code = code;
-                role.Name = JsonImportFile.Name(item);
-                role.Content = item.ToString(Formatting.None);
-
                 var rightCodes = new[] { "rights", "rightCodes", "listRights" }
                     .Select(n => item.GetValue(n, StringComparison.OrdinalIgnoreCase)).OfType<JArray>().FirstOrDefault()?
                     .Select(t => t is JObject o ? JsonImportFile.Text(o, "code") : t.Type == JTokenType.String ? t.ToString() : null)
@@ -215,10 +167,47 @@ namespace GALREVAN.UsersMng.ImportExportBusiness
                 {
                     Id = Guid.NewGuid(), ApplicationId = applicationId, RoleId = role.Id, RightCode = c,
                 }));
+            });
+    }
+
+    /// <summary>Stores the rights and roles of an export file in the Identity stand-in's tables.</summary>
+    internal static class IdentityImportFile
+    {
+        /// <summary>
+        /// Stores each item of the file that has a code as the application's row of that code
+        /// (ignoring case), created when missing, then hands the row and its item to
+        /// <paramref name="alsoStore"/>. Items without a code are passed over. Returns how many were stored.
+        /// </summary>
+        public static async Task<int> StoreAsync<T>(IdentityStandInDbContext db, DbSet<T> set, Guid applicationId, string pathFile,
+            string kind, ILogger logger, Func<T, JObject, Task>? alsoStore = null) where T : IdmCodedEntity, new()
+        {
+            var stored = await set.Where(x => x.ApplicationId == applicationId).ToListAsync();
+            var count = 0;
+            foreach (var item in await JsonImportFile.ReadItemsAsync(pathFile, logger))
+            {
+                var code = JsonImportFile.Text(item, "code");
+                if (code == null)
+                {
+                    logger.LogWarning("A {Kind} without a code in {Path} was passed over.", kind, pathFile);
+                    continue;
+                }
+                var row = stored.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase));
+                if (row == null)
+                {
+                    row = new T { Id = Guid.NewGuid(), ApplicationId = applicationId };
+                    row.CreateTracking(Framework.Constants.Constants.UserConstants.InternalSystemUserId);
+                    set.Add(row);
+                    stored.Add(row);
+                }
+                row.Code = code;
+                row.Name = JsonImportFile.Name(item);
+                row.Content = item.ToString(Formatting.None);
+                if (alsoStore != null)
+                    await alsoStore(row, item);
                 count++;
             }
-            await _db.SaveChangesAsync();
-            _logger.LogInformation("Imported {Count} roles into application {ApplicationId} from {Path}.", count, applicationId, pathFile);
+            await db.SaveChangesAsync();
+            logger.LogInformation("Imported {Count} {Kind}s into application {ApplicationId} from {Path}.", count, kind, applicationId, pathFile);
             return count;
         }
     }
