@@ -48,8 +48,8 @@ IBookCollectionAfterSavedInterceptor
             string toContent = JsonSerializer.Serialize(updatedCollectionEntity);
             var actionType = isAdding ? ActionEvent.Add : ActionEvent.Edit;
 
-            // The timestamp is local DateTime.Now, unlike the UTC time used on delete.
-            await _loggingService.TrackEventAsync(applicationId, actor, ObjectType, actionType, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, logDescription, DateTime.Now, fromContent, toContent);
+            // The timestamp is UTC, matching the time used on delete.
+            await _loggingService.TrackEventAsync(applicationId, actor, ObjectType, actionType, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, logDescription, DateTime.UtcNow, fromContent, toContent);
         }
         catch
         {
