@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -15,7 +16,7 @@ public class NullAsZeroFloatConverter : JsonConverter<float>
             return 0; // Null json -> 0
         }
 
-        if (reader.TokenType == JsonTokenType.String && float.TryParse(reader.GetString(), out var val))
+        if (reader.TokenType == JsonTokenType.String && float.TryParse(reader.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val))
             return val; // Đọc chuỗi thành số nếu có thể
 
         return reader.GetSingle(); // Đọc JSON float bình thường
