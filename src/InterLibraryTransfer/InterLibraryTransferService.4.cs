@@ -225,8 +225,14 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                 }).ToList();
             }
 
-            // This covers two cases: no items were sent, or none of the sent keys matched a line.
-            // In both, every line not yet done is received, into the default warehouse.
+            // Items that were sent with keys must match at least one line of the transfer.
+            if (selectedItemMap != null && selectedItemMap.Count > 0 && !linesToProcess.Any())
+            {
+                throw new ArgumentException("Không tìm thấy bản sách được chọn trong phiếu luân chuyển");
+            }
+
+            // This covers the case where no item keys were sent: every line not yet done is
+            // received, into the default warehouse.
             if (!linesToProcess.Any())
             {
                 // Mac định: Nếu không chỉ định từng loại mã, ta có thể quét tất cả các dòng chưa tiếp nhận hoặc theo từng line ID
@@ -468,11 +474,16 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                     // Nếu bản sách này nằm trong danh sách chọn tiếp nhận từng cái, ghi đè đúng mã kho
                     if (selectedItemMap != null)
                     {
-                        // This lookup uses only the lot name and the lot id. The lot name is not
-                        // trimmed here. A copy chosen by line id, object code or object id
-                        // therefore keeps the default warehouse in stock and metadata, even though
-                        // its move line got the chosen one.
-                        if (selectedItemMap.TryGetValue(lotName, out var itemSel) || selectedItemMap.TryGetValue(lotId.ToString(), out itemSel))
+                        // This lookup tries the same keys in the same order as for the move line,
+                        // so stock and metadata get the warehouse that the move line recorded.
+                        string selKey2 = lotName.Trim();
+                        string selKey4 = (line.ObjectCode ?? string.Empty).Trim();
+                        string selKey5 = (line.ObjectId ?? string.Empty).Trim();
+                        if (selectedItemMap.TryGetValue(line.Id.ToString(), out var itemSel) ||
+                            (!string.IsNullOrEmpty(selKey2) && selectedItemMap.TryGetValue(selKey2, out itemSel)) ||
+                            selectedItemMap.TryGetValue(lotId.ToString(), out itemSel) ||
+                            (!string.IsNullOrEmpty(selKey4) && selectedItemMap.TryGetValue(selKey4, out itemSel)) ||
+                            (!string.IsNullOrEmpty(selKey5) && selectedItemMap.TryGetValue(selKey5, out itemSel)))
                         {
                             if (Guid.TryParse(itemSel.WarehouseId, out var iw)) itemWhGuid = iw;
                             if (!string.IsNullOrWhiteSpace(itemSel.WarehouseName)) itemWhName = itemSel.WarehouseName.Trim();
