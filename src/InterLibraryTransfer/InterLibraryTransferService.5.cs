@@ -51,8 +51,8 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                 FROM [dbo].[StockPickings] sp WITH (NOLOCK)
                 WHERE sp.ApplicationId = @ApplicationId
                   AND (sp.Origin = 'INTER_LIBRARY_TRANSFER' OR sp.VoucherType = 'STOCK_TRANSFER')
-                  AND sp.Origin <> 'INTER_LIBRARY_TRANSFER_RETURN'
-                  AND sp.VoucherType <> 'STOCK_TRANSFER_RETURN'
+                  AND ISNULL(sp.Origin, '') <> 'INTER_LIBRARY_TRANSFER_RETURN'
+                  AND ISNULL(sp.VoucherType, '') <> 'STOCK_TRANSFER_RETURN'
             ";
             if (!string.IsNullOrWhiteSpace(searchPattern))
             {
@@ -72,13 +72,13 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
             });
 
             var rawPickings = pickingResults.ToList();
-            // Every picking Id is sent in one IN list, which Dapper expands into one parameter per
-            // Id, so a very large result set grows the parameter count accordingly.
+            // Picking Ids are sent in IN lists of at most 1000, which Dapper expands into one
+            // parameter per Id, so each query stays within the server's parameter limit.
             var pickingIds = rawPickings.Select(p => (Guid)p.Id).ToList();
 
-            // 2. Truy vấn danh sách dòng chi tiết qua 1 Query duy nhất
+            // 2. Truy vấn danh sách dòng chi tiết theo từng nhóm Id
             var pickingLines = new List<dynamic>();
-            if (pickingIds.Any())
+            for (int i = 0; i < pickingIds.Count; i += 1000)
             {
                 // A line belongs to a picking either directly or through its move; the same
                 // COALESCE is used for the returned PickingId so the in-memory match below lines
@@ -95,8 +95,8 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                     LEFT JOIN [dbo].[StockMoves] sm WITH (NOLOCK) ON sml.MoveId = sm.Id
                     LEFT JOIN [dbo].[StockPickings] sp WITH (NOLOCK) ON COALESCE(sml.PickingId, sm.PickingId) = sp.Id
                     WHERE (sml.PickingId IN @PickingIds OR sm.PickingId IN @PickingIds)",
-                    new { PickingIds = pickingIds });
-                pickingLines = lineResults.ToList();
+                    new { PickingIds = pickingIds.Skip(i).Take(1000).ToList() });
+                pickingLines.AddRange(lineResults);
             }
 
             var result = new List<InterLibraryTransferOrderModel>();
