@@ -127,10 +127,10 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                 if (string.IsNullOrWhiteSpace(sLibName) && !string.IsNullOrWhiteSpace(parentOrderNum))
                 {
                     // The parent is looked up by Name, and QueryFirstOrDefault takes whichever row
-                    // comes first if several share that name. The lookup is not limited to this
+                    // comes first if several share that name. The lookup is limited to this
                     // ApplicationId.
                     var pSp = await Dapper.SqlMapper.QueryFirstOrDefaultAsync<dynamic>(connection,
-                        "SELECT MetadataContent, AccoungtingObjectName FROM [dbo].[StockPickings] WITH (NOLOCK) WHERE Name = @PNum", new { PNum = parentOrderNum });
+                        "SELECT MetadataContent, AccoungtingObjectName FROM [dbo].[StockPickings] WITH (NOLOCK) WHERE Name = @PNum AND ApplicationId = @ApplicationId", new { PNum = parentOrderNum, ApplicationId = applicationId });
                     if (pSp != null)
                     {
                         string pMeta = (string)pSp.MetadataContent ?? string.Empty;
@@ -163,7 +163,7 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                     if (string.IsNullOrWhiteSpace(tLibName) && !string.IsNullOrWhiteSpace(parentOrderNum))
                     {
                         var pSp = await Dapper.SqlMapper.QueryFirstOrDefaultAsync<dynamic>(connection,
-                            "SELECT MetadataContent FROM [dbo].[StockPickings] WITH (NOLOCK) WHERE Name = @PNum", new { PNum = parentOrderNum });
+                            "SELECT MetadataContent FROM [dbo].[StockPickings] WITH (NOLOCK) WHERE Name = @PNum AND ApplicationId = @ApplicationId", new { PNum = parentOrderNum, ApplicationId = applicationId });
                         if (pSp != null)
                         {
                             string pMeta = (string)pSp.MetadataContent ?? string.Empty;
