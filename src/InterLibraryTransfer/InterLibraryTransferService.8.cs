@@ -47,6 +47,13 @@ public partial class InterLibraryTransferService : IInterLibraryTransferService
             throw new ArgumentException("Không tìm thấy thông tin phiếu hoàn trả");
         }
 
+        string returnState = returnPicking.State;
+        if (string.Equals(returnState?.Trim(), "completed", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(returnState?.Trim(), "cancelled", StringComparison.OrdinalIgnoreCase))
+        {
+            throw new ArgumentException("Phiếu hoàn trả đã được xử lý hoặc đã hủy");
+        }
+
         // When keys repeat, the later entry wins. FieldValues is preferred over FieldValueTexts,
         // and if both are null the entry is stored as an empty string, not dropped.
         var mdict = new Dictionary<string, string>();
