@@ -62,7 +62,7 @@ public class LibraryLoggingAfterSignInInterceptor : IUserAfterSignInInterceptor
            functionRefCode: "Đăng nhập/Đăng xuất",
            action: ActionEvent.SignIn,
            entityCode: nameof(IdmUser),
-           entityId: user.Id.ToString(),
+           entityId: user?.Id.ToString() ?? string.Empty,
            message: $"Đăng nhập thất bại-{nameof(SignInStatus.IncorrectPassword)} [{user?.UserName}]"
            );
 
