@@ -65,8 +65,23 @@ public class FilenetRecordRequestModel
     /// Keys match case-insensitively, so "title" and "Title" fill the same slot; a second key that
     /// differs only by case replaces the first.
     /// </summary>
-    public Dictionary<string, JsonElement> CatalogRecord { get; set; } =
-        new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, JsonElement> CatalogRecord
+    {
+        get => _catalogRecord;
+        set => _catalogRecord = ToCaseInsensitive(value);
+    }
+
+    private Dictionary<string, JsonElement> _catalogRecord = new(StringComparer.OrdinalIgnoreCase);
+
+    private static Dictionary<string, JsonElement> ToCaseInsensitive(Dictionary<string, JsonElement> source)
+    {
+        if (source == null || source.Comparer == StringComparer.OrdinalIgnoreCase)
+            return source;
+        var result = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in source)
+            result[pair.Key] = pair.Value;
+        return result;
+    }
 }
 
 public class FilenetRecordCollectionReferenceModel
