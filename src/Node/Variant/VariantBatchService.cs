@@ -223,7 +223,8 @@ END;
                 var request = JsonSerializer.Deserialize<VariantBatchRequestModel>(batch.PayloadJson!) 
                     ?? throw new InvalidOperationException("Payload của tiến trình không hợp lệ.");
 
-                // Process each row chunk by chunk
+                // Process each row chunk by chunk, skipping records already saved up to the checkpoint
+                int skip = batch.Checkpoint;
                 foreach (var row in request.Rows)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -265,6 +266,10 @@ END;
                     int remaining = row.RecordNumber;
                     int currentNumberNext = row.NumberNext;
                     int increment = row.NumberIncrement <= 0 ? 1 : row.NumberIncrement;
+                    int done = Math.Min(skip, remaining);
+                    skip -= done;
+                    remaining -= done;
+                    currentNumberNext += done * increment;
 
                     while (remaining > 0)
                     {
