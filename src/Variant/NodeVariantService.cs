@@ -232,6 +232,10 @@ namespace GALREVAN.SLibrary.Business.Variant
         public async Task<IEnumerable<NodeFullResponseModel>> DeleteAsync(Guid applicationId, IEnumerable<Guid> variantIds, RequestUser actor)
         {
             List<NodeEntity> nodeDeletes = new();
+            if (!variantIds.Any())
+            {
+                return new List<NodeFullResponseModel>();
+            }
 
             // At most 20 copies can be deleted per call. Each deletion is a separate call, and
             // each parent summary is rebuilt afterwards.

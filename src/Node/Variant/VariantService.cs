@@ -462,6 +462,11 @@ public class VariantService : IVariantService
         // The limit of 20 is checked after duplicates are removed, so repeated ids do not count
         // against it.
         var ids = variantIds.Distinct().ToList();
+        if (ids.Count == 0)
+        {
+            return new List<NodeFullResponseModel>();
+        }
+
         if (ids.Count > 20)
         {
             throw new Exception("DkcbLessThan20");
