@@ -78,14 +78,13 @@ public class LibraryOrderService : GALREVAN.OrderService.Business.OrderService, 
         IEnumerable<IOrderGroup> orders, bool isSaveAllDetails, RequestUser actor)
     {
         // The list is materialized so the calculator works on the same instances the loop below
-        // saves; orders is enumerated again below, so a lazily built sequence would yield fresh
-        // objects that lack the recalculated quantities.
+        // saves; the loop iterates this list, so a lazily built sequence is enumerated only once.
         var orderLists = orders.ToList();
         //set Qty cho item
         await _orderCalculator.RecalculateOrder(orderLists);
 
         var res = new List<IOrderGroup>();
-        foreach (var order in orders)
+        foreach (var order in orderLists)
         {
             // Items that are not an OrderGroup are skipped entirely: they are neither saved nor
             // included in the result.
