@@ -23,17 +23,19 @@ public class LibraryOrderStatusService(
             // The connection is shared with the DbContext and closed in finally.
             connection.OpenConnectionIfNeeded();
 
-            // Dapper expands the IN lists into one parameter per element. The applicationId
-            // argument is not used in this filter. Statuses are passed as ints, matching the
+            // Dapper expands the IN lists into one parameter per element. Rows are limited to
+            // the given applicationId. Statuses are passed as ints, matching the
             // stored column.
             var query = @"
                 SELECT COUNT(*)
                 FROM BaseOrderLineItems
-                WHERE ItemId IN @itemIds
+                WHERE ApplicationId = @applicationId
+                AND ItemId IN @itemIds
                 AND [Status] IN @statuses";
 
             var param = new
             {
+                applicationId,
                 itemIds,
                 statuses = statuses.Select(status => (int)status).ToArray()
             };
@@ -58,11 +60,13 @@ public class LibraryOrderStatusService(
             var query = @"
                     SELECT ItemId
                     FROM BaseOrderLineItems
-                    WHERE ItemId IN @itemIds
+                    WHERE ApplicationId = @applicationId
+                    AND ItemId IN @itemIds
                     AND [Status] IN @statuses";
 
             var param = new
             {
+                applicationId,
                 itemIds,
                 statuses = statuses.Select(status => (int)status).ToArray()
             };
