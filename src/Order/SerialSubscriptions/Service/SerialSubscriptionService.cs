@@ -544,6 +544,14 @@ public class SerialSubscriptionService : ISerialSubscriptionService
             }
             : existingIssue.AutoMap<NodeFullResponseModel, NodeEntity>();
 
+        if (existingIssue != null &&
+            (!string.Equals(serialIssue.Type, "serial-issue", StringComparison.OrdinalIgnoreCase) ||
+             MapToPublishedLineItem(existingIssue).OrderId != requestModel.OrderId))
+        {
+            throw new ArgumentException("Serial issue does not belong to the selected order.",
+                nameof(requestModel));
+        }
+
         serialIssue.Code = code;
         serialIssue.Name = issueName;
         serialIssue.MetadataObj ??= new List<MetaField>();
