@@ -105,7 +105,16 @@ namespace GALREVAN.SLibrary.Business.ProcessLineItem
                 // The renewal line is built before the loan's metadata is changed below. So it
                 // keeps the loan's metadata from before this renewal, including the old due date.
                 var renewalLine = CreateRenewalLine(loan, renewalForm, recordedAt, actor.UserId);
-                loan.MetadataContentObjs ??= new List<MetadataValue>();
+                if (loan.MetadataContentObjs is null)
+                {
+                    loan.MetadataContentObjs = new List<MetadataValue>();
+                    try
+                    {
+                        if (!string.IsNullOrWhiteSpace(loan.MetadataContent) && JToken.Parse(loan.MetadataContent) is JObject legacy)
+                            foreach (var prop in legacy.Properties()) loan.MetadataContentObjs.SetMetadataValue(prop.Name, prop.Value.ToString());
+                    }
+                    catch { }
+                }
                 loan.MetadataContentObjs.SetMetadataValue("RenewalOldDueDate", currentDueDateText);
                 loan.MetadataContentObjs.SetMetadataValue("customTermEndDate", targetDueDate.ToString("yyyy-MM-dd"));
                 loan.MetadataContentObjs.SetMetadataValue("RenewalCount", nextCount.ToString());
