@@ -191,11 +191,21 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                 ?? throw new KeyNotFoundException("Không tìm thấy hóa đơn.");
             // The invoice is returned through the listing so it carries the same shape and child
             // data as list results. Passing its reader id also triggers the fee sync for that
-            // reader. If the invoice is not among that reader's first 100 results,
-            // KeyNotFoundException is thrown.
-            return (await ListInvoicesAsync(applicationId, new ReaderPaymentInvoiceQuery { ReaderId = invoice.ReaderId, Size = 100 }))
-                .FirstOrDefault(x => x.Id == invoiceId)
-                ?? throw new KeyNotFoundException("Không tìm thấy hóa đơn.");
+            // reader. The reader's invoices are read page by page until the invoice is found.
+            for (int page = 1; ; page++)
+            {
+                IReadOnlyList<ReaderPaymentInvoiceResponse> pageItems = await ListInvoicesAsync(applicationId, new ReaderPaymentInvoiceQuery { ReaderId = invoice.ReaderId, Size = 100, Page = page });
+                ReaderPaymentInvoiceResponse? found = pageItems.FirstOrDefault(x => x.Id == invoiceId);
+                if (found != null)
+                {
+                    return found;
+                }
+
+                if (pageItems.Count < 100 || page >= 10000)
+                {
+                    throw new KeyNotFoundException("Không tìm thấy hóa đơn.");
+                }
+            }
         }
     }
 }
