@@ -351,9 +351,9 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
             }
 
             // Only a SUCCESS transaction that has not been reversed can be voided, so a payment is
-            // reversed at most once. A REVERSAL row is itself SUCCESS and not reversed, so this
-            // check does not exclude it.
-            if (paymentTx.Status != "SUCCESS" || paymentTx.IsReversed)
+            // reversed at most once. A REVERSAL row is itself SUCCESS and not reversed, so it is
+            // excluded by its transaction type.
+            if (paymentTx.Status != "SUCCESS" || paymentTx.IsReversed || paymentTx.TransactionType == "REVERSAL")
             {
                 throw new InvalidOperationException("Giao dịch không hợp lệ hoặc đã bị hủy trước đó.");
             }

@@ -112,6 +112,10 @@ public class ReaderFinanceTests : IClassFixture<HostFixture>
         Assert.Equal(40000m, voided["OutstandingAmount"]!.Value<decimal>());
         Assert.Contains(voided["Transactions"]!, t => t["TransactionType"]!.ToString() == "REVERSAL" && t["Amount"]!.Value<decimal>() == -15000m);
         Assert.Contains(voided["Transactions"]!, t => t["Id"]!.ToString() == first["Id"]!.ToString() && t["Status"]!.ToString() == "VOIDED");
+        // The reversal row itself is not a payment to void.
+        var reversal = voided["Transactions"]!.First(t => t["TransactionType"]!.ToString() == "REVERSAL");
+        await Fail(client, "VoidTransaction", new { applicationId = _host.ApplicationId, transactionId = reversal["Id"], actorId = Actor, request = new { reason = "undo the undo" } });
+        Assert.Equal(40000m, (await Invoice(client, invoice))["OutstandingAmount"]!.Value<decimal>());
 
         await Pay(client, invoice, 40000);
         Assert.Equal("Paid", (await Invoice(client, invoice))["Status"]!.ToString());
