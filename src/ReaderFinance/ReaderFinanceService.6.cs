@@ -109,7 +109,8 @@ namespace GALREVAN.SLibrary.Business.ReaderFinance
                             feeAmount = 0m;
 
                         var statusStr = reader.MetadataContentObjs.GetMetaFieldValue("AccountCreationFeeStatus");
-                        paidStatus = !string.Equals(statusStr, "unpaid", StringComparison.OrdinalIgnoreCase) && feeAmount <= 0m;
+                        // With no status, only a zero fee counts as paid, as the card reads it.
+                        paidStatus = string.IsNullOrWhiteSpace(statusStr) ? feeAmount <= 0m : !string.Equals(statusStr, "unpaid", StringComparison.OrdinalIgnoreCase);
 
                         groupTypeCodeOrName = reader.MetadataContentObjs.GetMetaFieldValue("GroupType");
                     }

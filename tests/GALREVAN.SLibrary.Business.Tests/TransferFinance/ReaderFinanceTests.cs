@@ -362,5 +362,18 @@ public class ReaderFinanceTests : IClassFixture<HostFixture>
         Assert.Contains("Sinh viên", invoice["Note"]!.ToString());
         // A second listing finds the invoice and opens no other.
         Assert.Single(await Ok(client, "ListInvoices", new { applicationId = _host.ApplicationId, query = new { readerId = reader } }));
+
+        // A fee marked paid on the card opens the invoice already paid.
+        var paidReader = Guid.NewGuid();
+        using (var scope = _host.Scope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IResPartnerService>().SaveAsync(_host.ApplicationId, new ResPartnerEntity
+            {
+                Id = paidReader, Type = "user-card", Code = "FIN-CARD-3", Name = "Finance reader three",
+                MetadataContentObjs = new List<MetaField> { new("AccountCreationFee", "25000"), new("AccountCreationFeeStatus", "paid") }
+            }, new RequestUser { UserId = Actor, ApplicationId = _host.ApplicationId });
+        }
+        var paid = Assert.Single(await Ok(client, "ListInvoices", new { applicationId = _host.ApplicationId, query = new { readerId = paidReader } }));
+        Assert.Equal((25000m, 0m, "Paid"), (paid["PaidAmount"]!.Value<decimal>(), paid["OutstandingAmount"]!.Value<decimal>(), paid["Status"]!.ToString()));
     }
 }
