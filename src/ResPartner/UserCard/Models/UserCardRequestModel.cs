@@ -336,9 +336,8 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard.Models
             if (HistoryLimitDetails != null)
                 MetadataContentObjs.SetMetaFieldValue("HistoryLimitDetails", JsonSerializer.Serialize(HistoryLimitDetails));
 
-            // AccountUserName was already written above when non-blank; this also writes an empty
-            // string.
-            if (AccountUserName != null)
+            // AccountUserName was already written above when non-blank; this writes it again.
+            if (!string.IsNullOrWhiteSpace(AccountUserName))
             {
                 MetadataContentObjs.SetMetaFieldValue("AccountUserName", AccountUserName);
             }
