@@ -201,7 +201,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             }
             else if (!bulkResponse.IsValid)
             {
-                _logger.LogWarning("Index completed with NEST validation warning (not a real error): " + bulkResponse.DebugInformation);
+                _logger.LogError("Index failed :" + bulkResponse.DebugInformation);
             }
 
             // Dashboard cache invalidation is best-effort and only runs when the bulk call
@@ -240,7 +240,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             // Metadata is round-tripped through JSON so that MetadataContentObj can be read by
             // name, whatever Metadata's runtime type is. A missing key gives an empty list.
             var json = JsonConvert.SerializeObject(searchDocument.Metadata, Formatting.Indented);
-            var jsonObject = JObject.Parse(json);
+            var jsonObject = JToken.Parse(json) as JObject ?? new JObject();
 
             var metadata = jsonObject["MetadataContentObj"]?
                 .ToObject<List<MetadataValue>>() ?? new List<MetadataValue>();
