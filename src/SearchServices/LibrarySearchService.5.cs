@@ -122,9 +122,10 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                     // Search Range
                     else
                     {
-                        // Any key not handled above lands here, and the registration-number logic
-                        // runs again for each such key, so both range keys and any unknown key
-                        // each add the same range or wildcard clause.
+                        // Any key not handled above lands here; the registration-number logic
+                        // runs for each range key, so both range keys each add the same range or
+                        // wildcard clause, while any other key gets its own free-text clause.
+                        var isRangeKey = property.Key == "StartDangKyCaBiet" || property.Key == "EndDangKyCaBiet";
                         var tmp = new List<QueryContainer>();
                         // Start range
                         var start = query.Property.FirstOrDefault(x => x.Key == "StartDangKyCaBiet");
@@ -134,7 +135,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                         // first '.' to become a keyword range; e.g. "A.001" and "A.050" give a
                         // range, "A.001" and "B.050" fall back to a wildcard on the start value
                         // alone.
-                        if (start.Value != null && end.Value != null && start.Value.Split('.')[0] == end.Value.Split('.')[0])
+                        if (isRangeKey && start.Value != null && end.Value != null && start.Value.Split('.')[0] == end.Value.Split('.')[0])
                         {
                             // The range compares keyword strings, so ordering is lexical: "A.9"
                             // sorts after "A.10" unless the numbers have the same width.
@@ -143,7 +144,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                         }
                         else
                         {
-                            if (start.Value != null)
+                            if (isRangeKey && start.Value != null)
                             {
                                 queryContainer &= new WildcardQuery
                                 {
@@ -151,7 +152,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                                     Value = $"*{start.Value}*",
                                 };
                             }
-                            else if (end.Value != null)
+                            else if (isRangeKey && end.Value != null)
                             {
                                 queryContainer &= new WildcardQuery
                                 {
@@ -161,8 +162,8 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                             }
                             else
                             {
-                                // Reached only when neither range key has a value; the
-                                // unrecognised key is matched as free text with 90% of its terms
+                                // Reached for an unrecognised key, or when neither range key has
+                                // a value; the key is matched as free text with 90% of its terms
                                 // required.
                                 queryContainer &= new MatchQuery()
                                 {
