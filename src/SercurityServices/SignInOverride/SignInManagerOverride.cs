@@ -234,9 +234,9 @@ namespace GALREVAN.SLibrary.Business.SercurityServices.SignInOverride
                         });
                     if (passwordLifecycleResult != null && passwordLifecycleResult.MustChangePassword)
                     {
-                        // This surfaces as an exception rather than a Response, so the caller's
-                        // error handling decides what the client sees.
-                        throw new Exception("Password must be changed.");
+                        // Sign-in continues: the force-change flag is saved below and the result
+                        // is returned to the client in the response.
+                        _logger.LogInformation("Password must be changed.");
                     }
                 }
 

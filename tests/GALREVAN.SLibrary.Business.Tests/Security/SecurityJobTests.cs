@@ -120,9 +120,7 @@ public class SecurityJobTests : IClassFixture<HostFixture>
         var userId = await _host.NewUserAsync(app, "sec-first", "Start#2024a");
 
         Assert.Equal(200, (await _host.SignInAsync(app, "sec-first", "Start#2024a")).Body!["Code"]!.Value<int>());
-        var (status, body) = await _host.SignInAsync(app, "sec-first", "Start#2024a");
-        Assert.Equal(400, status);
-        Assert.Equal("Password must be changed.", body!["message"]!.ToString());
+        Assert.True((await _host.SignInAsync(app, "sec-first", "Start#2024a")).Body!["Data"]!["PasswordLifecycleResult"]!["MustChangePassword"]!.Value<bool>());
 
         using (var scope = _host.Scope())
         {

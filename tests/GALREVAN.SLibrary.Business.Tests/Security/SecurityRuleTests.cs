@@ -151,7 +151,7 @@ public class SecurityRuleTests : IClassFixture<HostFixture>
         Assert.True((await _host.UserAsync(app, userId)).ForceChangePassword);
 
         Assert.Equal(200, (await _host.SignInAsync(app, "sec-reset", "Reset#2024b")).Body!["Code"]!.Value<int>());
-        Assert.Equal(400, (await _host.SignInAsync(app, "sec-reset", "Reset#2024b")).Status);
+        Assert.True((await _host.SignInAsync(app, "sec-reset", "Reset#2024b")).Body!["Data"]!["PasswordLifecycleResult"]!["MustChangePassword"]!.Value<bool>());
     }
 
     [Fact]
@@ -163,9 +163,9 @@ public class SecurityRuleTests : IClassFixture<HostFixture>
         await _host.UpdateUserAsync(app, expiredId, u => u.LastChangePassword = DateTime.UtcNow.AddDays(-91));
         await _host.UpdateUserAsync(app, nearId, u => u.LastChangePassword = DateTime.UtcNow.AddDays(-85));
 
-        var (status, refusal) = await _host.SignInAsync(app, "sec-expired", "Start#2024a");
-        Assert.Equal(400, status);
-        Assert.Equal("Password must be changed.", refusal!["message"]!.ToString());
+        var expired = (await _host.SignInAsync(app, "sec-expired", "Start#2024a")).Body!["Data"]!["PasswordLifecycleResult"]!;
+        Assert.True(expired["MustChangePassword"]!.Value<bool>());
+        Assert.True((await _host.UserAsync(app, expiredId)).ForceChangePassword);
         var lifecycle = (await _host.SignInAsync(app, "sec-near", "Start#2024a")).Body!["Data"]!["PasswordLifecycleResult"]!;
         Assert.True(lifecycle["ShouldWarnExpiration"]!.Value<bool>());
         Assert.Equal(5, lifecycle["RemainingDays"]!.Value<int>());
