@@ -32,6 +32,7 @@ public class StatusChangeLineItemsService : IStatusChangeLineItemsService
         
         // Get LineItems whose CustomTermEndDate is due by dateTime
         Pagination<ILineItem> lineItems = new Pagination<ILineItem>();
+        var fetched = new List<ILineItem>();
         // The job path only looks at term end dates from the day before dateTime up to dateTime,
         // so a run on 10 March covers 9 and 10 March; the other path takes every date up to
         // dateTime.
@@ -77,12 +78,16 @@ public class StatusChangeLineItemsService : IStatusChangeLineItemsService
                     }
                 }
             });
+            fetched.AddRange(lineItems.Content);
         }else
         {
+            var currentPage = 1;
+            do
+            {
             lineItems = await _orderLineItemService.GetAllAsync(applicationId, new OrderLineItemQueryModel
             {
                 PageSize = 9999,
-                CurrentPage = 1,
+                CurrentPage = currentPage,
                 MetaDataQueries = new List<MetadataFilterQuery>
                 {
                     new MetadataFilterQuery
@@ -109,11 +114,14 @@ public class StatusChangeLineItemsService : IStatusChangeLineItemsService
                     }
                 }
             });
+            fetched.AddRange(lineItems.Content);
+            currentPage++;
+            } while (lineItems.Content.Count() >= 9999);
         }
 
         // Lines in any status other than in progress are left unchanged, so lines already marked
         // out of date are not patched again.
-        var overdueItems = lineItems.Content
+        var overdueItems = fetched
             .Where(x => x.OrderStatusObj == LibraryLineItemStatusEnum.InProgress.ToOrderStatusEnum())
             .ToList();
 
