@@ -243,10 +243,10 @@ public class LibraryReturnService
                     string managingLibName = managingLibRow != null ? (string)managingLibRow.OwnerName : null;
 
                     // The UPDATE can touch several StockQuant rows, since it matches on id, lot,
-                    // item text or code. Owner fields are filled only where they are empty. A new
+                    // item text or code within the application. Owner fields are filled only where they are empty. A new
                     // row starts with quantity 1 and reserved 0.
                     const string updateStockSql = @"
-                    IF EXISTS (SELECT 1 FROM [dbo].[StockQuant] WHERE Id = @VariantId OR LotId = @VariantId OR Name = @ItemId OR (@ActualCode IS NOT NULL AND Name = @ActualCode))
+                    IF EXISTS (SELECT 1 FROM [dbo].[StockQuant] WHERE ApplicationId = @ApplicationId AND (Id = @VariantId OR LotId = @VariantId OR Name = @ItemId OR (@ActualCode IS NOT NULL AND Name = @ActualCode)))
                     BEGIN
                         UPDATE [dbo].[StockQuant]
                         SET LocationId = @WhId,
@@ -255,7 +255,7 @@ public class LibraryReturnService
                             LastModifiedByUserId = @ActorId,
                             OwnerId = CASE WHEN OwnerId IS NULL AND @ManagingLibId IS NOT NULL THEN @ManagingLibId ELSE OwnerId END,
                             Owner = CASE WHEN (Owner IS NULL OR Owner = '') AND @ManagingLibName IS NOT NULL THEN @ManagingLibName ELSE Owner END
-                        WHERE Id = @VariantId OR LotId = @VariantId OR Name = @ItemId OR (@ActualCode IS NOT NULL AND Name = @ActualCode);
+                        WHERE ApplicationId = @ApplicationId AND (Id = @VariantId OR LotId = @VariantId OR Name = @ItemId OR (@ActualCode IS NOT NULL AND Name = @ActualCode));
                     END
                     ELSE
                     BEGIN

@@ -87,10 +87,11 @@ public class StockQuantLibraryService : StockQuantService, IStockQuantLibrarySer
                     ,[Unit]
                     ,[ObjectCode]
                 FROM [dbo].[StockQuant] WITH (NOLOCK)
-                WHERE (@LotGuid <> '00000000-0000-0000-0000-000000000000' AND (LotId = @LotGuid OR Id = @LotGuid))
-                   OR Name = @LotIdParam;";
+                WHERE ApplicationId = @ApplicationId
+                  AND ((@LotGuid <> '00000000-0000-0000-0000-000000000000' AND (LotId = @LotGuid OR Id = @LotGuid))
+                   OR Name = @LotIdParam);";
 
-        var rtn = await conn.QueryAsync<StockQuant>(sql, new { LotGuid = lotGuid, LotIdParam = lotId.Trim() });
+        var rtn = await conn.QueryAsync<StockQuant>(sql, new { ApplicationId = applicationId, LotGuid = lotGuid, LotIdParam = lotId.Trim() });
         
         return rtn ?? Enumerable.Empty<StockQuant>();
     }
