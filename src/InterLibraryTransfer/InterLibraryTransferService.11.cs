@@ -1,5 +1,0 @@
-namespace GALREVAN.SLibrary.Business.InterLibraryTransfer;
-
-public partial class InterLibraryTransferService : IInterLibraryTransferService
-{
-}
