@@ -151,7 +151,7 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
             IDbConnection conn,
             Guid applicationId,
             Guid variantId,
-            IReadOnlyDictionary<string, (string text, string value)> fieldsToUpsert,
+            IReadOnlyDictionary<string, (string value, string text)> fieldsToUpsert,
             List<(Guid Id, string FieldName)> preloadedRegularMeta = null)
         {
             if (variantId == Guid.Empty) return;
@@ -210,16 +210,16 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
             foreach (var kv in fieldsToUpsert)
             {
                 var fieldName = kv.Key;
-                var st = kv.Value.text ?? string.Empty;
-                // A null value falls back to the text, which is itself never null here.
-                var sv = kv.Value.value ?? st;
+                var fieldValue = kv.Value.value ?? string.Empty;
+                // A null text falls back to the value, which is itself never null here.
+                var fieldText = kv.Value.text ?? fieldValue;
 
                 if (primaryIdByField.TryGetValue(fieldName, out var metaId))
                 {
-                    // StringValue gets the text part and FieldValueTexts gets the value part,
-                    // which falls back to the text. For example, ("Kho A", null) stores "Kho A" in
+                    // StringValue gets the value part and FieldValueTexts gets the text part,
+                    // which falls back to the value. For example, ("Kho A", null) stores "Kho A" in
                     // both columns.
-                    updateRows.Add(new { Id = metaId, FieldValue = st, FieldText = sv });
+                    updateRows.Add(new { Id = metaId, FieldValue = fieldValue, FieldText = fieldText });
                 }
                 else
                 {
@@ -228,8 +228,8 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                         Id = Guid.NewGuid(),
                         VariantId = variantId,
                         FieldName = fieldName,
-                        FieldValue = st,
-                        FieldText = sv,
+                        FieldValue = fieldValue,
+                        FieldText = fieldText,
                         ApplicationId = applicationId
                     });
                 }
