@@ -204,10 +204,10 @@ public class VariantService : IVariantService
     public async Task<IEnumerable<VariantResponseModel>> DeleteAsync(Guid applicationId, IEnumerable<Guid> ids, RequestUser actor)
         => (await DeleteLegacyAsync(applicationId, ids, actor)).Select(MapToResponse).ToList();
 
-    #region BB-09 legacy methods
+    #region Legacy methods
 
     /// <summary>
-    /// BB-09: Gắn serial issue vào ĐKCB (PatchUpdateInfo serial-issue.parentid = variantId).
+    /// Gắn serial issue vào ĐKCB (PatchUpdateInfo serial-issue.parentid = variantId).
     /// </summary>
     public async Task<IEnumerable<NodeFullResponseModel>> PatchUpdateInfoAsync(
         Guid applicationId,
@@ -314,7 +314,7 @@ public class VariantService : IVariantService
     }
 
     /// <summary>
-    /// BB-09: Tạo batch ĐKCB (1..50 ĐKCB mỗi request).
+    /// Tạo batch ĐKCB (1..50 ĐKCB mỗi request).
     /// Business rules:
     /// - ĐKCB sinh theo Prefix/Suffix/số bắt đầu/bước nhảy/padding; mã không được trùng.
     /// - ĐKCB được dựng từ cha (LibraryHelper.BuildNodeVariant).
@@ -455,7 +455,7 @@ public class VariantService : IVariantService
     }
 
     /// <summary>
-    /// BB-09: Xóa batch ĐKCB — chỉ cho phép xóa node chưa nằm trong item đơn hàng nào.
+    /// Xóa batch ĐKCB — chỉ cho phép xóa node chưa nằm trong item đơn hàng nào.
     /// </summary>
     public async Task<IEnumerable<NodeFullResponseModel>> DeleteLegacyAsync(Guid applicationId, IEnumerable<Guid> variantIds, RequestUser actor)
     {

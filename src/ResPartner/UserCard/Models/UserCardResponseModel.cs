@@ -107,7 +107,7 @@ namespace GALREVAN.SLibrary.Business.ResPartner.UserCard.Models
         /// </summary>
         public ObjectT? User { get; set; }
 
-        // SFM-002 : Account Creation Fee (Isolated via Metadata)
+        // Account Creation Fee (Isolated via Metadata)
         public decimal? AccountCreationFee => decimal.TryParse(MetadataContentObjs.GetMetaFieldValue("AccountCreationFee"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : null;
         public string? AccountCreationFeeStatus => MetadataContentObjs.GetMetaFieldValue("AccountCreationFeeStatus");
         /// <summary>
