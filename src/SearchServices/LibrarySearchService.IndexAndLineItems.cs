@@ -194,12 +194,8 @@ namespace GALREVAN.SLibrary.Business.SearchServices
 
 
             // Errors is set when at least one item failed. The other items in the bulk request are
-            // still applied.
-            if (bulkResponse.Errors)
-            {
-                _logger.LogError("Index failed :" + bulkResponse.DebugInformation);
-            }
-            else if (!bulkResponse.IsValid)
+            // still applied. IsValid is also false when the call itself failed.
+            if (bulkResponse.Errors || !bulkResponse.IsValid)
             {
                 _logger.LogError("Index failed :" + bulkResponse.DebugInformation);
             }
