@@ -84,38 +84,38 @@ public class StatusChangeLineItemsService : IStatusChangeLineItemsService
             var currentPage = 1;
             do
             {
-            lineItems = await _orderLineItemService.GetAllAsync(applicationId, new OrderLineItemQueryModel
-            {
-                PageSize = 9999,
-                CurrentPage = currentPage,
-                MetaDataQueries = new List<MetadataFilterQuery>
+                lineItems = await _orderLineItemService.GetAllAsync(applicationId, new OrderLineItemQueryModel
                 {
-                    new MetadataFilterQuery
+                    PageSize = 9999,
+                    CurrentPage = currentPage,
+                    MetaDataQueries = new List<MetadataFilterQuery>
                     {
-                        CombineOperators = "OR",
-                        LinkCombineOperators = "AND",
-                        Filters = new List<MetadataFilterObject>
+                        new MetadataFilterQuery
                         {
-                            new MetadataFilterObject
+                            CombineOperators = "OR",
+                            LinkCombineOperators = "AND",
+                            Filters = new List<MetadataFilterObject>
                             {
-                                LinkCombineOperators = "AND",
-                                FieldName = "CustomTermEndDate",
-                                Compare = new List<CompareModel>
+                                new MetadataFilterObject
                                 {
-                                    new CompareModel
+                                    LinkCombineOperators = "AND",
+                                    FieldName = "CustomTermEndDate",
+                                    Compare = new List<CompareModel>
                                     {
-                                        FieldValues = dateTime.ToString("yyyy-MM-dd"),
-                                        FieldOperator = "LE",
-                                        DataType = "DATE"
+                                        new CompareModel
+                                        {
+                                            FieldValues = dateTime.ToString("yyyy-MM-dd"),
+                                            FieldOperator = "LE",
+                                            DataType = "DATE"
+                                        }
                                     }
                                 }
                             }
                         }
                     }
-                }
-            });
-            fetched.AddRange(lineItems.Content);
-            currentPage++;
+                });
+                fetched.AddRange(lineItems.Content);
+                currentPage++;
             } while (lineItems.Content.Count() >= 9999);
         }
 
