@@ -209,20 +209,7 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
             if (selectedItemMap != null)
             {
                 // Lọc những bản sách khớp với danh sách mã ID/Barcode được chọn trong lô gửi
-                linesToProcess = allMoveLines.Where(l =>
-                {
-                    string k1 = l.Id.ToString();
-                    string k2 = (l.LotName ?? string.Empty).Trim();
-                    string k3 = l.LotId.HasValue ? l.LotId.Value.ToString() : string.Empty;
-                    string k4 = (l.ObjectCode ?? string.Empty).Trim();
-                    string k5 = (l.ObjectId ?? string.Empty).Trim();
-
-                    return selectedItemMap.ContainsKey(k1)
-                        || (!string.IsNullOrEmpty(k2) && selectedItemMap.ContainsKey(k2))
-                        || (!string.IsNullOrEmpty(k3) && selectedItemMap.ContainsKey(k3))
-                        || (!string.IsNullOrEmpty(k4) && selectedItemMap.ContainsKey(k4))
-                        || (!string.IsNullOrEmpty(k5) && selectedItemMap.ContainsKey(k5));
-                }).ToList();
+                linesToProcess = allMoveLines.Where(l => TryGetSelectedItem(selectedItemMap, l, out _)).ToList();
             }
 
             // Items that were sent with keys must match at least one line of the transfer.
@@ -288,24 +275,11 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                 // Nếu được chọn tiếp nhận từng bản sách, đối chiếu đúng kho đích chi tiết bản sách đó
                 if (selectedItemMap != null)
                 {
-                    string key1 = l.Id.ToString();
-                    string key2 = (l.LotName ?? string.Empty).Trim();
-                    string key3 = l.LotId.HasValue ? l.LotId.Value.ToString() : string.Empty;
-                    string key4 = (l.ObjectCode ?? string.Empty).Trim();
-                    string key5 = (l.ObjectId ?? string.Empty).Trim();
-
-                    ReceiveTransferItemModel? itemSel = null;
-                    // The keys are tried in this order: line id, lot name, lot id, object code,
-                    // object id. The first key found in the map supplies the warehouse. This is
-                    // the same order as the filter above, so every line kept there finds its
+                    // The same lookup as the filter above, so every line kept there finds its
                     // selection here.
-                    if (selectedItemMap.TryGetValue(key1, out itemSel) ||
-                        (!string.IsNullOrEmpty(key2) && selectedItemMap.TryGetValue(key2, out itemSel)) ||
-                        (!string.IsNullOrEmpty(key3) && selectedItemMap.TryGetValue(key3, out itemSel)) ||
-                        (!string.IsNullOrEmpty(key4) && selectedItemMap.TryGetValue(key4, out itemSel)) ||
-                        (!string.IsNullOrEmpty(key5) && selectedItemMap.TryGetValue(key5, out itemSel)))
+                    if (TryGetSelectedItem(selectedItemMap, l, out var itemSel))
                     {
-                        if (Guid.TryParse(itemSel!.WarehouseId, out var iw)) itemWhGuid = iw;
+                        if (Guid.TryParse(itemSel.WarehouseId, out var iw)) itemWhGuid = iw;
                         if (!string.IsNullOrWhiteSpace(itemSel.WarehouseName)) itemWhName = itemSel.WarehouseName.Trim();
                     }
                 }
@@ -474,16 +448,9 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
                     // Nếu bản sách này nằm trong danh sách chọn tiếp nhận từng cái, ghi đè đúng mã kho
                     if (selectedItemMap != null)
                     {
-                        // This lookup tries the same keys in the same order as for the move line,
-                        // so stock and metadata get the warehouse that the move line recorded.
-                        string selKey2 = lotName.Trim();
-                        string selKey4 = (line.ObjectCode ?? string.Empty).Trim();
-                        string selKey5 = (line.ObjectId ?? string.Empty).Trim();
-                        if (selectedItemMap.TryGetValue(line.Id.ToString(), out var itemSel) ||
-                            (!string.IsNullOrEmpty(selKey2) && selectedItemMap.TryGetValue(selKey2, out itemSel)) ||
-                            selectedItemMap.TryGetValue(lotId.ToString(), out itemSel) ||
-                            (!string.IsNullOrEmpty(selKey4) && selectedItemMap.TryGetValue(selKey4, out itemSel)) ||
-                            (!string.IsNullOrEmpty(selKey5) && selectedItemMap.TryGetValue(selKey5, out itemSel)))
+                        // The same lookup as for the move line, so stock and metadata get the
+                        // warehouse that the move line recorded.
+                        if (TryGetSelectedItem(selectedItemMap, line, out var itemSel))
                         {
                             if (Guid.TryParse(itemSel.WarehouseId, out var iw)) itemWhGuid = iw;
                             if (!string.IsNullOrWhiteSpace(itemSel.WarehouseName)) itemWhName = itemSel.WarehouseName.Trim();
@@ -535,6 +502,25 @@ namespace GALREVAN.SLibrary.Business.InterLibraryTransfer
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Finds the selected item of a move line. The keys are tried in this order: line id, lot
+        /// name, lot id, object code, object id; the first key found in the map is the selection.
+        /// </summary>
+        private static bool TryGetSelectedItem(Dictionary<string, ReceiveTransferItemModel> selectedItemMap, StockMoveLine line,
+            [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out ReceiveTransferItemModel? itemSel)
+        {
+            string key2 = (line.LotName ?? string.Empty).Trim();
+            string key3 = line.LotId.HasValue ? line.LotId.Value.ToString() : string.Empty;
+            string key4 = (line.ObjectCode ?? string.Empty).Trim();
+            string key5 = (line.ObjectId ?? string.Empty).Trim();
+
+            return selectedItemMap.TryGetValue(line.Id.ToString(), out itemSel) ||
+                (!string.IsNullOrEmpty(key2) && selectedItemMap.TryGetValue(key2, out itemSel)) ||
+                (!string.IsNullOrEmpty(key3) && selectedItemMap.TryGetValue(key3, out itemSel)) ||
+                (!string.IsNullOrEmpty(key4) && selectedItemMap.TryGetValue(key4, out itemSel)) ||
+                (!string.IsNullOrEmpty(key5) && selectedItemMap.TryGetValue(key5, out itemSel));
         }
     }
 }
