@@ -113,13 +113,13 @@ public class ProcessLineItemsService : IProcessLineItemsService
                         lineItem.MetadataContentObjs.SetMetadataValue("NgayTra", DateTime.Now.ToString("yyyy-MM-dd"));
                         var customTermEndDateValue = lineItem.MetadataContentObjs.GetMetadataValue("customTermEndDate");
                         // The item is marked OutOfDate only when a parseable customTermEndDate
-                        // lies before the current time. A missing or unparseable date falls
+                        // lies before today. A missing or unparseable date falls
                         // through to Completed. For example, a term ending 2 days ago gives
-                        // Compare < 0, so the item becomes OutOfDate. A term ending tomorrow gives
+                        // Compare < 0, so the item becomes OutOfDate. A term ending today gives
                         // Completed.
                         if (!string.IsNullOrWhiteSpace(customTermEndDateValue) && DateTime.TryParse(customTermEndDateValue, out var term))
                         {
-                            var termValidEndDate = DateTime.Compare(term, DateTime.Now);
+                            var termValidEndDate = DateTime.Compare(term, DateTime.Today);
                             if (termValidEndDate < 0)
                             {
                                 lineItem.OrderStatusObj = LibraryLineItemStatusEnum.OutOfDate.ToOrderStatusEnum();

@@ -30,6 +30,8 @@ public class CirculationJobTests : IClassFixture<HostFixture>
         Assert.Equal("ORD12-1/T1", (string?)item["ReceiptNumber"]);
         Assert.Equal(due.ToString("yyyy-MM-dd"), (string?)item["DueOn"]);
         Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), (string?)item["ReturnedOn"]);
+        await desk.LendAsync("ORD12-2", DateTime.Today, "ORD12-T");
+        Assert.Equal(OrdersDesk.Returned, (int)(await desk.CommandAsync("return", null, "ORD12-T")).Single()["Status"]!);
     }
 
     [Fact]
