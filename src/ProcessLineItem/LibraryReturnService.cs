@@ -399,7 +399,7 @@ public class LibraryReturnService
 
         // Tìm các mã phiếu mượn (OrderId) có chi tiết mượn khớp với mã cá biệt/biên mục
         var loanLinesQuery = _db.BaseOrderLineItems.AsNoTracking()
-            .Where(x => x.ApplicationId == appId && x.Metadata != null && x.Metadata.Contains("barcode") && x.Metadata.Contains(cleanBarcode))
+            .Where(x => x.ApplicationId == appId && x.Metadata != null && !string.IsNullOrEmpty(cleanBarcode) && x.Metadata.Contains("barcode") && x.Metadata.Contains("\"" + cleanBarcode + "\""))
             .Join(_db.BaseOrders.AsNoTracking().Where(o => o.Type == "borrow"),
                 line => line.OrderId,
                 order => order.Id,

@@ -52,6 +52,13 @@ public class CirculationJobTests : IClassFixture<HostFixture>
                     Status = OrdersDesk.OnLoan, RecordedAt = on, Metadata = "{\"barcode\":\"BC-ORD12\"}", CreatedOnDate = on,
                 });
             }
+            var other = Guid.NewGuid();
+            db.BaseOrders.Add(new BaseOrderEntity { Id = other, ApplicationId = desk.App, Type = "borrow", PartnersFormId = reader });
+            db.BaseOrderLineItems.Add(new BaseOrderLineItemEntity
+            {
+                LineItemId = other, OrderId = other, OrderFormId = Guid.NewGuid(), ApplicationId = desk.App, ItemId = "ORD12-COPY3",
+                Status = OrdersDesk.OnLoan, Metadata = "{\"barcode\":\"BC-ORD123\",\"note\":\"\"}", CreatedOnDate = DateTime.Today,
+            });
             db.BaseOrderLineItems.Add(new BaseOrderLineItemEntity
             {
                 LineItemId = Guid.NewGuid(), OrderId = loans[0].Item1, OrderFormId = Guid.NewGuid(), ApplicationId = desk.App, ItemId = "ORD12-COPY",
@@ -68,6 +75,8 @@ public class CirculationJobTests : IClassFixture<HostFixture>
         Assert.Equal(OrdersDesk.Returned, (int)items[1]["Status"]!);
         Assert.False((bool)items[1]["IsCurrentlyBorrowing"]!);
         Assert.All(items, x => Assert.Equal("Reader ORD12", (string?)x["BorrowerName"]));
+        var none = await desk.OkAsync("LibraryReturnService", "GetVariantCirculationHistoryAsync", new { appId = desk.App, barcode = "" });
+        Assert.Empty(none["Content"]!);
     }
 
     [Fact]
