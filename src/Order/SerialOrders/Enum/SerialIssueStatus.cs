@@ -11,7 +11,7 @@ namespace GALREVAN.SLibrary.Business.Order.SerialOrders.Enum
         Missing = 3,        // Bị thiếu
         NeverReceived = 5,  // Không bao giờ nhận được
         OutOfStock = 8,     // Hết hàng (NXB báo không in thêm)
-        Stopped = 8,
+        Stopped = 9,
         Damaged = 11,       // Hỏng/Rách trong quá trình vận chuyển
         Lost = 16,          // Thất lạc
         NotIssued = 20,     // Không phát hành kỳ này
